@@ -1,0 +1,3 @@
+namespace TorveTra.Audio;
+
+public enum ClickSound { Classic, Office, Gaming, Ergonomic, Magic, Trackpad, Quiet, Studio, Light }

@@ -1,0 +1,3 @@
+namespace TorveTra.Audio;
+
+public enum SoundGroup { Click, Typing }

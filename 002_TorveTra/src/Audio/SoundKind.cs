@@ -1,0 +1,3 @@
+namespace TorveTra.Audio;
+
+public enum SoundKind { Click, Key, Space, ReturnKey, Delete }

@@ -1,0 +1,3 @@
+namespace TorveTra.Audio;
+
+public enum TypingSound { Macbook, Office, LowProfile, Mechanical, Tactile, Clicky, Silent, Vintage, Typewriter }

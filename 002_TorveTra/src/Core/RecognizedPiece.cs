@@ -1,0 +1,3 @@
+namespace TorveTra.Core;
+
+public sealed record RecognizedPiece(string Text, double? Start = null, double? End = null);

@@ -1,0 +1,9 @@
+namespace TorveTra.Guides;
+
+public enum AnnotationKind
+{
+    Arrow,
+    Highlight,
+    Redaction,
+    Click
+}

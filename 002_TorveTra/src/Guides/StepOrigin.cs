@@ -1,0 +1,3 @@
+namespace TorveTra.Guides;
+
+public enum StepOrigin { Click, Manual, VideoFrame, Imported }

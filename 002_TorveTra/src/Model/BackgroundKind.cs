@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum BackgroundKind { Gradient, Color, Wallpaper }

@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum CalloutKind { Box, Circle, Arrow, Spotlight, Number, Note }

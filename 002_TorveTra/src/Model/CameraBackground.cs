@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum CameraBackground { Original, Blur, Studio }

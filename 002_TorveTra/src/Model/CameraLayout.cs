@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum CameraLayout { CameraOnly, SideBySide, ScreenOnly }

@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum CaptionStyle { Classic, Highlight, WordByWord, Bold }

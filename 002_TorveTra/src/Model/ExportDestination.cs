@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum ExportDestination { Youtube, Youtube4K, Shorts, LinkedIn, X, Custom }

@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum TextStyle { Title, Subtitle, LowerThird, Label }

@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum VideoCodec { H264, Hevc }

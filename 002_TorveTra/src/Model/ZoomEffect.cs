@@ -1,0 +1,3 @@
+namespace TorveTra.Model;
+
+public enum ZoomEffect { None, Tilt, Spring, Swing, Drift, Spotlight }

@@ -1,0 +1,9 @@
+namespace TorveTra.Projects;
+
+public enum KeyKind
+{
+    Letter,
+    Space,
+    ReturnKey,
+    Delete
+}

@@ -1,0 +1,8 @@
+namespace TorveTra.Projects;
+
+public enum MouseButton
+{
+    Left,
+    Right,
+    Other
+}

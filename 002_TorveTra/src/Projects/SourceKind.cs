@@ -1,0 +1,3 @@
+namespace TorveTra.Projects;
+
+public enum SourceKind { Display, Window }
