@@ -241,7 +241,7 @@ public sealed record Sprite
 
     /// <summary>The photo with its corners rounded from sharp to the item's own radius.</summary>
     public Sprite Rounding(double factor) =>
-        factor >= 0.9999 || Kind is not (SpriteKind.Photo or SpriteKind.Fill or SpriteKind.Iris) ? this : this with { Radius = Radius * factor };
+        factor >= 0.9999 || Kind is not (SpriteKind.Photo or SpriteKind.Back or SpriteKind.Iris) ? this : this with { Radius = Radius * factor };
 
     /// <summary>The photo's box inset on every side by <see cref="Padding"/> scaled by <see cref="Frame"/>,
     /// plus a taller bottom strip when the padding is wide - never less than 2 units a side.

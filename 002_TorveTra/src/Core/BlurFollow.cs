@@ -38,6 +38,9 @@ public sealed record BlurFollow
     /// <summary>What the blur covers.</summary>
     public BlurTarget Target { get; set; }
 
+    /// <summary>The target whose follow is matched to a window of the window log.</summary>
+    public const BlurTarget Matching = BlurTarget.Window;
+
     /// <summary>The manually-drawn starting box.</summary>
     public BlurFrame Anchor { get; set; }
 

@@ -7,7 +7,7 @@ namespace TorveTra.Core;
 /// <summary>
 /// A center-follow blur rectangle in export pixels at a trim-relative time.
 /// </summary>
-public readonly record struct BlurFrame(
+public record struct BlurFrame(
     [property: System.Text.Json.Serialization.JsonPropertyName("time")] double Time,
     [property: System.Text.Json.Serialization.JsonPropertyName("x")] double X,
     [property: System.Text.Json.Serialization.JsonPropertyName("y")] double Y,

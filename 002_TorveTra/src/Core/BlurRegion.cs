@@ -25,6 +25,9 @@ public sealed record BlurRegion
     [JsonPropertyName("end")] public double End { get; set; }
     [JsonPropertyName("kind")] public BlurKind Kind { get; set; }
 
+    /// <summary>What the redaction follows as it moves; null for one that stays put.</summary>
+    [JsonPropertyName("follow")] public BlurFollow? Follow { get; set; }
+
     public BlurRegion Copy() => this with { };
 
     public bool IsActive(double time) => time >= Start && time <= End;

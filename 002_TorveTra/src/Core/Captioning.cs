@@ -394,7 +394,7 @@ public sealed record TitleCard
     {
         return role switch
         {
-            CardRole.Opener => projectName,
+            CardRole.Intro => projectName,
             _ => CoreText.ThanksForWatching,
         };
     }

@@ -350,7 +350,7 @@ public static class CaptureAnimationLoop
     /// </summary>
     public static double FlightSeconds(CaptureAnimation animation, bool reducedMotion) =>
         reducedMotion ? 0.25 :
-            animation == CaptureAnimation.None ? StandardSeconds :
+            animation == CaptureAnimation.Standard ? StandardSeconds :
             CaptureAnimations.Seconds(animation);
 
     public enum Phase { Rest, Drag, Pause, Fly, Hold, Hover }

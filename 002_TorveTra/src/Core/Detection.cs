@@ -21,5 +21,5 @@ public interface IFaceDetector
 public interface IFollower
 {
     bool Start(AnalysisFrame frame, RectD area);
-    (RectD, bool) Next(AnalysisFrame frame);
+    (RectD Area, bool Lost) Next(AnalysisFrame frame);
 }

@@ -33,6 +33,7 @@ public enum CalloutKind
     [JsonStringEnumMemberName("spotlight")] Spotlight,
     [JsonStringEnumMemberName("number")] Number,
     [JsonStringEnumMemberName("note")] Note,
+    [JsonStringEnumMemberName("highlight")] Highlight,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<CameraBackground>))]
@@ -138,6 +139,7 @@ public enum OutputPreset
     [JsonStringEnumMemberName("landscape1080")] Landscape1080,
     [JsonStringEnumMemberName("landscape4K")] Landscape4K,
     [JsonStringEnumMemberName("vertical1080")] Vertical1080,
+    [JsonStringEnumMemberName("square1080")] Square1080,
 }
 
 public enum PackageFormat
@@ -146,12 +148,6 @@ public enum PackageFormat
     RpmFedora,
     RpmOpenSuse,
     Arch,
-}
-
-public enum RenderPurpose
-{
-    Preview,
-    Export,
 }
 
 public enum ReviewOutcome

@@ -6,6 +6,7 @@ public static class OutputPresetExtensions
 	public static SizeD Size(this OutputPreset preset) => preset switch {
 		OutputPreset.Landscape4K => new SizeD(3840, 2160),
 		OutputPreset.Vertical1080 => new SizeD(1080, 1920),
+		OutputPreset.Square1080 => new SizeD(1080, 1080),
 		_ => new SizeD(1920, 1080),
 	};
 

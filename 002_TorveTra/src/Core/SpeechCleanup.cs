@@ -200,7 +200,7 @@ public static class SpeechCleanup
                 // Only the first slice inherits the word's space before it. The later slices carry
                 // no space, so the filler matcher can join them into one sound.
                 pieces.Add(new Piece(new CaptionCue.Word(elements[j], from, to,
-                    SpaceBefore: j == 0 && word.SpaceBefore), i));
+                    spaceBefore: j == 0 && word.SpaceBefore), i));
             }
         }
         return pieces;

@@ -1,4 +1,4 @@
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 /// <summary>
 /// The camera's day: where it sits, hour by hour, across the whole length of
@@ -73,10 +73,10 @@ public sealed record CameraPlacement(IReadOnlyList<CameraPlacement.Move> Moves)
     public static List<Place> Alternatives(Place home) =>
         [.. new Place[]
         {
-            new(TextHorizontal.Leading, TextVertical.Top),
-            new(TextHorizontal.Trailing, TextVertical.Top),
-            new(TextHorizontal.Leading, TextVertical.Bottom),
-            new(TextHorizontal.Trailing, TextVertical.Bottom)
+            new(Horizontal.Leading, Vertical.Top),
+            new(Horizontal.Trailing, Vertical.Top),
+            new(Horizontal.Leading, Vertical.Bottom),
+            new(Horizontal.Trailing, Vertical.Bottom)
         }
         .Where(corner => corner != home)
         .Select((corner, index) => (corner,
@@ -177,17 +177,17 @@ public sealed record CameraPlacement(IReadOnlyList<CameraPlacement.Move> Moves)
         }
     }
 
-    static int Rank(TextHorizontal h) => h switch
+    static int Rank(Horizontal h) => h switch
     {
-        TextHorizontal.Center => 1,
-        TextHorizontal.Leading => 0,
+        Horizontal.Center => 1,
+        Horizontal.Leading => 0,
         _ => 2
     };
 
-    static int Rank(TextVertical v) => v switch
+    static int Rank(Vertical v) => v switch
     {
-        TextVertical.Middle => 1,
-        TextVertical.Top => 0,
+        Vertical.Middle => 1,
+        Vertical.Top => 0,
         _ => 2
     };
 
@@ -195,7 +195,7 @@ public sealed record CameraPlacement(IReadOnlyList<CameraPlacement.Move> Moves)
     /// Where the camera rests: a horizontal and a vertical alignment on the
     /// canvas.
     /// </summary>
-    public readonly record struct Place(TextHorizontal Horizontal, TextVertical Vertical)
+    public readonly record struct Place(Horizontal Horizontal, Vertical Vertical)
     {
         public Place(ProjectStyle style) : this(style.CameraHorizontal, style.CameraVertical) { }
     }

@@ -1,4 +1,4 @@
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 /// <summary>Snapshot of the camera state at a single instant.</summary>
 public record struct CameraState

@@ -1,6 +1,6 @@
 using System;
 
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 public sealed record CanvasLayout
 {

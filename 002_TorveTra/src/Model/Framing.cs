@@ -1,4 +1,4 @@
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 /// <summary>
 /// What the camera does for a canvas that is not the recording: the scale it

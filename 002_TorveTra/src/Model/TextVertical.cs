@@ -1,3 +1,11 @@
-namespace TorveTra.Model;
+using System.Text.Json.Serialization;
 
-public enum TextVertical { Top, Middle, Bottom }
+namespace TorveTra.Core;
+
+[JsonConverter(typeof(JsonStringEnumConverter<Vertical>))]
+public enum Vertical
+{
+    [JsonStringEnumMemberName("top")] Top,
+    [JsonStringEnumMemberName("middle")] Middle,
+    [JsonStringEnumMemberName("bottom")] Bottom,
+}

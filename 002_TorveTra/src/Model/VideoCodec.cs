@@ -1,3 +1,3 @@
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 public enum VideoCodec { H264, Hevc }

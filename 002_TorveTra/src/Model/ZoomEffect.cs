@@ -1,3 +1,3 @@
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 public enum ZoomEffect { None, Tilt, Spring, Swing, Drift, Spotlight }
