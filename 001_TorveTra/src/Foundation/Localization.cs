@@ -63,11 +63,11 @@ public static class Localization
     public static string Title(this TextAnimation animation) => animation switch
     {
         TextAnimation.Fade => Strings.Animation_Fade,
-        TextAnimation.SlideUp => Strings.Animation_SlideUp,
+        TextAnimation.Slide => Strings.Animation_SlideUp,
         TextAnimation.SlideIn => Strings.Animation_SlideIn,
         TextAnimation.Pop => Strings.Animation_Pop,
         TextAnimation.Bounce => Strings.Animation_Bounce,
-        TextAnimation.BlurIn => Strings.Animation_BlurIn,
+        TextAnimation.Blur => Strings.Animation_BlurIn,
         TextAnimation.Typewriter => Strings.Animation_Typewriter,
         TextAnimation.Words => Strings.Animation_Words,
         TextAnimation.Underline => Strings.Animation_Underline,
@@ -88,7 +88,7 @@ public static class Localization
     {
         CaptionStyle.Classic => Strings.CaptionStyle_Classic,
         CaptionStyle.Highlight => Strings.CaptionStyle_Highlight,
-        CaptionStyle.Words => Strings.CaptionStyle_Words,
+        CaptionStyle.WordByWord => Strings.CaptionStyle_Words,
         _ => Strings.CaptionStyle_Bold,
     };
 
@@ -96,7 +96,7 @@ public static class Localization
     {
         CaptionStyle.Classic => Strings.CaptionStyle_ClassicSummary,
         CaptionStyle.Highlight => Strings.CaptionStyle_HighlightSummary,
-        CaptionStyle.Words => Strings.CaptionStyle_WordsSummary,
+        CaptionStyle.WordByWord => Strings.CaptionStyle_WordsSummary,
         _ => Strings.CaptionStyle_BoldSummary,
     };
 
@@ -170,8 +170,9 @@ public static class Localization
 
     public static string Title(this OutputPreset preset) => preset switch
     {
-        OutputPreset.FHD1080p => "1080p",
-        OutputPreset.UHD4K => "4K",
+        OutputPreset.Landscape1080 => "1080p",
+        OutputPreset.Landscape4K => "4K",
+        OutputPreset.Square1080 => Strings.Export_Square11,
         _ => Strings.Export_Vertical916,
     };
 

@@ -216,7 +216,7 @@ namespace TorveTra.Platform
                         _closed = true;
                         Closed?.Invoke();
                     });
-                }, null, false);
+                }, null, false, ObserverFlags.None);
             }
             catch (Exception caught) when (caught is not OutOfMemoryException) { }
         }

@@ -79,7 +79,7 @@ namespace TorveTra.Platform
                     try { dark = FromColorScheme(Bus.AsInt64(setting.value)); }
                     catch (InvalidCastException) { }
                     Dispatcher.UIThread.Post(() => { s_portalDark = dark; Update(); });
-                }, null, false);
+                }, null, false, ObserverFlags.None);
             }
             catch (Exception) { }
         }

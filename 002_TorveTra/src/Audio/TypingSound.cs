@@ -1,3 +1,3 @@
-namespace TorveTra.Audio;
+namespace TorveTra.Core;
 
 public enum TypingSound { Macbook, Office, LowProfile, Mechanical, Tactile, Clicky, Silent, Vintage, Typewriter }

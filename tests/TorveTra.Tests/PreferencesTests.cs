@@ -1,0 +1,44 @@
+using TorveTra.Core;
+using TorveTra.Foundation;
+using TorveTra.Resources;
+using Xunit;
+
+namespace TorveTra.Tests;
+
+public class PreferencesTests
+{
+    [Fact]
+    public void AChangeIsSavedAndReadBack()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.json");
+        var preferences = Preferences.Load(path);
+        var changed = new List<string?>();
+        preferences.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        preferences.Countdown = 5;
+        preferences.Microphone = false;
+        preferences.NewProjectStyle = new ProjectStyle { Padding = 0.12, Texts = [new TextOverlay()] };
+
+        var read = Preferences.Load(path);
+        Assert.Equal(5, read.Countdown);
+        Assert.False(read.Microphone);
+        Assert.Equal(0.12, read.NewProjectStyle.Padding);
+        Assert.Empty(read.NewProjectStyle.Texts);
+        Assert.Equal([nameof(Preferences.Countdown), nameof(Preferences.Microphone), nameof(Preferences.NewProjectStyleJson)], changed);
+    }
+
+    [Fact]
+    public void AnUnreadableFileGivesTheDefaults()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path, "{ not json");
+        Assert.Equal(3, Preferences.Load(path).Countdown);
+    }
+
+    [Fact]
+    public void CoreTakesItsWordsFromTheResources()
+    {
+        Localization.Apply();
+        Assert.False(string.IsNullOrEmpty(Strings.Project_Untitled));
+        Assert.Equal(Strings.Project_Untitled, CoreText.Untitled);
+    }
+}
