@@ -43,6 +43,20 @@ internal sealed partial class PauseGate : IDisposable
         _self = GCHandle.Alloc(this);
     }
 
+    /// <summary>Probes the src pad of each named gate the pipeline has; absent names are skipped.</summary>
+    public unsafe void Attach(Pipeline pipeline, IEnumerable<string> gates)
+    {
+        foreach (var name in gates)
+        {
+            var element = pipeline.Element(name);
+            if (element == IntPtr.Zero) continue;
+            var pad = gst_element_get_static_pad(element, "src");
+            GStreamer.gst_object_unref(element);
+            if (pad != IntPtr.Zero)
+                _probes.Add((pad, GStreamer.gst_pad_add_probe(pad, ProbeTypeBuffer, &OnBuffer, GCHandle.ToIntPtr(_self), IntPtr.Zero)));
+        }
+    }
+
     public void Pause(ulong runningTime)
     {
         _pauses = _pauses.Concat([(runningTime, ClockTimeNone)]).ToArray();
