@@ -40,7 +40,7 @@ public static class CameraBubble
         float round = style.CameraShape switch
         {
             CameraShape.Circle => target.Height / 2,
-            CameraShape.Squircle => target.Height * 0.2f,
+            CameraShape.Square => target.Height * 0.2f,
             _ => target.Height * 0.12f,
         };
         float corner = radius ?? round;

@@ -18,14 +18,13 @@ public static class CaptionRenderer
         if (cue == null) return;
 
         bool vertical = size.Height > size.Width * 1.2;
-        bool outlined = style.CaptionStyle == CaptionStyle.Outline;
+        bool outlined = style.CaptionStyle == CaptionStyle.Bold;
 
         var overlay = new TextOverlay
         {
             Id = cue.Id,
             Text = cue.Text,
-            Style = outlined ? TextStyle.Plain : TextStyle.Rectangle,
-            Animation = TextAnimation.None,
+            Style = outlined ? TextStyle.Subtitle : TextStyle.Label,
             Horizontal = Horizontal.Center,
             Vertical = Vertical.Bottom,
             Color = outlined ? new RGBA(1, 1, 1, 1) : new RGBA(0.04, 0.04, 0.05, 0.72),
@@ -37,13 +36,13 @@ public static class CaptionRenderer
 
         // Pick out the word that is being spoken now.
         int? caret = null;
-        if (style.CaptionStyle != CaptionStyle.Plain)
+        if (style.CaptionStyle != CaptionStyle.Classic)
         {
             var words = cue.TimedWords();
             var ranges = CaptionCue.Ranges(words);
             int? active = CaptionCue.ActiveWord(words, time);
             // Highlighting marks the active word; otherwise the text is revealed up to its end.
-            if (style.CaptionStyle == CaptionStyle.Highlight || style.CaptionStyle == CaptionStyle.Outline)
+            if (style.CaptionStyle == CaptionStyle.Highlight || style.CaptionStyle == CaptionStyle.Bold)
             {
                 if (active is int i && i < ranges.Count)
                     extra = extra with { Highlight = ranges[i] };

@@ -89,7 +89,7 @@ public static class Compositor
 
         // The stage is built only when the plan has camera video; otherwise it stays null until a
         // default is made after the transition.
-        var stageFrame = plan.CameraPlacement.FrameAt(
+        var stageFrame = plan.CameraPlacement.Frame(
             time, style, new SizeD(outputSize.Width, outputSize.Height));
         var stage = plan.CameraVideo is null
             ? null
@@ -106,9 +106,9 @@ public static class Compositor
         // A transition whose other side is missing (no held frame, no intro, no outro) is drawn as
         // plain footage with full overlay weight instead of blending against nothing.
         if (window is null
-            || window.Kind == TransitionWindow.WindowKind.FromCamera && frozen is null
-            || window.Kind == TransitionWindow.WindowKind.FromCard && plan.Intro is null
-            || window.Kind == TransitionWindow.WindowKind.ToCard && plan.Outro is null)
+            || window.Kind == TransitionWindow.WindowKind.Cut && frozen is null
+            || window.Kind == TransitionWindow.WindowKind.Intro && plan.Intro is null
+            || window.Kind == TransitionWindow.WindowKind.Outro && plan.Outro is null)
         {
             StagedScene(canvas, source, time, output_local, stage, plan, outputSize, speed);
             sceneWeights.Add((time, 1));
@@ -121,9 +121,9 @@ public static class Compositor
             using var plain = Picture(outputSize, c => StagedScene(c, source, time, output_local, stage, plan, outputSize, speed));
             switch (window.Kind)
             {
-                case TransitionWindow.WindowKind.FromCamera:
+                case TransitionWindow.WindowKind.Cut:
                     // The held frame is staged at its own moment and blends into the live one.
-                    var frozenFraming = plan.CameraPlacement.FrameAt(window.FrozenAt, style, new SizeD(outputSize.Width, outputSize.Height));
+                    var frozenFraming = plan.CameraPlacement.Frame(window.FrozenAt, style, new SizeD(outputSize.Width, outputSize.Height));
                     // The held frame gets its own stage computed at FrozenAt, so its layout
                     // matches the moment it was frozen.
                     var frozenStage = plan.CameraVideo is null
@@ -131,7 +131,7 @@ public static class Compositor
                         : (CameraStage?)CameraStage.At(
                             window.FrozenAt, plan.CameraMoments, style,
                             new SizeD(outputSize.Width, outputSize.Height), frozenFraming);
-                    // frozen is non-null here because a FromCamera window with no held frame took
+                    // frozen is non-null here because a Cut window with no held frame took
                     // the plain branch. Speed 1 keeps its exposure unstretched.
                     using (var held = Picture(outputSize, c => StagedScene(
                         c, frozen!, window.FrozenAt, output_local, frozenStage, plan, outputSize, 1)))
@@ -145,7 +145,7 @@ public static class Compositor
                         sceneWeights.Add((time, smoothed));
                     }
                     break;
-                case TransitionWindow.WindowKind.FromCard:
+                case TransitionWindow.WindowKind.Intro:
                     using (var fromCard = Picture(outputSize, c =>
                     {
                         Background.Draw(c, style, outputSize, output_local, plan.WallpaperFile, SKMatrix.Identity);
@@ -163,7 +163,7 @@ public static class Compositor
                         logoOpacity = Easing.Smoother(progress);
                     }
                     break;
-                case TransitionWindow.WindowKind.ToCard:
+                case TransitionWindow.WindowKind.Outro:
                     using (var toCard = Picture(outputSize, c =>
                     {
                         Background.Draw(c, style, outputSize, output_local, plan.WallpaperFile, SKMatrix.Identity);
@@ -358,7 +358,7 @@ public static class Compositor
                     return source.ApplyImageFilter(
                         SKImageFilter.CreateBlur((float)sigma, (float)sigma, SKShaderTileMode.Clamp),
                         SKRectI.Create(source.Width, source.Height), SKRectI.Create(source.Width, source.Height),
-                        out _, out _);
+                        out SKRectI _, out SKPointI _);
             }
             return null;
         }
@@ -606,7 +606,7 @@ public static class Compositor
             using (var round = new SKRoundRect(r, radius))
                 canvas.ClipRoundRect(round, SKClipOperation.Intersect, true);
 
-            if (region.Kind == BlurKind.Gaussian)
+            if (region.Kind == BlurKind.Blur)
             {
                 // BlurLook's sigma is scaled from the source's pixel width to this image's: a
                 // 3840-pixel source held as a 1920-wide image halves it. With no pixel width the

@@ -129,6 +129,26 @@ public static class Drawing
         return surface.Snapshot();
     }
 
+    /// <summary>The picture in the file, upright as its orientation says, decoded once and kept;
+    /// null when the file is missing or does not decode.</summary>
+    public static SKImage? Picture(string path)
+    {
+        if (s_pictures.TryGetValue(path, out var kept)) return kept;
+        try
+        {
+            using var codec = SKCodec.Create(path);
+            if (codec is null) return null;
+            using var bitmap = SKBitmap.Decode(codec);
+            if (bitmap is null) return null;
+            var image = Oriented(SKImage.FromBitmap(bitmap), codec.EncodedOrigin);
+            return s_pictures.GetOrAdd(path, image);
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Abandons a drawing so that the next pull comes off disk.</summary>
     public static void Forget(string path)
     {

@@ -20,14 +20,14 @@ public static class LogoRenderer
         float margin = dimension * 0.04f;
         float left = logo.Horizontal switch
         {
-            Horizontal.Left => margin,
+            Horizontal.Leading => margin,
             Horizontal.Center => (size.Width - width) / 2,
             _ => size.Width - margin - width,
         };
         float top = logo.Vertical switch
         {
             Vertical.Top => margin,
-            Vertical.Center => (size.Height - height) / 2,
+            Vertical.Middle => (size.Height - height) / 2,
             _ => size.Height - margin - height,
         };
 

@@ -19,8 +19,7 @@ public static class ShortcutRenderer
         {
             Id = s_id,
             Text = ShortcutLook.Spaced(press.Keys),
-            Style = TextStyle.Rectangle,
-            Animation = TextAnimation.None,
+            Style = TextStyle.Label,
             Horizontal = Horizontal.Center,
             Vertical = Vertical.Bottom,
             Color = new RGBA(0.07, 0.07, 0.08, 0.82),

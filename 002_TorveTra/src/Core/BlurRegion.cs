@@ -28,6 +28,9 @@ public sealed record BlurRegion
     /// <summary>What the redaction follows as it moves; null for one that stays put.</summary>
     [JsonPropertyName("follow")] public BlurFollow? Follow { get; set; }
 
+    /// <summary>How strongly the area is blurred or pixelated, 0…1; null takes <see cref="BlurLook.DefaultStrength"/>.</summary>
+    [JsonPropertyName("strength")] public double? Strength { get; set; }
+
     public BlurRegion Copy() => this with { };
 
     public bool IsActive(double time) => time >= Start && time <= End;
@@ -37,6 +40,17 @@ public sealed record BlurRegion
     {
         // The region is stored bottom-up; the video is top-down, so it's flipped.
         var r = new RectD(X * size.Width, (1 - Y - Height) * size.Height, Width * size.Width, Height * size.Height).Integral();
+        return r.Intersection(new RectD(0, 0, size.Width, size.Height));
+    }
+
+    /// <summary>The normalized area at a time, y up: the followed box when the region follows something, else its own.</summary>
+    public RectD AreaAt(double time) => Follow?.AreaAt(time) ?? new RectD(X, Y, Width, Height);
+
+    /// <summary>The area at a time in pixels of a video of this size, y up as <see cref="AreaAt"/> is, clipped to the video.</summary>
+    public RectD Rect(SizeD size, double time)
+    {
+        var a = AreaAt(time);
+        var r = new RectD(a.X * size.Width, a.Y * size.Height, a.Width * size.Width, a.Height * size.Height).Integral();
         return r.Intersection(new RectD(0, 0, size.Width, size.Height));
     }
 
