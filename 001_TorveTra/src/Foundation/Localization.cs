@@ -176,6 +176,19 @@ public static class Localization
         _ => Strings.Export_Vertical916,
     };
 
+    /// <summary>The version's name as Core gives it, such as "Landscape 16:9".</summary>
+    public static string Title(this VideoFormat format) => VideoFormats.Titles(format);
+
+    public static string Title(this Entrance entrance) => entrance switch
+    {
+        Entrance.Lift => Strings.Animation_Lift,
+        Entrance.Card => Strings.Animation_Card,
+        Entrance.Flip => Strings.Animation_Flip,
+        Entrance.Polaroid => Strings.Animation_Polaroid,
+        Entrance.Hologram => Strings.Animation_Hologram,
+        _ => Strings.Effect_None,
+    };
+
     public static string Title(this VideoCodec codec) => codec == VideoCodec.H264 ? "H.264" : "HEVC";
 
     public static string Title(this ClickSound sound) => sound switch
@@ -231,7 +244,7 @@ public static class Localization
     };
 
     /// <summary>A length shown to the tenth of a second.</summary>
-    public static string TimeText(double seconds)
+    public static string TimeText(this double seconds)
     {
         var tenths = (int)Math.Floor(Math.Max(seconds, 0) * 10);
         return string.Format(CultureInfo.InvariantCulture, "{0}:{1:00}.{2}", tenths / 600, tenths / 10 % 60, tenths % 10);
