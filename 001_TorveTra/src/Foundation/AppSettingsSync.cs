@@ -10,6 +10,7 @@
 using BelsaRel.SettingsSync;
 using TorveTra.Core;
 using TorveTra.Editor;
+using TorveTra.Media;
 using Avalonia.Threading;
 using System.Text.Json.Nodes;
 

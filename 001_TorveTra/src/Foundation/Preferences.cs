@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TorveTra.Core;
+using TorveTra.Media;
 
 namespace TorveTra.Foundation;
 
@@ -118,6 +119,12 @@ public sealed class Preferences : INotifyPropertyChanged
     public string? ClickSound { get; set => Set(ref field, value); }
 
     public string? TypingSound { get; set => Set(ref field, value); }
+
+    [JsonIgnore]
+    public ClickSound ClickSoundChoice => BuiltInSounds.Choice<ClickSound>(ClickSound);
+
+    [JsonIgnore]
+    public TypingSound TypingSoundChoice => BuiltInSounds.Choice<TypingSound>(TypingSound);
 
     public string? CustomClickSound { get; set => Set(ref field, value); }
 

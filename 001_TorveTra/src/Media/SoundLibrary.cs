@@ -27,7 +27,7 @@ public static class SoundLibrary
 	public static float[] Variation(SoundKind kind, int variant, string? builtIn = null)
 	{
 		var custom = builtIn is null ? CustomFile(SoundBank.Group(kind)) : null;
-		var set = builtIn ?? (kind == SoundKind.Removal ? BuiltInSounds.Folder(Preferences.Shared.ClickSoundChoice) : BuiltInSounds.Folder(Preferences.Shared.TypingSoundChoice));
+		var set = builtIn ?? (kind == SoundKind.Click ? BuiltInSounds.Folder(Preferences.Shared.ClickSoundChoice) : BuiltInSounds.Folder(Preferences.Shared.TypingSoundChoice));
 		var key = $"{custom ?? set}|{kind}|{variant}";
 		return s_variations.GetOrAdd(key, _ =>
 		{
@@ -50,17 +50,17 @@ public static class SoundLibrary
 
 	public static string? CustomFile(SoundGroup group)
 	{
-		var file = group == SoundGroup.Removal ? Preferences.Shared.CustomClickSound : Preferences.Shared.CustomTypingSound;
+		var file = group == SoundGroup.Click ? Preferences.Shared.CustomClickSound : Preferences.Shared.CustomTypingSound;
 		return file is not null && File.Exists(Path.Combine(CustomFolder, file)) ? file : null;
 	}
 
-	public static string? CustomName(SoundGroup group) => CustomFile(group) is null ? null : group == SoundGroup.Removal ? Preferences.Shared.CustomClickSoundName : Preferences.Shared.CustomTypingSoundName;
+	public static string? CustomName(SoundGroup group) => CustomFile(group) is null ? null : group == SoundGroup.Click ? Preferences.Shared.CustomClickSoundName : Preferences.Shared.CustomTypingSoundName;
 
 	/// <summary>Decodes up to a second of any file through ffmpeg into a 32-bit float mono file in the custom folder, and makes it the chosen sound for its group.</summary>
 	public static async Task ImportAsync(string source, SoundGroup group)
 	{
 		var samples = await Wav.DecodeAnyMonoAsync(source);
-		if (SoundBank.Variation([(samples, 48000d)], group == SoundGroup.Removal ? SoundKind.Removal : SoundKind.Scraping, 0).Length == 0) throw new InvalidDataException("No sound in the file");
+		if (SoundBank.Variation([(samples, 48000d)], group == SoundGroup.Click ? SoundKind.Click : SoundKind.Key, 0).Length == 0) throw new InvalidDataException("No sound in the file");
 
 		Directory.CreateDirectory(CustomFolder);
 		var file = Guid.NewGuid().ToString("N") + ".wav";
@@ -68,7 +68,7 @@ public static class SoundLibrary
 		RemoveCustom(group, notify: false);
 
 		var p = Preferences.Shared;
-		if (group == SoundGroup.Removal) { p.CustomClickSound = file; p.CustomClickSoundName = Path.GetFileName(source); }
+		if (group == SoundGroup.Click) { p.CustomClickSound = file; p.CustomClickSoundName = Path.GetFileName(source); }
 		else { p.CustomTypingSound = file; p.CustomTypingSoundName = Path.GetFileName(source); }
 		Reset();
 	}
@@ -78,7 +78,7 @@ public static class SoundLibrary
 		var file = CustomFile(group);
 		if (file is not null) { try { File.Delete(Path.Combine(CustomFolder, file)); } catch (IOException) { } }
 		var p = Preferences.Shared;
-		if (group == SoundGroup.Removal) { p.CustomClickSound = null; p.CustomClickSoundName = null; }
+		if (group == SoundGroup.Click) { p.CustomClickSound = null; p.CustomClickSoundName = null; }
 		else { p.CustomTypingSound = null; p.CustomTypingSoundName = null; }
 		if (notify) Reset();
 	}

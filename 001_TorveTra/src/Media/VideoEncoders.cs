@@ -22,7 +22,7 @@ public static class VideoEncoders
     /// </summary>
     public static IReadOnlyList<string> Order(VideoCodec codec, bool vaapi)
     {
-        if (codec == VideoCodec.H265)
+        if (codec == VideoCodec.Hevc)
             return vaapi ? ["hevc_vaapi", "libx265"] : ["libx265"];
         return vaapi ? ["h264_vaapi", "libx264", "libopenh264"] : ["libx264", "libopenh264"];
     }
@@ -39,10 +39,10 @@ public static class VideoEncoders
     public static (string Encoder, VideoCodec Codec)? Pick(
         VideoCodec codec, IReadOnlySet<string> listed, Func<string, bool> works, bool vaapi)
     {
-        if (codec == VideoCodec.H265)
-            foreach (string candidate in Order(VideoCodec.H265, vaapi))
+        if (codec == VideoCodec.Hevc)
+            foreach (string candidate in Order(VideoCodec.Hevc, vaapi))
                 if (listed.Contains(candidate) && works(candidate))
-                    return (candidate, VideoCodec.H265);
+                    return (candidate, VideoCodec.Hevc);
 
         foreach (string candidate in Order(VideoCodec.H264, vaapi))
             if (listed.Contains(candidate) && works(candidate))
