@@ -11,7 +11,7 @@ sealed class UpdateDialog : Window
 {
     readonly TaskCompletionSource<int> _choice = new();
 
-    public UpdateDialog(string heading, string text, string[] buttons)
+    public UpdateDialog(string heading, string text, params string[] buttons)
     {
         Title = "TorveTra";
         SizeToContent = SizeToContent.WidthAndHeight;

@@ -29,7 +29,9 @@ public sealed record UpdaterOptions(
     // Nothing is open over the main window.
     Func<bool> IsBusy,
     // What to do once a replacement is installed: the caller knows what they launch.
-    Action Restart);
+    Action Restart,
+    // Whether a newer build is put on through the package manager; without it the download page is offered.
+    bool InstallsPackages);
 
 /// <summary>
 /// Checks the update server for a newer build and installs it through the package manager. Checks once a day,

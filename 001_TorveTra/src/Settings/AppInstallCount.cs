@@ -75,9 +75,9 @@ public static class AppInstallCount
         s_counter = new InstallCounter(
             Transport,
             Request,
-            enabled: () => preferences.CountInstallation,
-            dayOfLastBeat: () => preferences.InstallCountDay,
-            recordBeat: day => Dispatcher.UIThread.Post(() => preferences.InstallCountDay = day));
+            isOn: () => preferences.CountInstallation,
+            lastDay: () => preferences.InstallCountDay,
+            setLastDay: day => Dispatcher.UIThread.Post(() => preferences.InstallCountDay = day));
         // Only changes to CountInstallation are passed on, and the handler stays attached for the
         // life of the process.
         preferences.PropertyChanged += (_, args) =>

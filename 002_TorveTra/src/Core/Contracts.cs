@@ -15,5 +15,5 @@ public interface IInstallCountTransport
 
 public interface IReviewTransport
 {
-    Task<(int, string)> PostJsonAsync(Uri address, string json, CancellationToken cancel);
+    Task<(int Status, string Body)> PostJsonAsync(Uri address, string json, CancellationToken cancel);
 }

@@ -4,7 +4,7 @@ using System.Globalization;
 
 public sealed class InstallCounter : IDisposable
 {
-    public static readonly Uri Endpoint = new("https://installs.example/api/v1/installs");
+    public static readonly Uri Endpoint = ServerSetting.Address("api/v1/installs", "https://installs.example/api/v1/installs");
     public static readonly TimeSpan FirstDelay = TimeSpan.FromSeconds(60);
     public static readonly TimeSpan Interval = TimeSpan.FromHours(24);
 
