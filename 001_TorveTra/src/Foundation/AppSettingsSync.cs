@@ -132,7 +132,7 @@ internal static class AppSettingsSync
                 }),
 
             SyncSetting.String(
-                "general.language", "Language", () => p.Language, v => p.Language = v, "system", SyncScope.CrossMac),
+                "general.language", "Language", () => p.Language, v => p.Language = v, "system", SyncScope.System),
 
             SyncSetting.String(
                 "captions.model", "CaptionModel", () => p.CaptionModel, v =>
@@ -142,11 +142,11 @@ internal static class AppSettingsSync
                     if (v != "tiny" && v != "base" && v != "small" && v != "medium" && v != "large-v3-turbo")
                         throw new System.ArgumentException(null, nameof(v));
                     p.CaptionModel = v;
-                }, scope: SyncScope.CrossMac),
+                }, scope: SyncScope.System),
 
             SyncSetting.Bool(
                 "recording.hide_control_bar", "HideControlBar", () => p.HideControlBar,
-                v => p.HideControlBar = v, scope: SyncScope.CrossMac),
+                v => p.HideControlBar = v, scope: SyncScope.System),
         };
 
         // The new-project style's fields, each one synced independently under its own key.

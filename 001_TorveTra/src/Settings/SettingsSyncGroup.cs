@@ -147,7 +147,7 @@ static class SettingsSyncGroup
         }
 
         // A folder that does not already hold the engine's file gets UseFolder without a question.
-        var choice = FolderAnswer.UseFolder;
+        var choice = FolderAnswer.UseFolderSettings;
         if (engine.FolderHasFile(folder))
         {
             var answer = await MessageDialog.AskAsync(
@@ -158,9 +158,9 @@ static class SettingsSyncGroup
                 (BelsaRel.SettingsSync.SettingsSyncTexts.UseFolderSettings, MessageBoxResult.Yes),
                 (BelsaRel.SettingsSync.SettingsSyncTexts.UseThisComputersSettings, MessageBoxResult.No),
                 (Strings.Dialog_Cancel, MessageBoxResult.Cancel));
-            // Closing the dialog or pressing cancel maps to FolderAnswer.Cancel, which is still
+            // Closing the dialog or pressing cancel maps to FolderAnswer.Neither, which is still
             // handed to the engine.
-            choice = answer switch { MessageBoxResult.Yes => FolderAnswer.UseFolder, MessageBoxResult.No => FolderAnswer.ShareThis, _ => FolderAnswer.Cancel };
+            choice = answer switch { MessageBoxResult.Yes => FolderAnswer.UseFolderSettings, MessageBoxResult.No => FolderAnswer.UseThisComputersSettings, _ => FolderAnswer.Neither };
         }
         await Task.Run(() => engine.Answer(folder, choice));
         // The switch is read back from the engine, so a cancel leaves it matching whatever the
