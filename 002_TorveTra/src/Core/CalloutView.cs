@@ -86,6 +86,9 @@ public static class SpeedBadgeLook
             : rounded.ToString("0.0", CultureInfo.InvariantCulture)) + "×";
     }
 
+    /// <summary>A factor to one decimal, followed by ×: "1.8×", "2.0×".</summary>
+    public static string Times(double value) => value.ToString("0.0", CultureInfo.CurrentUICulture) + "×";
+
     /// <summary>The speed shown at <paramref name="output"/> and the badge's opacity; <c>null</c> outside sped-up video.</summary>
     public static (double Speed, double Opacity)? Look(EditMap edits, double output)
     {
