@@ -4,6 +4,9 @@ public static class FrameRates
 {
 	public static readonly int[] Standard = { 24, 25, 30, 48, 50, 60, 90, 100, 120, 144, 165, 240 };
 
+	/// <summary>The rate a recording runs at when none is set for its display.</summary>
+	public const int Default = 60;
+
 	/// <summary>The ladder of offered frame rates: everything at or below the limit.</summary>
 	public static List<int> Choices(int maximum, IEnumerable<double> refreshRates)
 	{
