@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Globalization;
+using TorveTra.Platform;
+using TorveTra.Recording;
+using Xunit;
+
+namespace TorveTra.Tests;
+
+[Collection("Desktop session")]
+public class RecordingTests(DesktopSession session)
+{
+    [Fact]
+    public async Task ThePointerLogHoldsWhereTheCursorWent()
+    {
+        Assert.True(await PointerTracker.CanFollowAsync());
+        var tracker = await PointerTracker.StartAsync(false, false);
+        Assert.Equal("x11", tracker.Source);
+        foreach (var (x, y) in new[] { (100, 120), (640, 360), (900, 50) })
+        {
+            session.Run("xdotool", "mousemove", $"{x}", $"{y}");
+            await Task.Delay(150);
+        }
+        session.Run("xdotool", "click", "1");
+        session.Run("xdotool", "click", "5");
+        await Task.Delay(150);
+        await tracker.DisposeAsync();
+
+        foreach (var (x, y) in new[] { (100, 120), (640, 360), (900, 50) })
+            Assert.Contains(tracker.Positions, p => p.X == x && p.Y == y);
+        Assert.True(tracker.Positions.Zip(tracker.Positions.Skip(1)).All(p => p.First.Time <= p.Second.Time));
+        Assert.Single(tracker.Clicks);
+        Assert.Single(tracker.Scrolls);
+        Assert.NotEmpty(tracker.Cursors);
+        Assert.All(tracker.Cursors, c => Assert.Equal(c.Picture!.Width * c.Picture.Height * 4, c.Picture.Bgra.Length));
+    }
+
+    [Fact]
+    public async Task APausedGateLeavesItsSpanOutOfTheFile()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"torvetra-gate-{Guid.NewGuid():N}.mkv");
+        try
+        {
+            using (var pipeline = Pipeline.Parse("videotestsrc is-live=true ! video/x-raw,width=320,height=240,framerate=30/1 " +
+                $"! identity name=gate0 silent=true ! jpegenc ! matroskamux ! filesink location={GStreamer.Quote(file)}", false))
+            {
+                using var gate = new PauseGate();
+                gate.Attach(pipeline, ["gate0", "gate1"]);
+                pipeline.Play();
+                await pipeline.Playing.WaitAsync(TimeSpan.FromSeconds(10));
+                var started = InputDevices.Now;
+                ulong Running() => (ulong)((InputDevices.Now - pipeline.BaseTime / 1e9) * 1e9);
+                await Task.Delay(1000);
+                gate.Pause(Running());
+                await Task.Delay(1500);
+                gate.Resume(Running());
+                await Task.Delay(1000);
+                pipeline.SendEndOfStream();
+                await pipeline.Ended.WaitAsync(TimeSpan.FromSeconds(10));
+            }
+            var (width, height, duration) = Probe(file);
+            Assert.Equal((320, 240), (width, height));
+            Assert.InRange(duration, 1.5, 2.6);
+        }
+        finally { File.Delete(file); }
+    }
+
+    internal static (int Width, int Height, double Duration) Probe(string file)
+    {
+        var start = new ProcessStartInfo("ffprobe", ["-v", "error", "-select_streams", "v:0", "-show_entries",
+            "stream=width,height:format=duration", "-of", "default=noprint_wrappers=1", file])
+        { RedirectStandardOutput = true };
+        using var process = Process.Start(start)!;
+        var fields = process.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(l => l.Split('=', 2)).ToDictionary(p => p[0], p => p[1]);
+        process.WaitForExit();
+        return (int.Parse(fields["width"], CultureInfo.InvariantCulture), int.Parse(fields["height"], CultureInfo.InvariantCulture),
+            double.Parse(fields["duration"], CultureInfo.InvariantCulture));
+    }
+}
