@@ -118,7 +118,7 @@ public sealed class RecordingController
 					preferences.RecordShortcuts),
 				cast, pointer);
 			_recorder.Ended += reason => Dispatcher.UIThread.Post(() => OnEnded(reason));
-			cast.Closed += () => OnEnded(null);
+			cast.Closed += () => Dispatcher.UIThread.Post(() => OnEnded(null));
 
 			SetState(Phase.Recording);
 			ShowRecordingControls();
@@ -143,14 +143,14 @@ public sealed class RecordingController
 		}
 	}
 
-	/// <summary>The frame rate set for the captured area's geometry, else the default, else 60.</summary>
+	/// <summary>The frame rate set for the captured area's geometry, else the default set, else FrameRates.Default.</summary>
 	private static int FrameRateFor(ScreenCast cast)
 	{
 		var rates = Preferences.Shared.DisplayFrameRates;
 		var key = cast.Position is (var x, var y) && cast.Size is (var w, var h)
 			? $"{w}x{h}+{x}+{y}"
 			: "window";
-		return rates.TryGetValue(key, out var fps) ? fps : rates.TryGetValue("default", out fps) ? fps : 60;
+		return rates.TryGetValue(key, out var fps) ? fps : rates.TryGetValue("default", out fps) ? fps : Core.FrameRates.Default;
 	}
 
 	public void TogglePause()
@@ -227,7 +227,9 @@ public sealed class RecordingController
 		if (recorder is not null)
 		{
 			_recorder = null;
-			try { recorder.StopAsync(Core.Project.DefaultName(DateTime.Now)).GetAwaiter().GetResult(); }
+			// Off the UI thread: the recorder's continuations would otherwise wait for the thread
+			// this blocks.
+			try { Task.Run(() => recorder.StopAsync(Core.Project.DefaultName(DateTime.Now))).GetAwaiter().GetResult(); }
 			catch (Exception error) when (error is not OutOfMemoryException)
 			{ Log.Write(error, "stopping at quit"); }
 		}
