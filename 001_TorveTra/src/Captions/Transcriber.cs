@@ -281,9 +281,9 @@ public static class Transcriber
         try
         {
             // Only the microphone's track is heard when the video has it; otherwise every track is.
-            int index = sources.ToList().IndexOf(AudioSource.Mic);
+            int index = sources.ToList().IndexOf(AudioSource.Microphone);
             // A position in sources is taken to be the same position in the video's audio tracks.
-            // With sources [other, Mic] and two tracks, only track 1 is used. If the Mic index is
+            // With sources [other, Microphone] and two tracks, only track 1 is used. If the Microphone index is
             // past the last track, every track is mixed.
             List<MasterInfo.AudioTrack> tracks = index >= 0 && index < info.AudioTracks.Count ? new List<MasterInfo.AudioTrack> { info.AudioTracks[index] } : info.AudioTracks.ToList();
 
@@ -351,7 +351,7 @@ public static class Transcriber
             }
 
             // The timing fits the words to the measured levels.
-            List<CaptionWord> words = WordTimes.Fitted(CaptionWords.Words(pieces), levels);
+            List<CaptionWord> words = WordTimes.Fitted(RecognizedWords.Words(pieces), levels);
             progress(1);
             return words;
         }
@@ -513,6 +513,6 @@ public static class Transcriber
         // An offset of 0 and a length of double.MaxValue leave the times as the JSON gives them,
         // with no capping.
         AddPieces(pieces, json, usesSpaces, 0, double.MaxValue);
-        return CaptionWords.Words(pieces);
+        return RecognizedWords.Words(pieces);
     }
 }

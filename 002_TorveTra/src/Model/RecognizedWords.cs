@@ -4,7 +4,7 @@
  * glues closing marks onto the word before. IsNotSpeech, IsOpening and IsClosing sort each piece.
  * FillerPrompt prefers a fixed prompt and otherwise builds one from a filler list.
  */
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 /// <summary>How the words of a recognized take are told apart from non-speech annotations.</summary>
 public static class RecognizedWords
@@ -97,12 +97,12 @@ public static class RecognizedWords
   /// <summary>A prompt of the fillers of a language, or null when that language has no filler list.</summary>
   public static string? FillerPrompt(string language)
   {
-    var code = SpeechTrimFinder.LanguageOf(language);
+    var code = SpeechCleanup.LanguageOf(language);
     // Fixed prompts come first. The lookup uses the exact code, since the dictionary has the
     // default case-sensitive ordinal comparer.
     if (s_prompts.TryGetValue(code, out var prompt)) return prompt;
 
-    var fillers = SpeechTrimFinder.FillersOf(language);
+    var fillers = SpeechCleanup.FillersOf(language);
     // Otherwise the fillers are joined into one sentence, so fillers x and y give "x, y.".
     return fillers.Count == 0 ? null : string.Join(", ", fillers) + ".";
   }
