@@ -640,7 +640,7 @@ public static class SettingsPages {
             try {
                 // Progress is posted to the UI thread before it touches the bar, so the callback
                 // can run on any thread. The bar's range is 0 to 1.
-                await Transcriber.DownloadAsync(model, v => Dispatcher.UIThread.Post(() => progress.Value = v));
+                await Transcriber.DownloadAsync(model, v => Dispatcher.UIThread.Post(() => progress.Value = v), CancellationToken.None);
             } catch (Exception e) when (e is not OutOfMemoryException) {
                 // A failed download shows its message in a warning. The rebuild below runs either
                 // way and puts back the Download button.

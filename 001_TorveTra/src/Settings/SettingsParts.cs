@@ -78,9 +78,9 @@ static class SettingsParts
         }
     }
 
-    public static ComboBox Choice<T>(IReadOnlyList<T> items, Func<T, string> name, T selected, Action<T> changed, double minWidth = 160)
+    public static ComboBox Choice<T>(IReadOnlyList<T> items, Func<T, string> name, T selected, Action<T> changed, double width = 160)
     {
-        var box = new ComboBox { MinWidth = minWidth, VerticalAlignment = VerticalAlignment.Center };
+        var box = new ComboBox { MinWidth = width, VerticalAlignment = VerticalAlignment.Center };
         // The items are copied into a list so that a selected index always maps back to the same
         // item, even if the source list changes later.
         var list = items.ToList();

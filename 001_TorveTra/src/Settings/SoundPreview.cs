@@ -16,10 +16,10 @@ public static class SoundPreview
 
     public static void Typing(string builtIn) => Play(new (SoundKind, int, double)[]
     {
-        (SoundKind.Typing, 0, 0), (SoundKind.Typing, 1, 0.12), (SoundKind.Typing, 2, 0.21),
-        (SoundKind.Submit, 0, 0.36),
-        (SoundKind.Typing, 3, 0.50), (SoundKind.Typing, 4, 0.60),
-        (SoundKind.Cancel, 0, 0.80)
+        (SoundKind.Key, 0, 0), (SoundKind.Key, 1, 0.12), (SoundKind.Key, 2, 0.21),
+        (SoundKind.ReturnKey, 0, 0.36),
+        (SoundKind.Key, 3, 0.50), (SoundKind.Key, 4, 0.60),
+        (SoundKind.Delete, 0, 0.80)
     }, builtIn);
 
     static void Play((SoundKind key, int choice, double at)[] sequence, string builtIn)
