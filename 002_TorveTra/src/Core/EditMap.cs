@@ -138,9 +138,9 @@ public sealed class EditMap : IEquatable<EditMap>
     public Range? RangeAtOutput(double output)
     {
         if (!(output >= VideoStart && output < VideoEnd)) return null;
-        foreach (var r in Ranges)
-            if (output < r.OutputEnd) return r;
-        return Ranges.Count > 0 ? Ranges[^1] : null;
+        // Found by where each part starts, which sits on a whole tick: a frame right at a cut
+        // belongs to the part after it.
+        return Ranges.Last(r => r.OutputStart <= output);
     }
 
     /// <summary>Which source moment the frame an output time falls on is taken from.</summary>
@@ -148,15 +148,11 @@ public sealed class EditMap : IEquatable<EditMap>
     {
         if (Ranges.Count == 0) return 0;
 
-        // In the opening still the clip has not begun yet.
-        var first = Ranges[0];
-        if (output < first.OutputStart) return first.Start;
-
-        foreach (var r in Ranges)
-            if (output < r.OutputEnd) return r.Start + (output - r.OutputStart) * r.Speed;
-
-        // The closing still keeps holding the last frame rather than going dark.
-        return Ranges[^1].End;
+        // The part begun by then, found by its start on a whole tick, so a frame right at a cut is
+        // taken from after it. In the opening still the clip has not begun yet, and the closing
+        // still keeps holding the last frame rather than going dark.
+        var r = Ranges.LastOrDefault(r => r.OutputStart <= output, Ranges[0]);
+        return Math.Clamp(r.Start + (output - r.OutputStart) * r.Speed, r.Start, r.End);
     }
 
     /// <summary>

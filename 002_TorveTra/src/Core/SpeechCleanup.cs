@@ -282,7 +282,8 @@ public static class SpeechCleanup
                 // one normal-speed stretch is not offered.
                 if (end - start >= Shortest / 2 && end - start <= LongestFiller && InVideo(normal, start, end))
                 {
-                    var text = string.Join(words[i].SpaceBefore ? " " : "", words.Skip(i).Take(last - i + 1).Select(w => w.Text));
+                    // The matched pieces never have a space between them, so they join as written.
+                    var text = string.Concat(words.Skip(i).Take(last - i + 1).Select(w => w.Text));
                     result.Add(new(SpeechItemKind.Filler, start, end, end - start, TrimMarks(text)));
                     for (var k = i; k <= last; k++) fillerWords.Add(k);
                 }
