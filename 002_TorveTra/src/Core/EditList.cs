@@ -124,7 +124,7 @@ public sealed class EditList
     {
         Split(span.Lower, duration);
         Split(span.Upper, duration);
-        return [.. Splits.Prepend(0).Where(p => p >= span.Lower - 1e-9 && p < span.Upper - 1e-9)];
+        return [.. Splits.Prepend(0).Where(p => p >= span.Lower - 1e-6 && p < span.Upper - 1e-6)];
     }
 
     /// <summary>The start of the piece that <paramref name="time"/> falls in.</summary>
