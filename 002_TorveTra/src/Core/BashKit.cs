@@ -200,6 +200,22 @@ public sealed class ProjectStyle : IEquatable<ProjectStyle>
     [JsonPropertyName("callouts")]
     public List<Callout> Callouts { get; set; } = new();
 
+    /// <summary>The formats exported besides or instead of the own one; null for the own one alone.</summary>
+    [JsonPropertyName("versions")]
+    public List<VideoFormat>? Versions { get; set; }
+
+    /// <summary>Where a framed version holds its view, set by hand.</summary>
+    [JsonPropertyName("frameKeyframes")]
+    public List<FrameKeyframe> FrameKeyframes { get; set; } = new();
+
+    /// <summary>Whether a framed version's view follows the cursor between the keyframes.</summary>
+    [JsonPropertyName("frameFollows")]
+    public bool FrameFollows { get; set; } = true;
+
+    /// <summary>When the export this style was handed to began; not saved with the project.</summary>
+    [JsonIgnore]
+    public DateTimeOffset? ExportedAt { get; set; }
+
     /// <summary>The output preset, taken from the destination when it fixes one.</summary>
     [JsonIgnore]
     public OutputPreset ResolvedOutput => ExportDestinationExtensions.Output(Destination) ?? Output;
@@ -210,6 +226,57 @@ public sealed class ProjectStyle : IEquatable<ProjectStyle>
 
     [JsonIgnore]
     public ZoomSettings ZoomSettings => new(ZoomDepth, ZoomSpeed);
+
+    /// <summary>The shape of the output the destination and preset give.</summary>
+    [JsonIgnore]
+    public VideoFormat OwnFormat => VideoFormats.Of(ResolvedOutput);
+
+    /// <summary>The formats an export makes, in order, never none; the first names the export.</summary>
+    [JsonIgnore]
+    public List<VideoFormat> ExportVersions => Versions is { Count: > 0 } versions ? [.. versions.Distinct()] : [OwnFormat];
+
+    /// <summary>
+    /// Adds a format to the export, or takes one out; the last one stays. Formats keep their
+    /// order of choice.
+    /// </summary>
+    public void SetVersion(VideoFormat format, bool on)
+    {
+        var versions = ExportVersions;
+        if (on && !versions.Contains(format)) versions.Add(format);
+        else if (!on && versions.Count > 1) versions.Remove(format);
+        Versions = versions;
+    }
+
+    /// <summary>
+    /// Sets the destination. Where that changes the own format, the new one takes the old one's
+    /// place among the versions.
+    /// </summary>
+    public void ChooseDestination(ExportDestination destination)
+    {
+        var own = OwnFormat;
+        var versions = ExportVersions;
+        Destination = destination;
+        if (Versions is null) return;
+        int at = versions.IndexOf(own);
+        if (at >= 0) versions[at] = OwnFormat;
+        Versions = [.. versions.Distinct()];
+    }
+
+    /// <summary>
+    /// The style as one version is made: the own format is this style; another format is a copy
+    /// with that shape's preset, the codec and frame rate the destination asked for, and no
+    /// destination of its own.
+    /// </summary>
+    public ProjectStyle ForVersion(VideoFormat format)
+    {
+        if (format == OwnFormat) return this;
+        var version = Copy();
+        version.Output = format.Output(ResolvedOutput);
+        version.Codec = ResolvedCodec;
+        version.FrameRate = Destination.FrameRate() ?? FrameRate;
+        version.Destination = ExportDestination.Custom;
+        return version;
+    }
 
     /// <summary>Corner radius in pixels for a frame of the given size.</summary>
     public double CornerRadiusFor(SizeD size) =>
@@ -446,6 +513,7 @@ public static class NewProjectStyle
         style.Chapters = new();
         style.Callouts = new();
         style.CameraMoments = new();
+        style.FrameKeyframes = new();
         style.Music = null;
         style.Logo = null;
         style.Wallpaper = null;

@@ -74,7 +74,7 @@ public sealed record CameraTrack
         if (Framing is { } frame)
         {
             // The frame holds its scale exactly, and follows its subject — zoom segments ride on top.
-            var follow = frame.Follow.PositionAt(time) ?? FocusPoint.Center;
+            var follow = frame.Path.At(time);
             state = new CameraState
             {
                 Scale = frame.BaseScale * Math.Pow(segment?.Scale ?? 1, progress),

@@ -111,7 +111,11 @@ public sealed record RenderPlan
             : style.AutoZoom
                 ? ZoomPlanner.Plan(clicks, project.Duration, zoom)
                 : [];
-        var framing = growth is { } scale ? new Framing(scale, TrackFor(2.2, log, project.Duration, cache)) : null;
+        var framing = growth is { } scale
+            ? new Framing(scale, new FramePath(TrackFor(2.2, log, project.Duration, cache).PositionAt, project.Duration,
+                FrameView.For(new CanvasLayout(resolution, project.PixelSize, style.Padding), scale),
+                style.FrameKeyframes, style.FrameFollows))
+            : null;
         var camera = new CameraTrack(zooms, style.ZoomEffect, style.EffectStrength, framing);
         var sources = cameraFile
             ?? (package is not null && project.CameraLead is not null ? ProjectFiles.CameraPath(package, project) : null);

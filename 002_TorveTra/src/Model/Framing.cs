@@ -2,9 +2,10 @@ namespace TorveTra.Core;
 
 /// <summary>
 /// What the camera does for a canvas that is not the recording: the scale it
-/// rests at, zoomed in toward the screen, and how it follows the cursor.
+/// rests at, zoomed in toward the screen, and the path its view takes, after the
+/// cursor and the keyframes set by hand.
 /// </summary>
-public sealed record Framing(double BaseScale, CursorTrack Follow)
+public sealed record Framing(double BaseScale, FramePath Path)
 {
     /// <summary>
     /// What to ask for when the screen does not fill the canvas's height:
