@@ -107,7 +107,7 @@ public sealed class EditorModel : IDisposable, IPausesHost
         FollowProblem.NoFace => Strings.Hide_NoFace,
         FollowProblem.NoWindow => Strings.Hide_NoWindow,
         FollowProblem.NoWindowData => Strings.Hide_NoWindowData,
-        FollowProblem.NoDetection => Strings.Hide_NoFaceDetection,
+        FollowProblem.NoFaceDetection => Strings.Hide_NoFaceDetection,
         _ => string.Format(Strings.Editor_CannotOpen, Path.GetFileName(File.VideoPath), error.Message)
     } : string.Format(Strings.Editor_CannotOpen, Path.GetFileName(File.VideoPath), error.Message);
 

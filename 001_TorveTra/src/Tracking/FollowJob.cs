@@ -57,15 +57,15 @@ public static class FollowJob
                 frames: (a, b) => b >= a
                     ? AnalysisFrames.Forward(master, a, b, face, cancel)
                     : AnalysisFrames.Backward(master, b, a, face, cancel),
-                problem: face ? FollowProblem.NotConverted : FollowProblem.NoFootage,
+                nothing: face ? FollowProblem.NoFace : FollowProblem.NoPicture,
                 progress: progress,
                 cancel: cancel);
         }, cancel);
     }
 
     /// <summary>
-    /// A construction failure, other than out of memory, is logged and surfaced as
-    /// FollowProblem.DetectorFailed.
+    /// A construction failure, other than out of memory (a face model that is missing or will not
+    /// load), is logged and surfaced as FollowProblem.NoFaceDetection.
     /// </summary>
     private static FaceDetector Detector()
     {
@@ -76,7 +76,7 @@ public static class FollowJob
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             Log.Write(e, "face detector");
-            throw new FollowException(FollowProblem.DetectorFailed);
+            throw new FollowException(FollowProblem.NoFaceDetection);
         }
     }
 }

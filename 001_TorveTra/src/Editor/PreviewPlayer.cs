@@ -1,0 +1,251 @@
+/*
+ * Plays the open project in the editor. Time is output time, on the cut version. While playing,
+ * the clock is the sound output's, which the mixer feeds from the plan; a timer on the UI thread
+ * reads it sixty times a second, raises TimeChanged and stops at the end. Pictures are made on a
+ * thread of their own: it maps the output time to the recording, reads the master through one
+ * ffmpeg decoder (skipping ahead while the time runs forward, restarting it on a jump), draws the
+ * frame through the Compositor at preview size and posts the result to the UI thread.
+ */
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using SkiaSharp;
+using TorveTra.Core;
+using TorveTra.Foundation;
+using TorveTra.Media;
+using TorveTra.Rendering;
+
+namespace TorveTra.Editor;
+
+/// <summary>The editor's player: picture through the Compositor, sound through AudioOutput.</summary>
+public sealed class PreviewPlayer : IDisposable
+{
+    /// <summary>The longer side of a preview frame, in pixels.</summary>
+    private const int Side = 1280;
+
+    private readonly EditorModel _model;
+    private readonly AudioOutput _audio = new();
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1 / 60.0) };
+    private readonly AutoResetEvent _wake = new(false);
+    private readonly Thread _drawer;
+    private volatile bool _disposed;
+    private readonly Lock _lock = new();
+    private List<PcmTrack> _tracks = [];
+    private PcmTrack? _music;
+    private AudioMixer? _mixer;
+    private MasterInfo? _master;
+    private VideoDecoder? _decoder;
+    private byte[]? _pixels;
+    private double _time;
+
+    /// <summary>Raised on the UI thread as the time moves, by playing or by a seek.</summary>
+    public event Action? TimeChanged;
+
+    /// <summary>Raised on the UI thread when a new picture is ready in Frame.</summary>
+    public event Action? FrameChanged;
+
+    /// <summary>The last picture drawn; null until the first one.</summary>
+    public Bitmap? Frame { get; private set; }
+
+    public bool IsPlaying => _audio.IsPlaying;
+
+    /// <summary>Where the player is, in seconds of the cut version.</summary>
+    public double OutputTime => Math.Clamp(IsPlaying ? _audio.Time : _time, 0, _model.Plan.Edits.Duration);
+
+    public PreviewPlayer(EditorModel model)
+    {
+        _model = model;
+        _timer.Tick += (_, _) => Tick();
+        _drawer = new Thread(Draw) { IsBackground = true, Name = "TorveTra preview" };
+        _drawer.Start();
+        _ = LoadAsync();
+    }
+
+    public void Play()
+    {
+        if (IsPlaying) return;
+        double duration = _model.Plan.Edits.Duration;
+        // Play at the end starts over.
+        if (_time >= duration - 1e-3) _time = 0;
+        Start(_time);
+        _timer.Start();
+        TimeChanged?.Invoke();
+    }
+
+    public void Pause()
+    {
+        if (!IsPlaying) return;
+        _time = OutputTime;
+        _audio.Stop();
+        _timer.Stop();
+        _wake.Set();
+        TimeChanged?.Invoke();
+    }
+
+    public void Seek(double output)
+    {
+        _time = Math.Clamp(output, 0, _model.Plan.Edits.Duration);
+        if (IsPlaying) Start(_time);
+        _wake.Set();
+        TimeChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// The model made a new plan. A cut that changed hands the output time the playhead keeps;
+    /// null keeps the time as it is.
+    /// </summary>
+    public void PlanChanged(double? output)
+    {
+        lock (_lock) _mixer = MakeMixer();
+        if (output is { } time) Seek(time);
+        else
+        {
+            if (IsPlaying) Start(OutputTime);
+            _wake.Set();
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_disposed) return;
+        _disposed = true;
+        _timer.Stop();
+        _audio.Dispose();
+        _wake.Set();
+        _drawer.Join(1000);
+        lock (_lock)
+        {
+            _decoder?.Dispose();
+            foreach (var track in _tracks) track.Dispose();
+            _music?.Dispose();
+        }
+    }
+
+    private void Start(double output)
+    {
+        _time = output;
+        lock (_lock) _mixer?.Seek(output);
+        _audio.Play(output, Render);
+    }
+
+    /// <summary>The next block of sound; silence before the tracks are read, null at the end.</summary>
+    private float[]? Render(int frames)
+    {
+        lock (_lock)
+        {
+            if (_disposed) return null;
+            var block = new float[frames * 2];
+            if (_mixer is { } mixer)
+            {
+                if (mixer.Position >= mixer.Length / (double)AudioMixer.Rate) return null;
+                mixer.Render(block);
+            }
+            return block;
+        }
+    }
+
+    private void Tick()
+    {
+        if (OutputTime >= _model.Plan.Edits.Duration - 1e-3)
+        {
+            Pause();
+            _time = _model.Plan.Edits.Duration;
+        }
+        _wake.Set();
+        TimeChanged?.Invoke();
+    }
+
+    private async Task LoadAsync()
+    {
+        try
+        {
+            var master = await MasterInfo.ReadAsync(_model.File.VideoPath);
+            _master = master;
+            _wake.Set();
+            List<PcmTrack> tracks = [];
+            foreach (var track in master.AudioTracks)
+                tracks.Add(await PcmTrack.DecodeAsync(master.Path, track.Number, track.Offset));
+            PcmTrack? music = _model.Plan.MusicFile is { } file ? await PcmTrack.DecodeAsync(file, 0, 0) : null;
+            if (_disposed)
+            {
+                foreach (var track in tracks) track.Dispose();
+                music?.Dispose();
+                return;
+            }
+            Dispatcher.UIThread.Post(() =>
+            {
+                lock (_lock) { _tracks = tracks; _music = music; }
+                PlanChanged(null);
+            });
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or InvalidOperationException
+                                      or System.ComponentModel.Win32Exception)
+        {
+            Log.Write(e, "preview");
+        }
+    }
+
+    private AudioMixer? MakeMixer() => _tracks.Count > 0 || _music is not null
+        ? new AudioMixer(_model.Plan, _tracks, _music)
+        : null;
+
+    /// <summary>The drawing thread: one picture each time it is woken, of the time then.</summary>
+    private void Draw()
+    {
+        while (true)
+        {
+            _wake.WaitOne();
+            if (_disposed) return;
+            if (_master is not { } master) continue;
+            try
+            {
+                var plan = _model.Plan;
+                double output = OutputTime;
+                using var source = Source(master, plan.Edits.SourceTime(output));
+                var size = _model.OutputSize;
+                double scale = Math.Min(1, Side / Math.Max(Math.Max(size.Width, size.Height), 1));
+                var info = new SKImageInfo(Math.Max(1, (int)(size.Width * scale)), Math.Max(1, (int)(size.Height * scale)),
+                    SKColorType.Bgra8888, SKAlphaType.Premul);
+                using var surface = SKSurface.Create(info);
+                surface.Canvas.Clear(SKColors.Black);
+                Compositor.Frame(surface.Canvas, output, source, plan, new SKSize(info.Width, info.Height));
+                using var image = surface.Snapshot();
+                var bitmap = Bitmaps.From(image);
+                Dispatcher.UIThread.Post(() =>
+                {
+                    var old = Frame;
+                    Frame = bitmap;
+                    FrameChanged?.Invoke();
+                    old?.Dispose();
+                });
+            }
+            catch (Exception e) when (e is IOException or InvalidOperationException or ArgumentException)
+            {
+                Log.Write(e, "preview frame");
+            }
+        }
+    }
+
+    /// <summary>The recording's picture at a moment, from the running decoder where it can go on.</summary>
+    private SKImage? Source(MasterInfo master, double time)
+    {
+        lock (_lock)
+        {
+            if (_disposed) return null;
+            double step = 1 / master.FrameRate;
+            if (_decoder is not { } decoder || time < decoder.NextTime - step || time > decoder.NextTime + 1)
+            {
+                _decoder?.Dispose();
+                double scale = Math.Min(1, (double)Side / Math.Max(Math.Max(master.Width, master.Height), 1));
+                decoder = _decoder = new VideoDecoder(master, time, (int)(master.Width * scale), (int)(master.Height * scale));
+                _pixels = new byte[decoder.FrameBytes];
+            }
+            // Frames before the moment are read past; the one at it is kept.
+            do
+            {
+                if (!decoder.Read(_pixels)) return null;
+            } while (decoder.NextTime <= time + step / 2);
+            var info = new SKImageInfo(decoder.Width, decoder.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+            return SKImage.FromPixelCopy(info, _pixels);
+        }
+    }
+}
