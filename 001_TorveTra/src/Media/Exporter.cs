@@ -15,6 +15,7 @@ using System.Threading.Channels;
 using TorveTra.Core;
 using TorveTra.Foundation;
 using TorveTra.Projects;
+using TorveTra.Rendering;
 using SkiaSharp;
 
 namespace TorveTra.Media;
@@ -56,7 +57,7 @@ public sealed class Exporter
         // The stored audio analysis, if any, goes into the plan.
         var analysis = ProjectStore.LoadAudioAnalysis(package);
         RenderPlan plan = RenderPlan.Make(project, log, style, package, RenderPurpose.Export, frameRate,
-            audioAnalysis: analysis, soundSetId: SoundLibrary.SetId);
+            analysis: analysis, soundSet: SoundLibrary.SetId);
         SizeD size = style.ResolvedOutput.Size();
         var width = (int)size.Width;
         var height = (int)size.Height;
@@ -101,6 +102,11 @@ public sealed class Exporter
             await EncodeAsync(file, master, plan, width, height, frameRate, frames, audio, chapters, target,
                 p => progress(0.04 + p * 0.96), cancel);
         }
+        catch (OperationCanceledException ex) when (ex is not ExportCanceledException)
+        {
+            // Stopped while the audio was mixed, before the encoder wrote anything.
+            throw new ExportCanceledException();
+        }
         finally
         {
             // Cleanup is best effort. An IOException is swallowed so that it never replaces the
@@ -119,7 +125,7 @@ public sealed class Exporter
         CancellationToken cancel = _cancel.Token;
         MasterInfo master = await MasterInfo.ReadAsync(file.VideoPath, cancel);
         RenderPlan plan = RenderPlan.Make(file.Project, log, style, file.Path, RenderPurpose.Export,
-            12, soundSetId: SoundLibrary.SetId);
+            12, soundSet: SoundLibrary.SetId);
         SizeD size = style.ResolvedOutput.Size();
         // The longer side is capped at 960 pixels, with even dimensions.
         double fit = Math.Min(1, 960 / Math.Max(size.Width, size.Height));
@@ -254,15 +260,17 @@ public sealed class Exporter
                 {
                     using (SKSurface surface = SKSurface.Create(info))
                     {
-                        RenderFrame.Draw(surface.Canvas, size, job.Source, job.Frozen, job.Camera, plan.Intensities(
-                            job.Index / (double)frameRate), plan.Style, plan.Spotlights(job.Index / (double)frameRate),
-                            plan.ClickRipples(job.Index / (double)frameRate), plan.TextRunFor(job.Index / (double)frameRate), plan.TypingBurstFor(job.Index / (double)frameRate),
-                            work: plan.Asset);
+                        Compositor.Frame(surface.Canvas, job.Index / (double)frameRate, job.Source, plan, size,
+                            job.Camera, job.Frozen);
                         using SKPixmap pixels = surface.PeekPixels();
                         // Copies the premultiplied BGRA surface into the job's buffer, in the
                         // layout that ffmpeg's bgra input expects.
                         pixels.GetPixelSpan().CopyTo(job.Output);
                     }
+                    // The source and camera images are this frame's own copies; a frozen frame is
+                    // shared by the frames of its transition and freed by the producer.
+                    job.Source?.Dispose();
+                    job.Camera?.Dispose();
                     lock (doneLock) buffered[job.Index] = job.Output;
                     signal.Release();
                 }
@@ -311,19 +319,26 @@ public sealed class Exporter
         }
         catch
         {
-            // Any failure or cancellation kills ffmpeg and its children before the exception is
-            // rethrown.
-            try { if (!process.HasExited) process.Kill(entireProcessTree: true); }
+            // Any failure or cancellation kills ffmpeg and its children, and removes what it had
+            // written, before the exception is rethrown; a cancellation ends as ExportCanceledException.
+            try
+            {
+                if (!process.HasExited) process.Kill(entireProcessTree: true);
+                process.WaitForExit();
+            }
             catch (InvalidOperationException) { /* exited between the check and the kill */ }
+            try { File.Delete(target); }
+            catch (IOException) { /* nothing to remove */ }
+            if (cancel.IsCancellationRequested) throw new ExportCanceledException();
             throw;
         }
     }
 
     /// <summary>
-    /// Source is the decoded screen frame. Frozen is the held frame of an active hold transition,
+    /// Source is the decoded screen frame. Frozen is the held frame of an active cut transition,
     /// and Output is the pooled buffer that the renderer fills.
     /// </summary>
-    private sealed record Job(int Index, SKImage Source, SKImage? Frozen, SKImage? Camera, byte[] Output);
+    private sealed record Job(int Index, SKImage? Source, SKImage? Frozen, SKImage? Camera, byte[] Output);
 
     /// <summary>
     /// Walks the output frames in order, maps each one to a source time, and steps a single forward
@@ -352,10 +367,10 @@ public sealed class Exporter
         var holding = false;
         var pending = false;
         double frameTime = double.NegativeInfinity, horizonTime = double.NegativeInfinity;
-        // Each hold transition's frozen frame is captured once, as the stream passes its time, and kept
+        // Each cut transition's frozen frame is captured once, as the stream passes its time, and kept
         // until the transition is over.
         var held = new Dictionary<double, SKImage>();
-        var holds = plan.Transitions.Where(t => t.Kind == TransitionWindow.WindowKind.Hold).ToList();
+        var holds = plan.Transitions.Where(t => t.Kind == TransitionWindow.WindowKind.Cut).ToList();
         try
         {
             for (var index = 0; index < frames; index++)
@@ -425,7 +440,7 @@ public sealed class Exporter
                 }
 
                 TransitionWindow? transition = plan.TransitionAt(output);
-                if (transition?.Kind == TransitionWindow.WindowKind.Hold && held.TryGetValue(transition.FrozenAt, out SKImage? stored))
+                if (transition?.Kind == TransitionWindow.WindowKind.Cut && held.TryGetValue(transition.FrozenAt, out SKImage? stored))
                     frozen = stored;
                 // A held image is freed once output passes one second beyond the end of every hold
                 // that shares its time. ToList lets the dictionary change inside the loop.
@@ -439,7 +454,7 @@ public sealed class Exporter
                 byte[] output2 = buffers.TryTake(out byte[]? buffer) ? buffer : new byte[width * height * 4];
                 // Blocks this thread while the channel is full. Produce runs inside Task.Run, so
                 // the block never ties up the writer loop.
-                jobs.WriteAsync(new Job(index, current!, frozen, camera_frame, output2), cancel).AsTask().GetAwaiter().GetResult();
+                jobs.WriteAsync(new Job(index, current, frozen, camera_frame, output2), cancel).AsTask().GetAwaiter().GetResult();
 
                 // Remembers a hold window's frame whenever the stream passes its time.
                 void CaptureHolds(double frameTime, byte[] frame)

@@ -31,6 +31,10 @@ public static class ProjectStore
     public static void Save(PointerLog log, string package) =>
         Write(ProjectFiles.PointerPath(package), ProjectJson.Serialize(log, indented: false));
 
+    /// <summary>Where the desktop's windows were while recording, for blur regions that follow a window.</summary>
+    public static void Save(WindowLog windows, string package) =>
+        Write(WindowLog.Path(package), ProjectJson.Serialize(windows, indented: false));
+
     public static void Save(ProjectStyle style, string package) =>
         Write(ProjectFiles.StylePath(package), ProjectJson.Serialize(style));
 
@@ -70,6 +74,17 @@ public static class ProjectStore
             return ProjectJson.Deserialize<PointerLog>(File.ReadAllText(ProjectFiles.PointerPath(package))) ?? new PointerLog();
         }
         catch (Exception ex) when (ex is IOException or JsonException) { return new PointerLog(); }
+    }
+
+    /// <summary>The window log of a package; an empty log when it has none or it can't be read.</summary>
+    public static WindowLog LoadWindows(string package)
+    {
+        try
+        {
+            var path = WindowLog.Path(package);
+            return File.Exists(path) ? ProjectJson.Deserialize<WindowLog>(File.ReadAllText(path)) ?? new WindowLog() : new WindowLog();
+        }
+        catch (Exception ex) when (ex is IOException or JsonException) { return new WindowLog(); }
     }
 
     /// <summary>The decoration captured for a package; the user's own defaults stand in for a missing or unreadable one.</summary>

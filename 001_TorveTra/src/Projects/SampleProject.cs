@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using TorveTra.Core;
-using TorveTra.Input;
 using TorveTra.Media;
 using TorveTra.Rendering;
 using SkiaSharp;
@@ -44,32 +43,33 @@ public static partial class SampleProject
 
     public static async Task<string> CreateAsync(string name, string folder, Action<double>? progress = null)
     {
-        var videos = Path.Combine(folder, "videos");
-        Directory.CreateDirectory(videos);
-        await WriteVideoAsync(Path.Combine(videos, "screencast.mp4"), progress ?? (_ => { }));
-        await WriteCameraAsync(Path.Combine(videos, "camera.mp4"), Duration);
-        var pointer = new Pointer
+        Directory.CreateDirectory(folder);
+        await WriteVideoAsync(Path.Combine(folder, "screencast.mp4"), progress ?? (_ => { }));
+        await WriteCameraAsync(Path.Combine(folder, "camera.mp4"), Duration);
+        // The pointer is logged as the recorder logs it: fractions of the recorded area, 30 times a second.
+        var pointer = new PointerLog
         {
-            Sizer = VideoSizer.Fixed(Points),
-            Points = [.. Stops.Select(s => new PointerSample(s.Time, s.Point))],
+            Samples = [.. Enumerable.Range(0, (int)(Duration * 30) + 1).Select(i => Pointer(i / 30.0)).Select((p, i) => new PointerSample(i / 30.0, p.X / Points.Width, p.Y / Points.Height))],
+            Clicks = [.. Stops.Where(s => s.Click is not null).Select(s => new Click(s.Click!.Value, s.Point.X / Points.Width, s.Point.Y / Points.Height))],
+            Keys = KeyTimes.Select(t => new KeyPress(t, KeyKind.Letter)).Append(new KeyPress(ReturnTime, KeyKind.ReturnKey)).OrderBy(k => k.Time).ToList(),
         };
-        var m = pointer.Mapping(new PixelSize(3840, 2160), 42);
-        var click = new ClickRing(m.MapPoint(new(720, 520)), m.MapDistance(17), m.MapDistance(64), 0, 0.5, MediaColors.Parse("#FFF59D"));
-        var project = new Project(name)
+        var project = new Project
         {
-            Pointer = pointer,
-            Cursor = DefaultPointer.Create(),
-            Track = new Track(Clip.Trim("screencast.mp4", "screencast", Duration)) { Camera = "camera.mp4" },
-            Background = new Background { Styles = BackgroundStyles.Aurora },
-            Appearance = new Appearance { Apply = true, Scale = 0.55, Inset = 12, Radius = 24, Shadow = 45 },
-            Cropping = new() { Enabled = true, Margin = 0, Default = new Crop { Width = 3166, Height = 2031 } },
-            Cuts = new([new(2.75, 6.55)]) { Enabled = true },
-            Camera = new CameraOverlay { Enabled = true, Shape = Markup.MaskShape.Circle, Radius = 0.13, Margin = 0.04, Shadow = 35, Mirror = true },
-            Keys = KeyTimes.Select(t => new KeyPress(t, KeyKind.Key)).Append(new KeyPress(ReturnTime, KeyKind.Enter)).OrderBy(k => k.Time).ToList(),
+            Name = name, SourceKind = SourceKind.Display, SourceName = "Display", Duration = Duration,
+            PixelWidth = (int)(Points.Width * Scale), PixelHeight = (int)(Points.Height * Scale), Scale = Scale,
+            AudioSources = [], FramesPerSecond = Fps, VideoFile = "screencast.mp4", CameraFile = "camera.mp4", CameraLead = 0,
         };
-        click.Scale(new(m.Mapping.Scale.X / Scale), new(m.Mapping.PadX / Scale, m.Mapping.PadY / Scale));
-        project.Clicks.Add(click);
-        return ProjectFile.Save(project, folder);
+        var style = new ProjectStyle
+        {
+            BackgroundKind = BackgroundKind.Gradient, Gradient = 2, Padding = 0.06, CornerRadius = 0.5, Shadow = 0.45,
+            ShowCamera = true, CameraShape = CameraShape.Circle, CameraSize = 0.26, CameraMirror = true,
+        };
+        style.Edits.Remove(new Span(2.75, 6.55), Duration);
+        ProjectStore.Save(pointer, folder);
+        ProjectStore.Save(style, folder);
+        ProjectStore.Save(project, folder);
+        await ProjectStore.WriteThumbnailAsync(folder, project);
+        return folder;
     }
 
     static SKPoint Pointer(double time)
@@ -121,7 +121,7 @@ public static partial class SampleProject
         }
         else
         {
-            arguments.AddRange(VideoEncoders.QualityArguments(encoder, 24_000_000L, parameters: false));
+            arguments.AddRange(VideoEncoders.QualityArguments(encoder, 24_000_000L, false));
         }
         arguments.AddRange(["-g", $"{fps}", path]);
         foreach (var argument in arguments)
