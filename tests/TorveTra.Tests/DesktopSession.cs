@@ -8,8 +8,8 @@ namespace TorveTra.Tests;
 
 /// <summary>
 /// A desktop session of the tests' own (stubs/desktop-session: Xvfb, D-Bus, PipeWire, PulseAudio,
-/// the portal stand-in), held open while the tests of its collection run; its X display is this
-/// process's DISPLAY.
+/// the portal stand-in), held open while the tests of its collection run; its X display, session
+/// bus and runtime folder are this process's.
 /// </summary>
 public sealed class DesktopSession : IDisposable
 {
@@ -43,7 +43,8 @@ public sealed class DesktopSession : IDisposable
         }
         Variables = File.ReadAllLines(_environment).Select(l => l.Split('=', 2)).Where(p => p.Length == 2)
             .GroupBy(p => p[0]).ToDictionary(g => g.Key, g => g.First()[1]);
-        Environment.SetEnvironmentVariable("DISPLAY", Variables["DISPLAY"]);
+        foreach (var name in new[] { "DISPLAY", "DBUS_SESSION_BUS_ADDRESS", "XDG_RUNTIME_DIR" })
+            Environment.SetEnvironmentVariable(name, Variables[name]);
     }
 
     /// <summary>Runs a program inside the session and waits for it, at most ten seconds.</summary>

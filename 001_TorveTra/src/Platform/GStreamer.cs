@@ -42,6 +42,17 @@ public static partial class GStreamer
         return true;
     }
 
+    /// <summary>Whether this element is installed and has this property: older releases lack some.</summary>
+    public static bool Has(string element, string property)
+    {
+        if (!Has(element)) return false;
+        var instance = gst_element_factory_make(element, null);
+        if (instance == IntPtr.Zero) return false;
+        bool has = g_object_class_find_property(Marshal.ReadIntPtr(instance), property) != IntPtr.Zero;
+        gst_object_unref(instance);
+        return has;
+    }
+
     /// <summary>The first of these element factories that is installed, or null.</summary>
     public static string? First(params string[] names) => names.FirstOrDefault(Has);
 
@@ -122,6 +133,9 @@ public static partial class GStreamer
 
     [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
     private static partial IntPtr gst_element_factory_find(string name);
+
+    [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
+    private static partial IntPtr gst_element_factory_make(string factory, string? name);
 
     [LibraryImport(Library)]
     public static partial IntPtr gst_buffer_new_allocate(IntPtr allocator, nuint size, IntPtr parameters);

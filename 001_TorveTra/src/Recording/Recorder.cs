@@ -200,8 +200,9 @@ public sealed class Recorder : IAsyncDisposable
         var command = new System.Text.StringBuilder();
         var matroska = Path.Combine(package, "recording.mkv");
         // The screen comes from the cast's PipeWire file descriptor and node; on-disconnect=eos
-        // turns a lost cast into end of stream, which the constructor reports through Ended.
-        command.Append($"pipewiresrc fd={cast.Descriptor} path={cast.Node} do-timestamp=true keepalive-time=1000 always-copy=true on-disconnect=eos ! ");
+        // turns a lost cast into end of stream, which the constructor reports through Ended, where
+        // the installed pipewiresrc has that property.
+        command.Append($"pipewiresrc fd={cast.Descriptor} path={cast.Node} do-timestamp=true keepalive-time=1000 always-copy=true{(GStreamer.Has("pipewiresrc", "on-disconnect") ? " on-disconnect=eos" : "")} ! ");
         // leaky=downstream drops the OLDEST buffer instead of stalling the live source.
         command.Append("queue max-size-buffers=4 max-size-bytes=0 max-size-time=0 leaky=downstream ! ");
         // In GStreamer, n-threads=0 lets the element choose its own thread count.
