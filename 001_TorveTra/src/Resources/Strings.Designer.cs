@@ -151,6 +151,12 @@ namespace TorveTra.Resources {
             }
         }
         
+        public static string Animation_FlashArc {
+            get {
+                return ResourceManager.GetString("Animation_FlashArc", resourceCulture);
+            }
+        }
+        
         public static string Animation_Flip {
             get {
                 return ResourceManager.GetString("Animation_Flip", resourceCulture);
@@ -199,6 +205,12 @@ namespace TorveTra.Resources {
             }
         }
         
+        public static string Animation_Shrink {
+            get {
+                return ResourceManager.GetString("Animation_Shrink", resourceCulture);
+            }
+        }
+        
         public static string Animation_Shutter {
             get {
                 return ResourceManager.GetString("Animation_Shutter", resourceCulture);
@@ -214,6 +226,18 @@ namespace TorveTra.Resources {
         public static string Animation_SlideUp {
             get {
                 return ResourceManager.GetString("Animation_SlideUp", resourceCulture);
+            }
+        }
+        
+        public static string Animation_Standard {
+            get {
+                return ResourceManager.GetString("Animation_Standard", resourceCulture);
+            }
+        }
+        
+        public static string Animation_Trail {
+            get {
+                return ResourceManager.GetString("Animation_Trail", resourceCulture);
             }
         }
         

@@ -5,7 +5,7 @@
  */
 using TorveTra.Resources;
 
-namespace TorveTra.Animation;
+namespace TorveTra.Core;
 
 /// <summary>Menu titles for presets.</summary>
 public static class CaptureAnimationTitles

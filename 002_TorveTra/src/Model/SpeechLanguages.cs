@@ -2,7 +2,7 @@
  * Checks whether a reported culture's language is one transcription offers, folding both Norwegian
  * written forms into one code. It also renders a code as its native-language name for display.
  */
-namespace TorveTra.Model;
+namespace TorveTra.Core;
 
 /// <summary>The languages transcription can be asked for, and how they're named.</summary>
 public static class SpeechLanguages
@@ -10,7 +10,7 @@ public static class SpeechLanguages
     /// <summary>A language the model can hear, matched to the culture identifier it reports; null when it's one it can't.</summary>
     public static string? Match(string identifier)
     {
-        var code = SpeechTrimFinder.LanguageOf(identifier);
+        var code = SpeechCleanup.LanguageOf(identifier);
         // Norwegian is spoken in a Bokmål and a Nynorsk that cultures keep apart.
         if (code is "nb" or "nn") code = "no";
         // A code that is not in All, including an empty one, gives null rather than a nearby
