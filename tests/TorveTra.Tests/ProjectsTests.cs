@@ -15,12 +15,17 @@ public sealed class SampleFixture : IDisposable
 
     public SampleFixture()
     {
-        // The shared settings are kept in the temp folder, so the user's own are never written.
-        var preferences = Preferences.Load(Path.Combine(Folder, "settings.json"));
-        typeof(Preferences).GetField("s_shared", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, preferences);
-        preferences.ProjectsFolder = Path.Combine(Folder, "Projects");
-        preferences.ExportFolder = Path.Combine(Folder, "Exports");
+        UseSettingsIn(Folder);
         Package = SampleProject.CreateAsync("Sample", Path.Combine(Folder, "Sample.torvetra")).GetAwaiter().GetResult();
+    }
+
+    /// <summary>The shared settings are kept in the temp folder, so the user's own are never written.</summary>
+    public static void UseSettingsIn(string folder)
+    {
+        var preferences = Preferences.Load(Path.Combine(folder, "settings.json"));
+        typeof(Preferences).GetField("s_shared", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, preferences);
+        preferences.ProjectsFolder = Path.Combine(folder, "Projects");
+        preferences.ExportFolder = Path.Combine(folder, "Exports");
     }
 
     public void Dispose() => Directory.Delete(Folder, true);
