@@ -1546,6 +1546,9 @@ public sealed class EditorModel : IDisposable, IPausesHost
     public int ExportFrameRate => _style.Destination.FrameRate()
         ?? FrameRates.Clamp(_style.FrameRate, ExportFrameRateChoices);
 
+    /// <summary>An export ended, finished, canceled or failed: the views show where it stands.</summary>
+    public void ExportCompleted() => Changed?.Invoke();
+
     public string ExportBaseName => FileNaming.ExportName(File.Name, _style.Destination, _style.ResolvedOutput);
 
     public string? LengthWarning

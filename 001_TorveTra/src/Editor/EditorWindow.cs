@@ -64,7 +64,7 @@ public sealed partial class EditorWindow : Window
         // A project already open is brought forward instead of being loaded a second time.
         if (s_open.TryGetValue(path, out EditorWindow? existing))
         {
-            existing.Present();
+            WindowHelpers.Present(existing);
             return;
         }
 
@@ -127,6 +127,59 @@ public sealed partial class EditorWindow : Window
 
     /// <summary>Whether an export is running now.</summary>
     public bool IsExporting => _exporter is not null;
+
+    private EditorWindow(ProjectFile file)
+    {
+        _model = new EditorModel(file);
+        Title = $"{file.Name} - TorveTra";
+        Width = 1240;
+        Height = 780;
+        MinWidth = 900;
+        MinHeight = 560;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        AppIcons.Apply(this);
+
+        Border preview = new() { Background = Palette.Panel, Child = new PreviewView(_model) };
+        _timeline = new Timeline(_model);
+        _timeline.CalloutClicked += EditCalloutById;
+        _timeline.BlurEditRequested += EditBlurById;
+        _time = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontFeatures = FontFeatureCollection.Parse("tnum"), Foreground = Palette.SecondaryText };
+        _play = new Button { Padding = new Thickness(8, 4) };
+        _play.Click += OnPlayClick;
+        _actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        _note = new Border
+        {
+            CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 4), Background = Palette.Card, IsVisible = false,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, -26, 0, 0), BorderBrush = Palette.Separator, BorderThickness = new Thickness(1),
+        };
+        ExportBar = new ProgressBar { Minimum = 0, Maximum = 1, VerticalAlignment = VerticalAlignment.Center };
+        ExportPercent = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontFeatures = FontFeatureCollection.Parse("tnum") };
+
+        Grid bar = new() { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto"), ColumnSpacing = 10 };
+        bar.Children.Add(_play);
+        Grid.SetColumn(_time, 1);
+        bar.Children.Add(_time);
+        Grid.SetColumn(_actions, 3);
+        bar.Children.Add(_actions);
+        StackPanel below = new() { Spacing = 8, Margin = new Thickness(12, 10), Children = { new Panel { Children = { bar, _note } }, _timeline } };
+        DockPanel center = new();
+        DockPanel.SetDock(below, Dock.Bottom);
+        center.Children.Add(below);
+        center.Children.Add(preview);
+
+        _inspector = new Inspector(_model, this);
+        Border separator = new() { Width = 1, Background = Palette.Separator };
+        DockPanel.SetDock(_inspector, Dock.Right);
+        DockPanel.SetDock(separator, Dock.Right);
+        Content = new DockPanel { Children = { _inspector, separator, center } };
+
+        _model.Changed += Update;
+        _model.TimeChanged += UpdateTime;
+        Update();
+        KeyDown += OnKeyDown;
+        Closed += OnClosed;
+    }
 
     /// <summary>A note shown about the last export, if any.</summary>
     public string? ExportNote { get; private set; }
@@ -606,9 +659,8 @@ public sealed partial class EditorWindow : Window
         _exportProgress = 0;
         UpdateExportProgress();
 
-        // What is left of the rendering speed's choice while exporting: the
-        // encoder takes the whole machine (PRODUCT.md §6.3.10).
-        int frameRate = VideoFormats.FrameRate(gif ? _model.ShownVersion : jobs[0].Version, Preferences.Shared.RenderingSpeed);
+        // The rate the project exports at: what its destination asks for, else its own choice.
+        int frameRate = _model.ExportFrameRate;
         Exporter exporter = new();
         // Setting _exporter makes IsExporting true, and gives CancelExport and OnClosed an
         // exporter to cancel.
@@ -617,7 +669,8 @@ public sealed partial class EditorWindow : Window
         foreach ((ExportJob job, int done) in jobs.Select((job, index) => (job, index)))
         {
             // Each job gets a copy of the current style stamped with its own export time.
-            ProjectStyle style = _model.Style with { ExportedAt = DateTimeOffset.Now };
+            ProjectStyle style = _model.Style.Copy();
+            style.ExportedAt = DateTimeOffset.Now;
             // Encoded into the data folder, then placed non-destructively
             // (PRODUCT.md §7.1: never overwrite an existing file).
             string staged = System.IO.Path.Combine(AppInfo.StagingFolder, Guid.NewGuid() + ".mp4");

@@ -148,6 +148,9 @@ public sealed class Preferences : INotifyPropertyChanged
 
     public string? ExportFolder { get; set => Set(ref field, value); }
 
+    /// <summary>The editor's side panel page last shown.</summary>
+    public string InspectorPage { get; set => Set(ref field, value); } = "look";
+
     [JsonIgnore]
     public string ProjectsPath => string.IsNullOrEmpty(ProjectsFolder) ? AppInfo.DefaultProjectsFolder : ProjectsFolder;
 

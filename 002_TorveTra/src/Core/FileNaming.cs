@@ -36,6 +36,11 @@ public static class FileNaming
 	public static string ExportName(string project, ExportDestination destination, OutputPreset output)
 		=> destination.FileSuffix() is { } suffix ? SafeName(project) + " (" + suffix + ")" : ExportName(project, output);
 
+	/// <summary>One version's name: the project's own format keeps the plain name, another adds its title.</summary>
+	public static string ExportName(string project, ExportDestination destination, OutputPreset output, VideoFormat version)
+		=> version == VideoFormats.Of(output) ? ExportName(project, destination, output)
+			: ExportName(project, destination, output) + " (" + version.FileTitle() + ")";
+
 	/// <summary>The history name for an export: the project name, plus a suffix for the format only.</summary>
 	public static string ExportName(string project, OutputPreset output) => output switch {
 		OutputPreset.Landscape4K => SafeName(project) + " (4K)",
