@@ -233,7 +233,7 @@ public sealed class PausesPanel : Border
         // The body shows one state: listening, no transcript yet, recognition
         // unavailable, or the items found.
         var state = _host.CaptionProgress is not null ? "listening"
-            : !_host.HasTranscript ? _host.Recognition == SpeechRecognition.Works ? "none" : "cannot"
+            : !_host.HasTranscript ? _host.Recognition == SpeechRecognition.Working ? "none" : "cannot"
             : "items";
         // The state is worked out first, so FindSpeech is called only when a transcript exists and
         // no transcription is running.
