@@ -106,4 +106,13 @@ public class EditorTests(EditorFixture editor) : IClassFixture<EditorFixture>
         Assert.Equal(4, loaded.OutputDuration, 2);
         Assert.Equal(model.ZoomItems.Select(z => (z.Id, z.Start, z.End)), loaded.ZoomItems.Select(z => (z.Id, z.Start, z.End)));
     });
+
+    [Fact]
+    public void EachVersionExportsUnderANameOfItsOwn()
+    {
+        var style = new ProjectStyle();
+        var names = Enum.GetValues<VideoFormat>().Select(v => FileNaming.ExportName("Demo", style.Destination, style.ResolvedOutput, v)).ToList();
+        Assert.Equal(names.Count, names.Distinct().Count());
+        Assert.Contains(FileNaming.ExportName("Demo", style.Destination, style.ResolvedOutput), names);
+    }
 }
