@@ -110,6 +110,9 @@ public class App : Application
         // Counted here, because the command-line tools start this same program and those must not count
         AppInstallCount.Start();
 
+        // Settings shared through a chosen folder follow the changes made on other computers.
+        AppSettingsSync.Start();
+
         // The delegates are read when needed, so a change to the update preference after launch is
         // honoured. The busy delegate reports true in any recorder phase other than Idle, and
         // Restart is how an update gets applied.
@@ -170,7 +173,7 @@ public class App : Application
             recording.Start(command == "record" ? ScreenCast.Source.Monitor : ScreenCast.Source.Window);
         }
         else if (command == "settings")
-            SettingsWindow.ShowSingle(null);
+            SettingsPages.Show();
         else if (command.StartsWith("open ", StringComparison.Ordinal))
             EditorWindow.Open(command[5..]);
         else

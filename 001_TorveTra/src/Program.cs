@@ -64,7 +64,7 @@ internal static class Program
     }
 
     /// <summary>The command a launch asks for: the first instance's, that a relayed one reuses.</summary>
-    private static string CommandFrom(string[] args)
+    internal static string CommandFrom(string[] args)
     {
         // The first recognised argument decides: "--record a.proj" records, while "a.proj
         // --record" opens a.proj if it exists.

@@ -4,7 +4,7 @@ namespace TorveTra.Platform;
 
 /// <summary>
 /// Calls to the desktop portal whose answer comes later, as a Response signal on a request
-/// object of their own.
+/// object of their own, and reads of the desktop's settings.
 /// </summary>
 public static class Portal
 {
@@ -14,6 +14,30 @@ public static class Portal
 
     /// <summary>The user closed the portal's dialog, or the portal turned the request down.</summary>
     public sealed class CancelledException() : Exception("The request was cancelled");
+
+    /// <summary>
+    /// One of the desktop's settings, unwrapped; null when the portal has no such setting. ReadOne
+    /// where the portal has it, the older Read otherwise.
+    /// </summary>
+    public static async Task<VariantValue?> ReadSettingAsync(string @namespace, string key)
+    {
+        const string SettingsInterface = "org.freedesktop.portal.Settings";
+        Task<VariantValue> Read(string method) => Bus.CallAsync<VariantValue>(Service, DesktopPath, SettingsInterface, method, "ss",
+            (ref MessageWriter writer) => { writer.WriteString(@namespace); writer.WriteString(key); },
+            (m, _) => m.GetBodyReader().ReadVariantValue());
+        try
+        {
+            try { return (await Read("ReadOne")).Unwrap(); }
+            catch (DBusErrorReplyException e) when (e.ErrorName == "org.freedesktop.DBus.Error.UnknownMethod")
+            {
+                return (await Read("Read")).Unwrap();
+            }
+        }
+        catch (DBusErrorReplyException e) when (e.ErrorName == "org.freedesktop.portal.Error.NotFound")
+        {
+            return null;
+        }
+    }
 
     /// <summary>A token no other request of this run has used.</summary>
     public static string NewToken() => "torvetra" + Guid.NewGuid().ToString("N");
