@@ -10,7 +10,6 @@ using SkiaSharp;
 using TorveTra.Captions;
 using TorveTra.Core;
 using TorveTra.Foundation;
-using TorveTra.Home;
 using TorveTra.Media;
 using TorveTra.Platform;
 using TorveTra.Projects;
@@ -185,11 +184,16 @@ internal static class Tools
         return 0;
     }
 
+    /// <summary>A free package path for the sample project in a folder.</summary>
+    internal static string SamplePath(string folder) =>
+        Path.Combine(folder, FileNaming.Unique(FileNaming.SafeName(Resources.Strings.Project_Sample), "torvetra",
+            name => Directory.Exists(Path.Combine(folder, name)) || File.Exists(Path.Combine(folder, name))));
+
     /// <summary>Makes the sample project in FOLDER and prints its path.</summary>
     private static async Task<int> Sample(string folder)
     {
         Directory.CreateDirectory(folder);
-        string path = WelcomeWindow.SamplePath(folder);
+        string path = SamplePath(folder);
         await SampleProject.CreateAsync(Path.GetFileNameWithoutExtension(path), path);
         Console.WriteLine(path);
         return 0;

@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TorveTra.Core;
 using TorveTra.Editor;
 using TorveTra.Foundation;
 using TorveTra.Projects;
@@ -106,11 +105,6 @@ public sealed class WelcomeWindow : Window
 
     private static void Complete() => Preferences.Shared.HasCompletedWelcome = true;
 
-    /// <summary>A free package path for the sample project in a folder.</summary>
-    internal static string SamplePath(string folder) =>
-        Path.Combine(folder, FileNaming.Unique(FileNaming.SafeName(Strings.Project_Sample), "torvetra",
-            name => Directory.Exists(Path.Combine(folder, name)) || File.Exists(Path.Combine(folder, name))));
-
     /// <summary>Makes the sample project in the projects folder and opens it in the editor.</summary>
     public static async void CreateSample(Window? owner)
     {
@@ -120,7 +114,7 @@ public sealed class WelcomeWindow : Window
         {
             string folder = Preferences.Shared.ProjectsPath;
             Directory.CreateDirectory(folder);
-            string path = SamplePath(folder);
+            string path = Tools.SamplePath(folder);
             await Task.Run(() => SampleProject.CreateAsync(Path.GetFileNameWithoutExtension(path), path));
             HomeWindow.Reload();
             // The welcome has done its part once the sample is open.
