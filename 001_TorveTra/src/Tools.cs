@@ -42,10 +42,14 @@ internal static class Tools
             Line("GStreamer pulsesrc", GStreamer.Has("pulsesrc"), "gstreamer1.0-pulseaudio");
             Line("GStreamer flacenc", GStreamer.Has("flacenc"), "gstreamer1.0-plugins-good");
         }
-        string runtime = Environment.GetEnvironmentVariable("PIPEWIRE_RUNTIME_DIR")
-            ?? Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR") ?? "/run/user/" + Environment.GetEnvironmentVariable("UID");
-        string socket = Path.Combine(runtime, Environment.GetEnvironmentVariable("PIPEWIRE_REMOTE") ?? "pipewire-0");
-        Line("PipeWire", File.Exists(socket), socket);
+        // PipeWire's socket is in the session's runtime folder, under the remote's name.
+        if ((Environment.GetEnvironmentVariable("PIPEWIRE_RUNTIME_DIR") ?? Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")) is { Length: > 0 } runtime)
+        {
+            string socket = Path.Combine(runtime, Environment.GetEnvironmentVariable("PIPEWIRE_REMOTE") ?? "pipewire-0");
+            Line("PipeWire", File.Exists(socket), socket);
+        }
+        else
+            Line("PipeWire", false, "no XDG_RUNTIME_DIR");
         Line("desktop portal ScreenCast", PortalCasts(), "org.freedesktop.portal.Desktop");
 
         Console.WriteLine("Export");

@@ -12,6 +12,9 @@ static class TestHome
     internal static void Set()
     {
         foreach (var (name, sub) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data"), ("XDG_CACHE_HOME", "cache") })
-            Environment.SetEnvironmentVariable(name, Path.Combine(Folder, sub));
+        {
+            // Made now: the runtime names no folder that does not exist yet.
+            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(Folder, sub)).FullName);
+        }
     }
 }
