@@ -294,7 +294,7 @@ public static class HiddenAreaText
         var mark = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         var target = Icons.Make(follow.Target.Glyph(), 13,
             Palette.SecondaryText);
-        ToolTip.SetTip(target, follow.Target.Title());
+        ToolTip.SetTip(target, HiddenAreaText.Title(follow.Target));
         mark.Children.Add(target);
         // A problem reported by the model wins over the lost-target text, which appears only when
         // there is a first lost time.
@@ -332,7 +332,7 @@ public static class HiddenAreaText
 /// Editing surface for one blur region at the current time, given as a function so every use reads
 /// the latest time.
 /// </summary>
-public sealed class FollowCanvas : FrameCanvas
+public sealed partial class FollowCanvas : FrameCanvas
 {
     private readonly BlurRegion _region;
     private readonly Func<double> _time;

@@ -25,14 +25,14 @@ public sealed class CalloutCanvas : FrameCanvas
         var pb = ToView(_callout.B.X, _callout.B.Y);
         switch (_callout.Kind)
         {
-            case CalloutKind.Rectangle:
+            case CalloutKind.Box:
             case CalloutKind.Highlight:
             {
                 var rect = new Rect(pt, pb);
                 context.DrawRectangle(new SolidColorBrush(ink, 0.12), pen, new RoundedRect(rect, 6));
                 break;
             }
-            case CalloutKind.Ellipse:
+            case CalloutKind.Circle:
             {
                 var rect = new Rect(pt, pb);
                 context.DrawEllipse(null, pen, rect.Center, rect.Width / 2, rect.Height / 2);

@@ -24,6 +24,16 @@ public abstract class FrameCanvas : Control
         _model = model;
         MinHeight = 340;
         Cursor = new Cursor(StandardCursorType.Cross);
+        Load(time);
+    }
+
+    // The time last asked for; a frame decoded for an earlier request is dropped.
+    double _wanted;
+
+    /// <summary>Decodes the recording at <paramref name="time"/> and draws it once it is in.</summary>
+    protected void Load(double time)
+    {
+        _wanted = time;
         _ = LoadAsync(time);
     }
 
@@ -36,7 +46,7 @@ public abstract class FrameCanvas : Control
             var width = Math.Max(2, (int)(master.Width * scale) & ~1);
             var height = Math.Max(2, (int)(master.Height * scale) & ~1);
             var pixels = await Task.Run(() => Media.VideoDecoder.Grab(master, time, width, height));
-            if (pixels is null) return;
+            if (pixels is null || time != _wanted) return;
             using var image = SKImage.FromPixelCopy(new SkiaSharp.SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul), pixels);
             _frame = Bitmaps.From(image);
             InvalidateVisual();

@@ -145,7 +145,7 @@ public sealed class PausesPanel : Border
             seconds.ToString("0.0", CultureInfo.CurrentUICulture));
 
     /// <summary>
-    /// The button that opens the panel, for the Inspector's Remove group. It
+    /// The button that opens the panel, for the Inspector's edit page. It
     /// arrives in a different parent each time the Inspector is rebuilt, so the
     /// flyout is made anew with it - the panel itself is the content, shared.
     /// </summary>
@@ -182,7 +182,7 @@ public sealed class PausesPanel : Border
         var languages = Transcriber.Languages;
         var combo = new ComboBox
         {
-            ItemsSource = languages.Select(Inspector.LanguageName).ToList(),
+            ItemsSource = languages.Select(SpeechLanguages.Name).ToList(),
             MinWidth = 140
         };
         combo.SelectedIndex = Math.Max(Array.IndexOf(languages, _host.CaptionLanguage),

@@ -15,6 +15,15 @@ public static class CalloutRenderer
         foreach (var callout in callouts)
         {
             if (CalloutAnimator.Look(callout, time) is not var (look, opacity) || opacity <= 0.004) continue;
+            // A callout with an entrance comes in as that animation, drawn settled on a layer of
+            // its own; highlights only fade.
+            var entering = callout.Kind == CalloutKind.Highlight ? 0
+                : EntranceFrames.Seconds(callout.Entrance, callout.End - callout.Start);
+            if (entering > 0 && time - callout.Start < entering)
+            {
+                Enter(canvas, callout, (time - callout.Start) / entering, size, pointScale);
+                continue;
+            }
             var a = new SKPoint((float)callout.A.X * size.Width, (float)callout.A.Y * size.Height);
             var b = new SKPoint((float)callout.B.X * size.Width, (float)callout.B.Y * size.Height);
             var area = new SKRect(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
@@ -54,6 +63,23 @@ public static class CalloutRenderer
                     break;
             }
         }
+    }
+
+    /// <summary>The callout at rest, cut to what it covers, brought in by its entrance at progress t.</summary>
+    private static void Enter(SKCanvas canvas, Callout callout, double t, SKSize size, double pointScale)
+    {
+        var info = new SKImageInfo(Math.Max(1, (int)size.Width), Math.Max(1, (int)size.Height), SKColorType.Bgra8888, SKAlphaType.Premul);
+        using var layer = SKSurface.Create(info);
+        if (layer is null) return;
+        layer.Canvas.Clear(SKColors.Transparent);
+        var settled = callout with { Entrance = Entrance.None, Start = 0, End = 60 };
+        Composite(layer.Canvas, [settled], 30, size, pointScale);
+        using var whole = layer.Snapshot();
+        using var raster = whole.ToRasterImage();
+        var bounds = AnimationArt.OpaqueBounds(raster);
+        if (bounds.IsEmpty) return;
+        using var element = raster.Subset(bounds);
+        AnimationArt.Entering(canvas, element, bounds, callout.Entrance, t, size);
     }
 
     /// <summary>A line from a toward b, drawn out as it enters, with its head at the far end.</summary>

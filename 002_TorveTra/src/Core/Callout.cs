@@ -42,6 +42,10 @@ public sealed record Callout
     [JsonPropertyName("start")] public double Start { get; set; }
     [JsonPropertyName("end")] public double End { get; set; }
 
+    /// <summary>How the callout comes in; highlights only fade.</summary>
+    [JsonPropertyName("entrance")]
+    public Entrance Entrance { get; set; }
+
     public Callout Copy() => this with { };
 
     public bool IsActive(double time) => time >= Start && time <= End;
