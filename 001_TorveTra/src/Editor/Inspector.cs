@@ -1,0 +1,194 @@
+/*
+ * The editor window's side panel: a row of pages (look, edit, text, sound) over the page shown,
+ * which is remembered in the preferences. Each page is built from the form kit and shows what the
+ * window's and the model's commands set: looks and the wallpaper and logo; hidden areas, the
+ * pauses panel, frame keyframes and the export's destination, versions and folder; captions and
+ * chapters; music. A page is built again when what it lists changes, and only refreshed otherwise.
+ */
+using TorveTra.Core;
+using TorveTra.Foundation;
+using TorveTra.Resources;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+
+namespace TorveTra.Editor;
+
+/// <summary>The side panel of the editor window, one page at a time.</summary>
+public sealed class Inspector : DockPanel
+{
+    private static readonly string[] Pages = ["look", "edit", "text", "sound"];
+
+    private readonly EditorModel _model;
+    private readonly EditorWindow _window;
+    private readonly Form _pages = new();
+    private readonly Form _form = new();
+    private readonly ScrollViewer _body = new() { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+    private readonly PausesPanel _pauses;
+    private string _page = "look";
+    private string? _signature;
+
+    public Inspector(EditorModel model, EditorWindow window)
+    {
+        _model = model;
+        _window = window;
+        _pauses = new PausesPanel(model);
+        Width = 330;
+        var strip = _pages.Segmented(Pages, Title, () => _page, ShowPage);
+        strip.Margin = new(12, 12, 12, 0);
+        SetDock(strip, Dock.Top);
+        Children.Add(strip);
+        Children.Add(_body);
+        model.Changed += Update;
+        LookLibrary.Changed += Rebuild;
+        DetachedFromVisualTree += (_, _) => { model.Changed -= Update; LookLibrary.Changed -= Rebuild; };
+    }
+
+    private static string Title(string page) => page switch
+    {
+        "edit" => Strings.Inspector_Edit,
+        "text" => Strings.Inspector_Text,
+        "sound" => Strings.Inspector_Sound,
+        _ => Strings.Inspector_Look,
+    };
+
+    /// <summary>Shows the page with this id, built anew, and remembers it; an unknown id shows the look.</summary>
+    public void ShowPage(string page)
+    {
+        _page = Array.IndexOf(Pages, page) >= 0 ? page : "look";
+        Preferences.Shared.InspectorPage = _page;
+        _pages.Refresh();
+        Rebuild();
+    }
+
+    private void Update()
+    {
+        if (Signature() != _signature) Rebuild();
+        else _form.Refresh();
+    }
+
+    /// <summary>What decides which controls the current page holds.</summary>
+    private string Signature()
+    {
+        var style = _model.Style;
+        return _page switch
+        {
+            "look" => string.Join("|", style.Wallpaper, style.Logo?.File),
+            "edit" => string.Join("|", style.Destination, _model.IsFramed,
+                string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
+            "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null,
+                string.Join(",", _model.OutputChapters.Select(c => c.Time + c.Title))),
+            _ => string.Join("|", style.Music?.File),
+        };
+    }
+
+    private void Rebuild()
+    {
+        _signature = Signature();
+        _form.Clear();
+        IEnumerable<Control> sections = _page switch
+        {
+            "edit" => EditPage(),
+            "text" => TextPage(),
+            "sound" => SoundPage(),
+            _ => LookPage(),
+        };
+        var page = new StackPanel { Spacing = 16, Margin = new(12) };
+        foreach (var section in sections) page.Children.Add(section);
+        _body.Content = page;
+        _form.Refresh();
+    }
+
+    private static string FileName(string? path) => System.IO.Path.GetFileName(path ?? "");
+
+    private IEnumerable<Control> LookPage()
+    {
+        var looks = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
+        foreach (var look in LookLibrary.All)
+        {
+            var pick = new Button { Padding = new(2), Content = new StackPanel { Spacing = 2, Children =
+            {
+                new LookSwatch(look.Style),
+                new TextBlock { Text = look.Name, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center },
+            } } };
+            pick.Click += (_, _) => _model.Apply(look);
+            looks.Children.Add(pick);
+        }
+        yield return Form.Section(Strings.Look_Header, [looks, Form.Button(Strings.Look_Save, _window.SaveLook)]);
+
+        var style = _model.Style;
+        yield return Form.Section(Strings.Background_Wallpaper,
+        [
+            style.Wallpaper is { } wallpaper ? Form.Label(FileName(wallpaper)) : null,
+            Form.Button(Strings.Background_ChooseWallpaper, _window.ChooseWallpaper),
+            style.Wallpaper is null ? null : Form.Button(Strings.Background_RemoveWallpaper, _model.RemoveWallpaper),
+        ]);
+        yield return Form.Section(Strings.Brand_Header,
+        [
+            style.Logo is { } logo ? Form.Label(FileName(logo.File)) : null,
+            Form.Button(style.Logo is null ? Strings.Brand_AddLogo : Strings.Brand_ChooseLogo, _window.ChooseLogo),
+            style.Logo is null ? null : Form.Button(Strings.Brand_RemoveLogo, _model.RemoveLogo),
+        ]);
+    }
+
+    private IEnumerable<Control> EditPage()
+    {
+        var rows = new List<Control?>();
+        foreach (var region in _model.Style.Blurs)
+        {
+            var times = string.Format(Strings.Hide_FromTo, Localization.TimeText(region.Start), Localization.TimeText(region.End));
+            var open = Form.Link(Localization.Title(region.Kind) + " · " + times, () => _window.EditBlur(region, false));
+            rows.Add(HiddenAreaText.Status(_model, region) is { } mark ? Form.Row(open, mark) : open);
+        }
+        rows.Add(Form.Button(Strings.Hide_Add, () => _window.EditBlur(_model.NewBlur(), true), "\uF10A"));
+        yield return Form.Section(Strings.Hide_Header, rows);
+
+        yield return Form.Section(Strings.Pauses_Title, [_pauses.MakeButton()]);
+
+        if (_model.IsFramed) yield return new FrameKeySection(_model);
+
+        var folder = Form.Caption("");
+        _form.OnRefresh(() => folder.Text = Preferences.Shared.ExportPath);
+        yield return Form.Section(Strings.Export_Export,
+        [
+            _form.Picker(Strings.Export_For, Enum.GetValues<ExportDestination>(), d => d.Title(),
+                () => _model.Style.Destination, _model.ChooseDestination),
+            new VersionPicker(_model, () => _window.IsExporting),
+            Form.Row(Strings.Export_SavesTo, folder),
+            Form.Button(Strings.Export_ChangeFolder, _window.ChooseExportFolder),
+            Form.Button(Strings.Export_Gif, _window.ExportGif),
+        ]);
+    }
+
+    private IEnumerable<Control> TextPage()
+    {
+        var hasCaptions = _model.Style.Captions.Count > 0;
+        var create = Form.Button(hasCaptions ? Strings.Captions_CreateAgain : Strings.Captions_Create, _model.CreateCaptions);
+        _form.OnRefresh(() => create.IsEnabled = _model.CaptionProgress is null);
+        yield return Form.Section(Strings.Captions_Header,
+        [
+            create,
+            hasCaptions ? Form.Button(Strings.Captions_Edit, _window.EditCaptions) : null,
+            hasCaptions ? Form.Button(Strings.Export_Captions, _window.ExportCaptions) : null,
+        ]);
+
+        var chapters = _model.OutputChapters;
+        var rows = new List<Control?>();
+        if (chapters.Count == 0) rows.Add(Form.Caption(Strings.Chapter_Empty));
+        foreach (var chapter in chapters)
+            rows.Add(Form.Row(Localization.TimeText(chapter.Time), Form.Label(chapter.Title)));
+        if (chapters.Count > 0) rows.Add(Form.Button(Strings.Chapter_CopyForYouTube, _window.CopyChapters));
+        yield return Form.Section(Strings.Chapter_Header, rows);
+    }
+
+    private IEnumerable<Control> SoundPage()
+    {
+        var music = _model.Style.Music;
+        yield return Form.Section(Strings.Sound_Music,
+        [
+            music is null ? null : Form.Label(FileName(music.File)),
+            Form.Button(Strings.Sound_ChooseMusic, _window.ChooseMusic),
+            music is null ? null : Form.Button(Strings.Sound_RemoveMusic, _model.RemoveMusic),
+        ], Strings.Sound_MusicFooter);
+    }
+}
