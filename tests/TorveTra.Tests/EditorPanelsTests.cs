@@ -1,0 +1,76 @@
+using TorveTra.Core;
+using TorveTra.Editor;
+using TorveTra.Rendering;
+using SkiaSharp;
+using Xunit;
+
+namespace TorveTra.Tests;
+
+/// <summary>What the editor's panels set, through the model, on the short made recording.</summary>
+public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixture>
+{
+    static CaptionCue Cue(params (string Text, double Start, double End)[] words)
+    {
+        var timed = words.Select(w => new CaptionCue.Word(w.Text, w.Start, w.End, true)).ToList();
+        var text = CaptionBuilder.Text(timed.Select(w => new CaptionWord(w.Text, w.Start, w.End, w.SpaceBefore)));
+        return new CaptionCue(timed[0].Start, timed[^1].End, text, timed);
+    }
+
+    static SKBitmap Render(EditorModel model, double at)
+    {
+        using var grey = new SKBitmap(320, 240);
+        grey.Erase(SKColors.Gray);
+        using var source = SKImage.FromBitmap(grey);
+        var bitmap = new SKBitmap(320, 240);
+        using var canvas = new SKCanvas(bitmap);
+        Compositor.Frame(canvas, at, source, model.Plan, new SKSize(320, 240));
+        return bitmap;
+    }
+
+    static int Changed(SKBitmap a, SKBitmap b)
+    {
+        var count = 0;
+        for (var y = 0; y < a.Height; y++)
+            for (var x = 0; x < a.Width; x++)
+                if (a.GetPixel(x, y) != b.GetPixel(x, y)) count++;
+        return count;
+    }
+
+    [Fact]
+    public void ACalloutAndATextAddedAppearInTheRenderedFrame() => editor.Edit("Marks", model =>
+    {
+        model.Change(s => { s.ShowCursor = false; s.MotionBlur = 0; });
+        using var plain = Render(model, 2);
+        var callout = Callout.New(CalloutKind.Box, 1, EditorFixture.Duration);
+        callout.Entrance = Entrance.Lift;
+        model.SaveCallout(callout);
+        using var withCallout = Render(model, 2);
+        Assert.True(Changed(plain, withCallout) > 200);
+        model.Seek(1.5);
+        model.AddText();
+        using var withText = Render(model, 2);
+        Assert.True(Changed(withCallout, withText) > 200);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void CaptionsMadeFromATranscriptExportAsSubRip() => editor.Edit("Captions", model =>
+    {
+        var cues = CaptionBuilder.Cues([new CaptionWord("Hello", 1, 1.4, false), new CaptionWord("world.", 1.5, 2, true)]);
+        model.Change(s => s.Captions = cues, true);
+        Assert.StartsWith("1\n00:00:01,000 --> ", model.SubRipText);
+        Assert.Contains("\nHello world.\n", model.SubRipText);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void TheSpeechCleanupRemovesAFillerWordsSpan() => editor.Edit("Filler", model =>
+    {
+        model.Change(s => s.Captions = [Cue(("So", 1, 1.3), ("um", 1.6, 1.8), ("this", 2.0, 2.3), ("works", 2.4, 2.8))], true);
+        var filler = Assert.Single(model.FindSpeech(), i => i.Kind == SpeechItemKind.Filler);
+        model.RemoveSpeech([filler]);
+        Assert.Equal(EditorFixture.Duration - (filler.End - filler.Start), model.OutputDuration, 2);
+        Assert.Equal("So this works", Assert.Single(model.Style.Captions).Text);
+        return Task.CompletedTask;
+    });
+}
