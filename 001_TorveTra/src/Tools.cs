@@ -57,7 +57,7 @@ internal static class Tools
         Line("ffprobe", FFmpeg.FFprobePath is not null, FFmpeg.FFprobePath);
 
         Console.WriteLine("Captions");
-        Line("speech program whisper-cli", Transcriber.State == SpeechRecognition.Works, Transcriber.Program);
+        Line("speech program whisper-cli", Transcriber.State == SpeechRecognition.Working, Transcriber.Program);
         var model = Transcriber.Chosen;
         Line("speech model " + model.Name, Transcriber.HasModel(model), Transcriber.ModelPath(model));
 
@@ -168,7 +168,7 @@ internal static class Tools
     /// <summary>Makes the project's captions, downloading the speech model first when it is missing, and saves them.</summary>
     private static async Task<int> Transcribe(string package)
     {
-        if (Transcriber.State != SpeechRecognition.Works)
+        if (Transcriber.State != SpeechRecognition.Working)
         {
             Console.Error.WriteLine(Transcriber.Notice(Transcriber.State) ?? Resources.Strings.Captions_NotInstalled);
             return 1;

@@ -11,10 +11,4 @@ public enum SpeechRecognition
 
     /// <summary>The program started and ended by itself when probed.</summary>
     Working,
-
-    /// <summary>Recognition runs; the editor offers captions.</summary>
-    Works,
-
-    /// <summary>Recognition is not installed; the editor says so.</summary>
-    NotInstalled,
 }

@@ -1318,9 +1318,9 @@ public sealed class EditorModel : IDisposable, IPausesHost
         if (CaptionProgress is not null) return;
         CaptionError = null;
 
-        if (Transcriber.State != SpeechRecognition.Works)
+        if (Transcriber.State != SpeechRecognition.Working)
         {
-            if (Transcriber.State == SpeechRecognition.NotInstalled) CaptionError = Strings.Captions_NotInstalled;
+            if (Transcriber.State == SpeechRecognition.Missing) CaptionError = Strings.Captions_NotInstalled;
             Changed?.Invoke();
             return;
         }
