@@ -15,6 +15,21 @@ public class ExportTests(SampleFixture sample)
     private string Staged(string extension) => Path.Combine(sample.Folder, Guid.NewGuid() + "." + extension);
 
     [Fact]
+    public async Task ASecondVersionExportsAtItsOwnSize()
+    {
+        var style = ProjectStore.LoadStyle(sample.Package);
+        style.SetVersion(VideoFormat.Square, true);
+        Assert.Equal([VideoFormat.Landscape, VideoFormat.Square], style.ExportVersions);
+        var staged = Staged("mp4");
+        await new Exporter().ExportAsync(ProjectStore.Load(sample.Package), ProjectStore.LoadPointer(sample.Package),
+            style.ForVersion(VideoFormat.Square), 10, staged, _ => { });
+
+        var video = await MasterInfo.ReadAsync(staged);
+        Assert.Equal((1080, 1080), (video.Width, video.Height));
+        File.Delete(staged);
+    }
+
+    [Fact]
     public async Task TheSampleExportsToMp4()
     {
         var file = ProjectStore.Load(sample.Package);
