@@ -391,11 +391,13 @@ public sealed class AudioOutput : IDisposable
 
     private void Feed()
     {
+        // Release clears the field while this thread may still be running, so the source is read once.
+        var source = _source;
         long framesOut = 0;
         while (!_stop)
         {
             var block = _render?.Invoke(BlockFrames);
-            if (block is null) { GStreamer.gst_app_src_end_of_stream(_source); return; }
+            if (block is null) { GStreamer.gst_app_src_end_of_stream(source); return; }
 
             int n = block.Length * 4;
             var buffer = GStreamer.gst_buffer_new_allocate(IntPtr.Zero, (nuint)n, IntPtr.Zero);
@@ -412,7 +414,7 @@ public sealed class AudioOutput : IDisposable
             long frames = block.Length / 2;
             GStreamer.SetTimes(buffer, framesOut * 1_000_000_000 / AudioMixer.Rate, frames * 1_000_000_000 / AudioMixer.Rate);
             framesOut += frames;
-            if (GStreamer.gst_app_src_push_buffer(_source, buffer) != 0) break;
+            if (GStreamer.gst_app_src_push_buffer(source, buffer) != 0) break;
         }
     }
 
