@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using TorveTra.Foundation;
 using TorveTra.Resources;
 
 namespace TorveTra.Editor;
@@ -36,15 +37,7 @@ public static class Prompt
         };
         window.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
 
-        if (owner is { IsVisible: true })
-            await window.ShowDialog(owner);
-        else
-        {
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.TrySetResult();
-            window.Show();
-            await closed.Task;
-        }
+        await WindowHelpers.ShowAndWaitAsync(window, owner);
         return answer;
     }
 }

@@ -77,15 +77,7 @@ public static class MessageDialog
         body.Children.Add(words);
         window.Content = body;
 
-        if (owner is { IsVisible: true })
-            await window.ShowDialog(owner);
-        else
-        {
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.TrySetResult();
-            window.Show();
-            await closed.Task;
-        }
+        await WindowHelpers.ShowAndWaitAsync(window, owner);
         return result;
     }
 }

@@ -26,4 +26,18 @@ public static class WindowHelpers
         if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
         window.Activate();
     }
+
+    /// <summary>Shows a window over its owner, or on its own when there is none to show it over, until it closes.</summary>
+    public static async Task ShowAndWaitAsync(Window window, Window? owner)
+    {
+        if (owner is { IsVisible: true })
+            await window.ShowDialog(owner);
+        else
+        {
+            var closed = new TaskCompletionSource();
+            window.Closed += (_, _) => closed.TrySetResult();
+            window.Show();
+            await closed.Task;
+        }
+    }
 }
