@@ -6,7 +6,8 @@ ScreenCast (CreateSession, SelectSources, Start, OpenPipeWireRemote, with a Requ
 and its Response signal for each request, a Session object, and the restore token) and
 Settings (color-scheme and accent-color of org.freedesktop.appearance). The cast is a real
 PipeWire stream of the X display: GStreamer's ximagesrc into pipewiresink, in the PipeWire
-daemon that OpenPipeWireRemote connects to. There is no picker: a monitor cast is the whole
+daemon that OpenPipeWireRemote connects to. With no session manager in that daemon, the
+stand-in links each stream that asks for a cast's node to it. There is no picker: a monitor cast is the whole
 display, a window cast the active window.
 
 Environment: DISPLAY, XDG_RUNTIME_DIR (PipeWire's socket), and TORVETRA_COLOR_SCHEME
@@ -88,6 +89,25 @@ def window_geometry(xid):
     return (values.get("X", 0), values.get("Y", 0)), (values.get("WIDTH", 1), values.get("HEIGHT", 1))
 
 
+def link_casts(nodes):
+    """Links the input ports of streams whose target is one of the cast nodes to that node's output."""
+    try:
+        objects = json.loads(run("pw-dump") or "[]")
+    except ValueError:
+        return
+    props = {o["id"]: (o.get("info") or {}).get("props", {}) for o in objects}
+    ports = [(o["id"], props[o["id"]].get("node.id"), o["info"].get("direction"))
+             for o in objects if o["type"].endswith(":Port") and o.get("info")]
+    linked = {o["info"].get("input-port-id") for o in objects if o["type"].endswith(":Link") and o.get("info")}
+    for node in nodes:
+        outputs = [port for port, owner, direction in ports if owner == node and direction == "output"]
+        readers = [i for i, p in props.items()
+                   if str(node) in (str(p.get("node.target")), str(p.get("target.object")))]
+        for port, owner, direction in ports:
+            if owner in readers and direction == "input" and port not in linked and outputs:
+                run("pw-link", str(outputs[0]), str(port))
+
+
 def node_id(name, seconds=10):
     deadline = time.time() + seconds
     while time.time() < deadline:
@@ -106,6 +126,13 @@ class Portal(dbus.service.Object):
         super().__init__(bus, PATH)
         self.bus = bus
         self.sessions = {}
+        GLib.timeout_add(250, self.link)
+
+    def link(self):
+        nodes = [s.node for s in self.sessions.values() if s.cast and s.node is not None]
+        if nodes:
+            link_casts(nodes)
+        return True
 
     def respond(self, sender, token, results, response=0):
         path = f"{PATH}/request/{sender_part(sender)}/{token}"
@@ -142,8 +169,10 @@ class Portal(dbus.service.Object):
             kind = WINDOW
             position, size = window_geometry(xid)
             source.append(f"xid={xid}")
+        # compositor writes each frame into a buffer of pipewiresink's own pool: the sink's copy of a
+        # buffer from ximagesrc's pool leaves it empty in the PipeWire release this was made on.
         s.cast = subprocess.Popen(["gst-launch-1.0", "-q", *source, "!", "video/x-raw,framerate=30/1", "!",
-                                   "videoconvert", "!", "pipewiresink", "mode=provide",
+                                   "compositor", "!", f"video/x-raw,format=BGRx,width={size[0]},height={size[1]}", "!", "pipewiresink", "mode=provide",
                                    f"stream-properties=props,node.name={name},media.class=Video/Source"])
         try:
             s.node = node_id(name)

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using TorveTra.Platform;
+using TorveTra.Projects;
 using TorveTra.Recording;
 using Xunit;
 
@@ -63,6 +65,46 @@ public class RecordingTests(DesktopSession session)
         }
         finally { File.Delete(file); }
     }
+
+    [Fact]
+    public async Task ARecordingThroughThePortalLeavesItsPauseOut()
+    {
+        await Bus.ConnectAsync();
+        var cast = await ScreenCast.OpenAsync(ScreenCast.Source.Monitor, true);
+        var pointer = await PointerTracker.StartAsync(false, false);
+        var recorder = await Recorder.StartAsync(new RecordingOptions(ScreenCast.Source.Monitor, false, false, FrameRate: 30), cast, pointer);
+        await Task.Delay(1500);
+        recorder.Pause();
+        await Task.Delay(1500);
+        recorder.Resume();
+        await Task.Delay(1500);
+        var package = await recorder.StopAsync("Recording test");
+        try
+        {
+            var (width, height, duration) = Probe(Path.Combine(package, "recording.mkv"));
+            Assert.Equal((1280, 720), (width, height));
+            Assert.InRange(duration, 2.4, 3.8);
+            Assert.NotNull(ProjectStore.Load(package));
+        }
+        finally { Directory.Delete(package, true); }
+    }
+
+    [Fact]
+    public async Task TheProblemCheckNamesAMissingElement()
+    {
+        await Bus.ConnectAsync();
+        Assert.Null(await RecordingController.ProblemAsync());
+        var registry = gst_registry_get();
+        var feature = gst_registry_lookup_feature(registry, "pipewiresrc");
+        gst_registry_remove_feature(registry, feature);
+        try { Assert.Contains("pipewiresrc", await RecordingController.ProblemAsync()); }
+        finally { gst_registry_add_feature(registry, feature); }
+    }
+
+    [DllImport("libgstreamer-1.0.so.0")] static extern IntPtr gst_registry_get();
+    [DllImport("libgstreamer-1.0.so.0")] static extern IntPtr gst_registry_lookup_feature(IntPtr registry, string name);
+    [DllImport("libgstreamer-1.0.so.0")] static extern void gst_registry_remove_feature(IntPtr registry, IntPtr feature);
+    [DllImport("libgstreamer-1.0.so.0")] static extern bool gst_registry_add_feature(IntPtr registry, IntPtr feature);
 
     internal static (int Width, int Height, double Duration) Probe(string file)
     {
