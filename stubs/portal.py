@@ -172,7 +172,8 @@ class Portal(dbus.service.Object):
         # compositor writes each frame into a buffer of pipewiresink's own pool: the sink's copy of a
         # buffer from ximagesrc's pool leaves it empty in the PipeWire release this was made on.
         s.cast = subprocess.Popen(["gst-launch-1.0", "-q", *source, "!", "video/x-raw,framerate=30/1", "!",
-                                   "compositor", "!", f"video/x-raw,format=BGRx,width={size[0]},height={size[1]}", "!", "pipewiresink", "mode=provide",
+                                   "compositor", "background=black", "start-time-selection=first", "!",
+                                   f"video/x-raw,format=BGRx,width={size[0]},height={size[1]}", "!", "pipewiresink", "mode=provide",
                                    f"stream-properties=props,node.name={name},media.class=Video/Source"])
         try:
             s.node = node_id(name)
