@@ -108,6 +108,17 @@ public class EditorTests(EditorFixture editor) : IClassFixture<EditorFixture>
     });
 
     [Fact]
+    public void PlayingMovesThePlayheadAtRealSpeed() => editor.Edit("Play", async model =>
+    {
+        model.Seek(1);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        model.TogglePlayback();
+        await Task.Delay(2500);
+        Assert.True(model.IsPlaying);
+        Assert.Equal(1 + clock.Elapsed.TotalSeconds, model.OutputTime, 0.25);
+    });
+
+    [Fact]
     public void EachVersionExportsUnderANameOfItsOwn()
     {
         var style = new ProjectStyle();

@@ -1,10 +1,12 @@
 /*
  * Plays the open project in the editor. Time is output time, on the cut version. While playing,
- * the clock is the sound output's, which the mixer feeds from the plan; a timer on the UI thread
- * reads it sixty times a second, raises TimeChanged and stops at the end. Pictures are made on a
- * thread of their own: it maps the output time to the recording, reads the master through one
- * ffmpeg decoder (skipping ahead while the time runs forward, restarting it on a jump), draws the
- * frame through the Compositor at preview size and posts the result to the UI thread.
+ * the clock is real time from where play began, with sound or without, so the playhead does not
+ * wait on the sound output starting or being fed; the mixer feeds that output from the plan. A
+ * timer on the UI thread reads the clock sixty times a second, raises TimeChanged and stops at the
+ * end. Pictures are made on a thread of their own: it maps the output time to the recording, reads
+ * the master through one ffmpeg decoder (skipping ahead while the time runs forward, restarting it
+ * on a jump), draws the frame through the Compositor at preview size and posts the result to the
+ * UI thread.
  */
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -36,6 +38,7 @@ public sealed class PreviewPlayer : IDisposable
     private VideoDecoder? _decoder;
     private byte[]? _pixels;
     private double _time;
+    private readonly System.Diagnostics.Stopwatch _clock = new();
 
     /// <summary>Raised on the UI thread as the time moves, by playing or by a seek.</summary>
     public event Action? TimeChanged;
@@ -49,7 +52,7 @@ public sealed class PreviewPlayer : IDisposable
     public bool IsPlaying => _audio.IsPlaying;
 
     /// <summary>Where the player is, in seconds of the cut version.</summary>
-    public double OutputTime => Math.Clamp(IsPlaying ? _audio.Time : _time, 0, _model.Plan.Edits.Duration);
+    public double OutputTime => Math.Clamp(IsPlaying ? _time + _clock.Elapsed.TotalSeconds : _time, 0, _model.Plan.Edits.Duration);
 
     public PreviewPlayer(EditorModel model)
     {
@@ -123,6 +126,7 @@ public sealed class PreviewPlayer : IDisposable
     private void Start(double output)
     {
         _time = output;
+        _clock.Restart();
         lock (_lock) _mixer?.Seek(output);
         _audio.Play(output, Render);
     }
