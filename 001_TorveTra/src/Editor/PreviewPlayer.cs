@@ -31,6 +31,8 @@ public sealed class PreviewPlayer : IDisposable
     private readonly Thread _drawer;
     private volatile bool _disposed;
     private readonly Lock _lock = new();
+    // The decoder's own, so the sound is not held up while a picture is read.
+    private readonly Lock _decoding = new();
     private List<PcmTrack> _tracks = [];
     private PcmTrack? _music;
     private AudioMixer? _mixer;
@@ -115,9 +117,9 @@ public sealed class PreviewPlayer : IDisposable
         _audio.Dispose();
         _wake.Set();
         _drawer.Join(1000);
+        lock (_decoding) _decoder?.Dispose();
         lock (_lock)
         {
-            _decoder?.Dispose();
             foreach (var track in _tracks) track.Dispose();
             _music?.Dispose();
         }
@@ -232,7 +234,7 @@ public sealed class PreviewPlayer : IDisposable
     /// <summary>The recording's picture at a moment, from the running decoder where it can go on.</summary>
     private SKImage? Source(MasterInfo master, double time)
     {
-        lock (_lock)
+        lock (_decoding)
         {
             if (_disposed) return null;
             double step = 1 / master.FrameRate;
