@@ -42,6 +42,7 @@ public sealed class Inspector : DockPanel
         model.Changed += Update;
         LookLibrary.Changed += Rebuild;
         DetachedFromVisualTree += (_, _) => { model.Changed -= Update; LookLibrary.Changed -= Rebuild; };
+        ShowPage(Preferences.Shared.InspectorPage);
     }
 
     private static string Title(string page) => page switch
