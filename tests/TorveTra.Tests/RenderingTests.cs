@@ -43,10 +43,10 @@ public class RenderingTests
         using var plain = Render(Plain(), source, 2);
 
         var blurred = Plain();
-        blurred.Blurs.Add(new BlurRegion { X = 0.05, Y = 0.6, Width = 0.3, Height = 0.3, Start = 0, End = 4 });
+        blurred.Blurs.Add(new BlurRegion { X = 0.05, Y = 0.1, Width = 0.3, Height = 0.3, Start = 0, End = 4 });
         blurred.Captions.Add(new CaptionCue(0, 4, "Hello there"));
         using var withBoth = Render(blurred, source, 2);
-        // The blur sits top left (y up from 0.6 to 0.9), the caption at the bottom middle.
+        // The blur sits top left (y down from 0.1 to 0.4), the caption at the bottom middle.
         Assert.True(Difference(plain, withBoth, new SKRectI(40, 30, 90, 60)) > 20);
         Assert.True(Difference(plain, withBoth, new SKRectI(120, 150, 200, 165)) > 20);
         Assert.True(Difference(plain, withBoth, new SKRectI(250, 30, 300, 60)) < 1);

@@ -589,7 +589,8 @@ public static class Compositor
         foreach (var region in regions)
         {
             // Region rectangles in source pixels; anything under 2 pixels a side is skipped.
-            var r = Drawing.Down(region.Rect(new SizeD(size.Width, size.Height), time), size.Height);
+            var area = region.Rect(new SizeD(size.Width, size.Height), time);
+            var r = new SKRect((float)area.MinX, (float)area.MinY, (float)area.MaxX, (float)area.MaxY);
             if (r.Width < 2 || r.Height < 2)
                 continue;
 

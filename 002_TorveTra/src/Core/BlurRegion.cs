@@ -12,7 +12,7 @@ public sealed record BlurRegion
     [JsonPropertyName("id")]
     public Guid Id { get; set; } = Guid.NewGuid();
 
-    /// <summary>Origin, normalized, with y measured up from the bottom of the video. <c>Rect</c> flips it.</summary>
+    /// <summary>Origin, normalized, with y measured down from the top of the video, as its rows run.</summary>
     [JsonPropertyName("x")] public double X { get; set; }
     [JsonPropertyName("y")] public double Y { get; set; }
 
@@ -38,15 +38,14 @@ public sealed record BlurRegion
     /// <summary>The pixel rectangle the redaction covers inside a video of this size, snapped to whole pixels and clipped to the video.</summary>
     public RectD Rect(SizeD size)
     {
-        // The region is stored bottom-up; the video is top-down, so it's flipped.
-        var r = new RectD(X * size.Width, (1 - Y - Height) * size.Height, Width * size.Width, Height * size.Height).Integral();
+        var r = new RectD(X * size.Width, Y * size.Height, Width * size.Width, Height * size.Height).Integral();
         return r.Intersection(new RectD(0, 0, size.Width, size.Height));
     }
 
-    /// <summary>The normalized area at a time, y up: the followed box when the region follows something, else its own.</summary>
+    /// <summary>The normalized area at a time, y down: the followed box when the region follows something, else its own.</summary>
     public RectD AreaAt(double time) => Follow?.AreaAt(time) ?? new RectD(X, Y, Width, Height);
 
-    /// <summary>The area at a time in pixels of a video of this size, y up as <see cref="AreaAt"/> is, clipped to the video.</summary>
+    /// <summary>The area at a time in pixels of a video of this size, y down as <see cref="AreaAt"/> is, clipped to the video.</summary>
     public RectD Rect(SizeD size, double time)
     {
         var a = AreaAt(time);
