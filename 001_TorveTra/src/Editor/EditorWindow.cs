@@ -668,12 +668,13 @@ public sealed partial class EditorWindow : Window
         // done is the job's index, the number of jobs already finished before it.
         foreach ((ExportJob job, int done) in jobs.Select((job, index) => (job, index)))
         {
-            // Each job gets a copy of the current style stamped with its own export time.
-            ProjectStyle style = _model.Style.Copy();
+            // Each job gets a copy of the current style as its version is made, stamped with its
+            // own export time.
+            ProjectStyle style = _model.Style.ForVersion(job.Version).Copy();
             style.ExportedAt = DateTimeOffset.Now;
             // Encoded into the data folder, then placed non-destructively
             // (PRODUCT.md §7.1: never overwrite an existing file).
-            string staged = System.IO.Path.Combine(AppInfo.StagingFolder, Guid.NewGuid() + ".mp4");
+            string staged = System.IO.Path.Combine(AppInfo.StagingFolder, Guid.NewGuid() + (gif ? ".gif" : ".mp4"));
 
             // Callbacks arrive from the encoding task, so updates are posted to the UI thread.
             // With 2 jobs, job index 1 at p = 0.5 gives (1 + 0.5) / 2 = 0.75, shown as 75 %.
