@@ -116,8 +116,8 @@ public sealed class FrameKeyPicker : Control
     /// </summary>
     private FrameKeyframe? Key => _model.FrameKeys.FirstOrDefault(k => k.Id == _key);
 
-    // Moment of the last still requested for the keyframe.
-    private double _moment = double.NaN;
+    // Moment of the last still requested for the keyframe; none yet is infinitely far from any.
+    private double _moment = double.NegativeInfinity;
 
     private void Refresh()
     {
