@@ -115,6 +115,7 @@ public static class Localization
         CalloutKind.Arrow => Strings.Callout_Arrow,
         CalloutKind.Spotlight => Strings.Callout_Spotlight,
         CalloutKind.Number => Strings.Callout_Number,
+        CalloutKind.Highlight => Strings.Animation_Highlight,
         _ => Strings.Callout_Note,
     };
 
