@@ -2,7 +2,8 @@
  * The editor window's side panel: a row of pages (look, edit, text, sound) over the page shown,
  * which is remembered in the preferences. Each page is built from the form kit and shows what the
  * window's and the model's commands set: looks and the wallpaper and logo; hidden areas, the
- * pauses panel, frame keyframes and the export's destination, versions and folder; captions and
+ * pauses panel, frame keyframes, the zooms' reset, the camera moment picked on the timeline and the
+ * export's destination, versions and folder; captions, the text picked on the timeline and
  * chapters; music. A page is built again when what it lists changes, and only refreshed otherwise.
  */
 using TorveTra.Core;
@@ -75,10 +76,10 @@ public sealed class Inspector : DockPanel
         return _page switch
         {
             "look" => string.Join("|", style.Wallpaper, style.Logo?.File),
-            "edit" => string.Join("|", style.Destination, _model.IsFramed,
+            "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id,
                 string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
-            "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null,
-                string.Join(",", _model.OutputChapters.Select(c => c.Time + c.Title))),
+            "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, SelectedText()?.Id, style.Texts.Count,
+                string.Join(",", _model.OutputChapters.Select(c => c.Time + ":" + c.Id))),
             _ => string.Join("|", style.Music?.File),
         };
     }
@@ -99,6 +100,10 @@ public sealed class Inspector : DockPanel
         _body.Content = page;
         _form.Refresh();
     }
+
+    private TextOverlay? SelectedText() => _model.Style.Texts.FirstOrDefault(t => t.Id == _model.SelectedTextId);
+
+    private CameraMoment? Moment() => _model.Style.CameraMoments.FirstOrDefault(m => m.Id == _model.FocusedMomentId);
 
     private static string FileName(string? path) => System.IO.Path.GetFileName(path ?? "");
 
@@ -148,6 +153,16 @@ public sealed class Inspector : DockPanel
 
         if (_model.IsFramed) yield return new FrameKeySection(_model);
 
+        yield return Form.Section(Strings.Zoom_Header, [Form.Button(Strings.Zoom_ResetToAutomatic, _model.ResetZooms, help: Strings.Zoom_ResetHelp)]);
+
+        if (Moment() is { } moment)
+            yield return Form.Section(Strings.Moments_Header,
+            [
+                _form.Picker(null, Enum.GetValues<CameraLayout>(), l => l.Title(), () => Moment()?.Layout ?? moment.Layout,
+                    layout => _model.UpdateCameraMoment((Moment() ?? moment) with { Layout = layout })),
+                Form.Button(Strings.Common_Remove, () => _model.RemoveCameraMoment(moment.Id)),
+            ]);
+
         var folder = Form.Caption("");
         _form.OnRefresh(() => folder.Text = Preferences.Shared.ExportPath);
         yield return Form.Section(Strings.Export_Export,
@@ -173,12 +188,26 @@ public sealed class Inspector : DockPanel
             hasCaptions ? Form.Button(Strings.Export_Captions, _window.ExportCaptions) : null,
         ]);
 
+        if (SelectedText() is { } text)
+            yield return Form.Section(Strings.Text_Header,
+            [
+                _form.Picker(Strings.Text_Style, Enum.GetValues<TextStyle>(), t => t.Title(), () => SelectedText()?.Style ?? text.Style,
+                    style => _model.UpdateText((SelectedText() ?? text) with { Style = style })),
+                _form.Field(() => SelectedText()?.Text ?? "", value => _model.UpdateText((SelectedText() ?? text) with { Text = value }),
+                    multiline: true),
+                Form.Button(Strings.Text_Delete, () => _model.RemoveText(text.Id)),
+            ]);
+
         var chapters = _model.OutputChapters;
         var rows = new List<Control?>();
         if (chapters.Count == 0) rows.Add(Form.Caption(Strings.Chapter_Empty));
         foreach (var chapter in chapters)
-            rows.Add(Form.Row(Localization.TimeText(chapter.Time), Form.Label(chapter.Title)));
+            rows.Add(Form.Row(Localization.TimeText(chapter.Time), Form.Row(
+                _form.Field(() => _model.OutputChapters.FirstOrDefault(c => c.Id == chapter.Id)?.Title ?? chapter.Title,
+                    title => _model.RenameChapter(chapter.Id, title)),
+                Form.Button(Strings.Common_Remove, () => _model.RemoveChapter(chapter.Id)))));
         if (chapters.Count > 0) rows.Add(Form.Button(Strings.Chapter_CopyForYouTube, _window.CopyChapters));
+        if (_model.Style.Texts.Count > 0) rows.Add(Form.Button(Strings.Chapter_FromTexts, _model.MakeChaptersFromTexts));
         yield return Form.Section(Strings.Chapter_Header, rows);
     }
 
