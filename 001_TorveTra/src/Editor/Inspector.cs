@@ -3,8 +3,8 @@
  * which is remembered in the preferences. Each page is built from the form kit and shows what the
  * window's and the model's commands set: looks and the wallpaper and logo; hidden areas, the
  * pauses panel, frame keyframes, the zooms' reset, the camera moment picked on the timeline and the
- * export's destination, versions and folder; captions, the text picked on the timeline and
- * chapters; music. A page is built again when what it lists changes, and only refreshed otherwise.
+ * export's destination, versions and folder; captions and why they could not be made, the text
+ * picked on the timeline and chapters; music. A page is built again when what it lists changes, and only refreshed otherwise.
  */
 using TorveTra.Core;
 using TorveTra.Foundation;
@@ -78,7 +78,7 @@ public sealed class Inspector : DockPanel
             "look" => string.Join("|", style.Wallpaper, style.Logo?.File),
             "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id,
                 string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
-            "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, SelectedText()?.Id, style.Texts.Count,
+            "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, _model.CaptionError, SelectedText()?.Id, style.Texts.Count,
                 string.Join(",", _model.OutputChapters.Select(c => c.Time + ":" + c.Id))),
             _ => string.Join("|", style.Music?.File),
         };
@@ -186,6 +186,7 @@ public sealed class Inspector : DockPanel
             create,
             hasCaptions ? Form.Button(Strings.Captions_Edit, _window.EditCaptions) : null,
             hasCaptions ? Form.Button(Strings.Export_Captions, _window.ExportCaptions) : null,
+            _model.CaptionError is { } error ? Form.Warning(error) : null,
         ]);
 
         if (SelectedText() is { } text)
