@@ -79,7 +79,7 @@ public sealed class Inspector : DockPanel
             "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id,
                 string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
             "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, _model.CaptionError, SelectedText()?.Id, style.Texts.Count,
-                string.Join(",", _model.OutputChapters.Select(c => c.Time + ":" + c.Id))),
+                string.Join(",", style.Chapters.Select(c => c.Id)), string.Join(",", _model.OutputChapters.Select(c => c.Time))),
             _ => string.Join("|", style.Music?.File),
         };
     }
