@@ -1,5 +1,5 @@
 /*
- * Provides side-panel controls: a framing keyframe section with a picker that
+ * Provides side-panel controls: a modal text prompt, a framing keyframe section with a picker that
  * drags a focus box over a decoded still, helpers that describe followed blur regions, and a
  * canvas that draws, moves or resizes a blur region. The section and the picker subscribe to the
  * model's Changed event and unsubscribe when they leave the visual tree. Their edits go back
@@ -30,6 +30,54 @@ using TorveTra.Media;
 using TorveTra.Resources;
 
 namespace TorveTra.Editor;
+
+    /// <summary>
+    /// Modal window that asks for one line of text; the constructor is private, so AskAsync is the
+    /// only way to show it.
+    /// </summary>
+    public sealed class Prompt : Window
+    {
+        /// <summary>
+        /// Only Save sets this, so Cancel, Escape (IsCancel) or closing the window leaves it null,
+        /// and callers can tell a cancel from an empty answer.
+        /// </summary>
+        private string? _result;
+
+        private Prompt(string title, string message, string placeholder)
+        {
+            Title = title;
+            SizeToContent = SizeToContent.WidthAndHeight;
+            CanResize = false;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            var box = new TextBox { PlaceholderText = placeholder, MinWidth = 320 };
+            var save = new Button { Content = Strings.Common_Save, IsDefault = true, MinWidth = 90, HorizontalContentAlignment = HorizontalAlignment.Center };
+            save.Classes.Add("accent");
+            // A null Text becomes "", so a Save always yields a non-null string.
+            save.Click += (_, _) => { _result = box.Text ?? ""; Close(); };
+            var cancel = new Button { Content = Strings.Dialog_Cancel, IsCancel = true, MinWidth = 90, HorizontalContentAlignment = HorizontalAlignment.Center };
+            cancel.Click += (_, _) => Close();
+            Content = new StackPanel { Margin = new Thickness(20), Spacing = 12, Children =
+            {
+                new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.SemiBold },
+                new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, MaxWidth = 360, Foreground = Palette.SecondaryText },
+                box,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, save } },
+            } };
+            // Focus moves to the box once the window is open, so the user can type straight away.
+            Opened += (_, _) => box.Focus();
+        }
+
+        /// <summary>
+        /// Waits until the dialog closes, then returns the typed text, or null if Save was not
+        /// clicked.
+        /// </summary>
+        public static async System.Threading.Tasks.Task<string?> AskAsync(Window? owner, string title, string message, string placeholder)
+        {
+            var prompt = new Prompt(title, message, placeholder);
+            await prompt.ShowDialog(owner);
+            return prompt._result;
+        }
+    }
 
 public sealed class FrameKeySection : Panel
 {
