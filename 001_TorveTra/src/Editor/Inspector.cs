@@ -3,11 +3,13 @@
  * which is remembered in the preferences. Each page is built from the form kit and shows what the
  * window's and the model's commands set: looks and the wallpaper and logo; hidden areas, the
  * pauses panel, frame keyframes, the zooms' reset, the camera moment picked on the timeline and the
- * export's destination, versions and folder; captions and why they could not be made, the text
- * picked on the timeline and chapters; music. A page is built again when what it lists changes, and only refreshed otherwise.
+ * export's destination, versions and folder, with its progress while it runs and the files it made;
+ * captions and why they could not be made, the text picked on the timeline and chapters; music. A
+ * page is built again when what it lists changes, and only refreshed otherwise.
  */
 using TorveTra.Core;
 using TorveTra.Foundation;
+using TorveTra.Platform;
 using TorveTra.Resources;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -43,6 +45,8 @@ public sealed class Inspector : DockPanel
         model.Changed += Update;
         LookLibrary.Changed += Rebuild;
         DetachedFromVisualTree += (_, _) => { model.Changed -= Update; LookLibrary.Changed -= Rebuild; };
+        // The window moves its export bar as the export runs; that is when the page shows it.
+        window.ExportBar.PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty) Update(); };
         ShowPage(Preferences.Shared.InspectorPage);
     }
 
@@ -76,7 +80,7 @@ public sealed class Inspector : DockPanel
         return _page switch
         {
             "look" => string.Join("|", style.Wallpaper, style.Logo?.File),
-            "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id,
+            "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id, _window.IsExporting, string.Join(",", _window.ExportedPaths),
                 string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
             "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, _model.CaptionError, SelectedText()?.Id, style.Texts.Count,
                 string.Join(",", style.Chapters.Select(c => c.Id)), string.Join(",", _model.OutputChapters.Select(c => c.Time))),
@@ -104,6 +108,13 @@ public sealed class Inspector : DockPanel
     private TextOverlay? SelectedText() => _model.Style.Texts.FirstOrDefault(t => t.Id == _model.SelectedTextId);
 
     private CameraMoment? Moment() => _model.Style.CameraMoments.FirstOrDefault(m => m.Id == _model.FocusedMomentId);
+
+    // The window's export bar and percentage go into each new page, so they leave the last one first.
+    private static T Detached<T>(T control) where T : Control
+    {
+        (control.Parent as Panel)?.Children.Remove(control);
+        return control;
+    }
 
     private static string FileName(string? path) => System.IO.Path.GetFileName(path ?? "");
 
@@ -173,6 +184,10 @@ public sealed class Inspector : DockPanel
             Form.Row(Strings.Export_SavesTo, folder),
             Form.Button(Strings.Export_ChangeFolder, _window.ChooseExportFolder),
             Form.Button(Strings.Export_Gif, _window.ExportGif),
+            _window.IsExporting ? Form.Row(Detached(_window.ExportBar), Detached(_window.ExportPercent)) : null,
+            _window.IsExporting ? Form.Button(Strings.Dialog_Cancel, _window.CancelExport) : null,
+            .. _window.IsExporting ? [] : _window.ExportedPaths.Select(file =>
+                Form.Row(Form.Label(FileName(file)), Form.Button(Strings.Export_ShowInFolder, () => FileManager.ShowItem(file)))),
         ]);
     }
 
