@@ -4,14 +4,13 @@
 It owns org.freedesktop.portal.Desktop on the session bus and answers what the app asks of it:
 ScreenCast (CreateSession, SelectSources, Start, OpenPipeWireRemote, with a Request object
 and its Response signal for each request, a Session object, and the restore token) and
-Settings (color-scheme and accent-color of org.freedesktop.appearance). The cast is a real
-PipeWire stream of the X display: GStreamer's ximagesrc into pipewiresink, in the PipeWire
-daemon that OpenPipeWireRemote connects to. With no session manager in that daemon, the
-stand-in links each stream that asks for a cast's node to it. There is no picker: a monitor cast is the whole
-display, a window cast the active window.
+Settings.ReadOne (color-scheme, no preference, and accent-color of org.freedesktop.appearance).
+The cast is a real PipeWire stream of the X display: GStreamer's ximagesrc into pipewiresink,
+in the PipeWire daemon that OpenPipeWireRemote connects to. With no session manager in that
+daemon, the stand-in links each stream that asks for a cast's node to it. There is no picker:
+a monitor cast is the whole display, a window cast the active window.
 
-Environment: DISPLAY, XDG_RUNTIME_DIR (PipeWire's socket), and TORVETRA_COLOR_SCHEME
-(0 no preference, 1 dark, 2 light; 0 when unset).
+Environment: DISPLAY and XDG_RUNTIME_DIR (PipeWire's socket).
 """
 import json
 import os
@@ -63,10 +62,6 @@ class Session(dbus.service.Object):
             self.cast.terminate()
             self.cast = None
         self.remove_from_connection()
-
-    @dbus.service.signal(SESSION, signature="a{sv}")
-    def Closed(self, details):
-        pass
 
 
 def run(*command):
@@ -170,7 +165,7 @@ class Portal(dbus.service.Object):
             position, size = window_geometry(xid)
             source.append(f"xid={xid}")
         # compositor writes each frame into a buffer of pipewiresink's own pool: the sink's copy of a
-        # buffer from ximagesrc's pool leaves it empty in the PipeWire release this was made on.
+        # buffer from ximagesrc's pool leaves it empty in Debian 12's PipeWire (0.3.65).
         s.cast = subprocess.Popen(["gst-launch-1.0", "-q", *source, "!", "video/x-raw,framerate=30/1", "!",
                                    "compositor", "background=black", "start-time-selection=first", "!",
                                    f"video/x-raw,format=BGRx,width={size[0]},height={size[1]}", "!", "pipewiresink", "mode=provide",
@@ -200,41 +195,25 @@ class Portal(dbus.service.Object):
 
     # Settings
 
-    def setting(self, namespace, key, level=1):
-        if namespace == "org.freedesktop.appearance" and key == "color-scheme":
-            return dbus.UInt32(int(os.environ.get("TORVETRA_COLOR_SCHEME", "0")), variant_level=level)
-        if namespace == "org.freedesktop.appearance" and key == "accent-color":
-            return dbus.Struct((0.21, 0.52, 0.89), signature="ddd", variant_level=level)
-        raise dbus.exceptions.DBusException("Requested setting not found",
-                                            name="org.freedesktop.portal.Error.NotFound")
-
     @dbus.service.method(SETTINGS, in_signature="ss", out_signature="v")
     def ReadOne(self, namespace, key):
-        return self.setting(namespace, key)
-
-    @dbus.service.method(SETTINGS, in_signature="ss", out_signature="v")
-    def Read(self, namespace, key):
-        return self.setting(namespace, key, level=2)
-
-    @dbus.service.signal(SETTINGS, signature="ssv")
-    def SettingChanged(self, namespace, key, value):
-        pass
+        if namespace == "org.freedesktop.appearance" and key == "color-scheme":
+            return dbus.UInt32(0, variant_level=1)
+        if namespace == "org.freedesktop.appearance" and key == "accent-color":
+            return dbus.Struct((0.21, 0.52, 0.89), signature="ddd", variant_level=1)
+        raise dbus.exceptions.DBusException("Requested setting not found",
+                                            name="org.freedesktop.portal.Error.NotFound")
 
     # Properties
 
     PROPERTIES = {
         SCREENCAST: {"AvailableSourceTypes": dbus.UInt32(MONITOR | WINDOW),
-                     "AvailableCursorModes": dbus.UInt32(1 | 2), "version": dbus.UInt32(4)},
-        SETTINGS: {"version": dbus.UInt32(2)},
+                     "AvailableCursorModes": dbus.UInt32(1 | 2)},
     }
 
     @dbus.service.method(dbus.PROPERTIES_IFACE, in_signature="ss", out_signature="v")
     def Get(self, interface, name):
         return self.PROPERTIES[interface][name]
-
-    @dbus.service.method(dbus.PROPERTIES_IFACE, in_signature="s", out_signature="a{sv}")
-    def GetAll(self, interface):
-        return self.PROPERTIES.get(interface, {})
 
 
 def main():

@@ -2,7 +2,7 @@
 """Stand-in for the update server, the install-count server and the review and idea pages.
 
 Answers on 127.0.0.1 (port 8787, or the first argument):
-  GET  /updates/<platform>/manifest.json  a manifest naming a newer build (99.0, or --version)
+  GET  /updates/<platform>/manifest.json  a manifest naming a newer build, 99.0,
                                           and its packages, one per packaging format
   GET  /updates/<platform>/<file>         the package itself: a few bytes, signed by no one
   POST /api/v1/installs                   the install count's daily beat: 204
@@ -16,10 +16,6 @@ from urllib.parse import urlsplit
 
 args = sys.argv[1:]
 VERSION = "99.0.0.1"
-if "--version" in args:
-    i = args.index("--version")
-    VERSION = args[i + 1]
-    del args[i:i + 2]
 PORT = int(args[0]) if args else 8787
 PACKAGE = b"TorveTra stand-in package\n"
 FORMATS = {"deb": "torvetra_{v}_amd64.deb", "rpm-fedora": "torvetra-{v}.x86_64.rpm",
@@ -60,10 +56,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
-        try:
-            sent = json.loads(body or b"{}")
-        except ValueError:
-            return self.answer(400, b'{"field":"body"}')
+        sent = json.loads(body or b"{}")
         path = urlsplit(self.path).path
         if path == "/api/v1/installs":
             return self.answer(204)

@@ -12,7 +12,7 @@ public static class LookLibrary
 {
     static List<Look>? s_saved;
 
-    static string FilePath => Path.Combine(AppInfo.SettingsFolder, "looks.json");
+    static string FilePath => Paths.Path("looks.json");
 
     /// <summary>Raised when the saved looks change.</summary>
     public static event Action? Changed;

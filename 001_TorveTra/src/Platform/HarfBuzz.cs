@@ -8,14 +8,6 @@ namespace TorveTra.Platform;
 /// </summary>
 public static class HarfBuzz
 {
-    public static void LoadOwnCopy()
-    {
-        try
-        {
-            NativeLibrary.TryLoad("libHarfBuzzSharp", typeof(HarfBuzzSharp.Blob).Assembly, null, out _);
-        }
-        catch (Exception e) when (e is IOException or BadImageFormatException)
-        {
-        }
-    }
+    public static void LoadOwnCopy() =>
+        NativeLibrary.TryLoad("libHarfBuzzSharp", typeof(HarfBuzzSharp.Blob).Assembly, null, out _);
 }
