@@ -188,18 +188,20 @@ internal static class Tools
         return 0;
     }
 
-    /// <summary>A free package path for the sample project in a folder.</summary>
-    internal static string SamplePath(string folder) =>
-        Path.Combine(folder, FileNaming.Unique(FileNaming.SafeName(Resources.Strings.Project_Sample), "torvetra",
+    /// <summary>Makes the sample project under a free name in a folder and returns its path.</summary>
+    internal static async Task<string> MakeSample(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, FileNaming.Unique(FileNaming.SafeName(Resources.Strings.Project_Sample), "torvetra",
             name => Directory.Exists(Path.Combine(folder, name)) || File.Exists(Path.Combine(folder, name))));
+        await SampleProject.CreateAsync(Path.GetFileNameWithoutExtension(path), path);
+        return path;
+    }
 
     /// <summary>Makes the sample project in FOLDER and prints its path.</summary>
     private static async Task<int> Sample(string folder)
     {
-        Directory.CreateDirectory(folder);
-        string path = SamplePath(folder);
-        await SampleProject.CreateAsync(Path.GetFileNameWithoutExtension(path), path);
-        Console.WriteLine(path);
+        Console.WriteLine(await MakeSample(folder));
         return 0;
     }
 }

@@ -112,10 +112,7 @@ public sealed class WelcomeWindow : Window
         s_making = true;
         try
         {
-            string folder = Preferences.Shared.ProjectsPath;
-            Directory.CreateDirectory(folder);
-            string path = Tools.SamplePath(folder);
-            await Task.Run(() => SampleProject.CreateAsync(Path.GetFileNameWithoutExtension(path), path));
+            string path = await Task.Run(() => Tools.MakeSample(Preferences.Shared.ProjectsPath));
             HomeWindow.Reload();
             // The welcome has done its part once the sample is open.
             s_window?.Close();

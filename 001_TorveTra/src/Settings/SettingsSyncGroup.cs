@@ -146,7 +146,7 @@ static class SettingsSyncGroup
             return;
         }
 
-        // A folder that does not already hold the engine's file gets UseFolder without a question.
+        // A folder that does not already hold the engine's file gets UseFolderSettings without a question.
         var choice = FolderAnswer.UseFolderSettings;
         if (engine.FolderHasFile(folder))
         {

@@ -32,10 +32,7 @@ public static class PauseFinder
     /// </summary>
     internal static List<Span> Quiet(IEnumerable<Span> busy, EditList edits, double duration)
     {
-        var quiet = edits.Segments(duration)
-            .Where(s => !s.IsRemoved && Math.Abs(s.Speed - 1) < 0.001)
-            .Select(s => new Span(s.Start, s.End))
-            .ToList();
+        var quiet = SpeechCleanup.NormalSegments(edits, duration);
         foreach (var block in busy)
         {
             var left = new List<Span>();

@@ -435,7 +435,7 @@ public static class SpeechCleanup
     }
 
     /// <summary>The spans that play, at their own pace, once.</summary>
-    private static List<Span> NormalSegments(EditList edits, double duration)
+    internal static List<Span> NormalSegments(EditList edits, double duration)
         => [.. edits.Segments(duration)
             .Where(s => !s.IsRemoved && Math.Abs(s.Speed - 1) < 0.001)
             .Select(s => new Span(s.Start, s.End))];

@@ -9,8 +9,8 @@ namespace TorveTra.Core;
 public static class UpdateSignature
 {
     /// <summary>
-    /// The public key (SubjectPublicKeyInfo) packages are signed with. This tree holds none, so no
-    /// package passes and an install ends in its failure message.
+    /// The public key (SubjectPublicKeyInfo) packages are signed with. It is empty, so no package
+    /// verifies and an install ends in its failure message.
     /// </summary>
     public static byte[] PublicKey { get; } = [];
 
