@@ -162,7 +162,7 @@ public sealed partial class EditorWindow : Window
         bar.Children.Add(_time);
         Grid.SetColumn(_actions, 3);
         bar.Children.Add(_actions);
-        StackPanel below = new() { Spacing = 8, Margin = new Thickness(12, 10), Children = { new Panel { Children = { bar, _note } }, _timeline } };
+        StackPanel below = new() { ZIndex = 1, Spacing = 8, Margin = new Thickness(12, 10), Children = { new Panel { Children = { bar, _note } }, _timeline } };
         DockPanel center = new();
         DockPanel.SetDock(below, Dock.Bottom);
         center.Children.Add(below);
