@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using BelsaRel.SettingsSync;
+using TorveTra.Foundation;
 using Xunit;
 
 namespace TorveTra.Tests;
@@ -77,5 +78,17 @@ public class SettingsSyncTests
         File.WriteAllText(computer.Engine.FileIn(shared), """{"App":"other","Format":1}""");
         computer.Engine.SyncNow();
         Assert.Equal(SyncStatusKind.Invalid, computer.Engine.Status.Kind);
+    }
+
+    [Fact]
+    public void EachCountdownTheRecordingPageOffersIsTakenFromTheFolder()
+    {
+        var preferences = Preferences.Load(Path.Combine(Folder(), "settings.json"));
+        var countdown = AppSettingsSync.Settings(preferences).Single(s => s.Key == "recording.countdown");
+        foreach (var seconds in new[] { 0, 3, 5, 10 })
+        {
+            countdown.Write(JsonValue.Create(seconds));
+            Assert.Equal(seconds, preferences.Countdown);
+        }
     }
 }

@@ -84,7 +84,7 @@ internal static class AppSettingsSync
     public static IReadOnlyList<SyncSetting> Settings(Preferences p)
     {
         // Each entry pairs a file key with a second name, a getter and a setter. Setters refuse a
-        // value by throwing ArgumentException, for example a countdown other than 0, 3 or 5.
+        // value by throwing ArgumentException, for example a countdown other than 0, 3, 5 or 10.
         var settings = new List<SyncSetting>
         {
             SyncSetting.Choice<Appearance>(
@@ -93,7 +93,7 @@ internal static class AppSettingsSync
 
             SyncSetting.Int(
                 "recording.countdown", "Countdown", () => p.Countdown,
-                v => p.Countdown = v is 0 or 3 or 5 ? v : throw new System.ArgumentException(null, nameof(v))),
+                v => p.Countdown = v is 0 or 3 or 5 or 10 ? v : throw new System.ArgumentException(null, nameof(v))),
             SyncSetting.Bool("recording.camera", "Camera", () => p.Camera, v => p.Camera = v),
             SyncSetting.Bool("recording.computer_audio", "SystemAudio", () => p.SystemAudio, v => p.SystemAudio = v),
             SyncSetting.Bool("recording.microphone", "Microphone", () => p.Microphone, v => p.Microphone = v),
