@@ -91,4 +91,24 @@ public class SettingsSyncTests
             Assert.Equal(seconds, preferences.Countdown);
         }
     }
+
+    [Fact]
+    public void AFileMovedOverTheFolderFileIsTakenWithinSeconds()
+    {
+        string root = Folder(), shared = Path.Combine(root, "shared");
+        Directory.CreateDirectory(shared);
+        var first = new Computer(root) { Countdown = 5 };
+        first.Engine.Answer(shared, FolderAnswer.UseFolderSettings);
+        var second = new Computer(root);
+        second.Engine.Answer(shared, FolderAnswer.UseFolderSettings);
+        using var engine = second.Engine;
+        engine.Start();
+        Thread.Sleep(3000);   // past the first timed sync; the next is minutes away
+
+        first.Countdown = 0;
+        first.Engine.SettingChanged();
+        first.Engine.SyncNow();   // written beside the file, then moved over it
+        Thread.Sleep(2000);
+        Assert.Equal(0, second.Countdown);
+    }
 }

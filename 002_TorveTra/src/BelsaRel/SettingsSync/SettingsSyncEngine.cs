@@ -259,6 +259,7 @@ public sealed class SettingsSyncEngine : IDisposable
         _watcher = new FileSystemWatcher(folder, Path.GetFileName(FileIn(folder)));
         _watcher.Changed += (_, _) => CheckSoon();
         _watcher.Created += (_, _) => CheckSoon();
+        _watcher.Renamed += (_, _) => CheckSoon();
         _watcher.EnableRaisingEvents = true;
     }
 
