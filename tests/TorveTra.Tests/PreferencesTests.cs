@@ -41,4 +41,23 @@ public class PreferencesTests
         Assert.False(string.IsNullOrEmpty(Strings.Project_Untitled));
         Assert.Equal(Strings.Project_Untitled, CoreText.Untitled);
     }
+
+    [Fact]
+    public void TheSettingsAndDataFoldersAreNamedBeforeTheyExist()
+    {
+        string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, data = Environment.GetEnvironmentVariable("XDG_DATA_HOME")!;
+        string home = Path.Combine(TestHome.Folder, Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        try
+        {
+            Assert.Equal(Path.Combine(home, ".config", AppInfo.Name), AppInfo.SettingsFolder);
+            Assert.Equal(Path.Combine(home, ".local", "share", AppInfo.Name), AppInfo.DataFolder);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        }
+    }
 }

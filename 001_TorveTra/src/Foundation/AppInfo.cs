@@ -42,11 +42,11 @@ namespace TorveTra.Foundation
 
 		// The preferences store. On Linux the framework maps ApplicationData to
 		// ~/.config, so this is that same place, named for the app.
-		public static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Name);
+		public static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), Name);
 
 		// Models and the app's private temporary data. These are not user media, so
 		// LocalApplicationData is the right root on every platform.
-		public static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Name);
+		public static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), Name);
 
 		public static string StagingFolder => Path.Combine(DataFolder, "Staging");
 
