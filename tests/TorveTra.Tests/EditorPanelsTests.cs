@@ -1,5 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using TorveTra.Core;
 using TorveTra.Editor;
+using TorveTra.Foundation;
 using TorveTra.Rendering;
 using SkiaSharp;
 using Xunit;
@@ -73,4 +76,22 @@ public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixtu
         Assert.Equal("So this works", Assert.Single(model.Style.Captions).Text);
         return Task.CompletedTask;
     });
+
+    [Fact]
+    public void TheInspectorsStylePickerRestylesTheText() => editor.Session.Dispatch(() =>
+    {
+        EditorWindow.Open(editor.Make("Restyle").Path);
+        var window = EditorWindow.Windows.Single(w => w.Model.Package.EndsWith("Restyle.torvetra"));
+        window.Model.AddText();
+        var inspector = window.GetLogicalDescendants().OfType<Inspector>().Single();
+        inspector.ShowPage("text");
+        var picker = inspector.GetLogicalDescendants().OfType<ComboBox>()
+            .Single(c => c.ItemsSource is IEnumerable<string> names && names.Contains(TextStyle.LowerThird.Title()));
+        picker.SelectedIndex = Array.IndexOf(Enum.GetValues<TextStyle>(), TextStyle.LowerThird);
+        var text = Assert.Single(window.Model.Style.Texts);
+        Assert.Equal((TextStyle.LowerThird, Horizontal.Leading, Vertical.Bottom), (text.Style, text.Horizontal, text.Vertical));
+        Assert.Contains('\n', text.Text);
+        window.Close();
+        return true;
+    }, CancellationToken.None).GetAwaiter().GetResult();
 }

@@ -208,7 +208,7 @@ public sealed class Inspector : DockPanel
             yield return Form.Section(Strings.Text_Header,
             [
                 _form.Picker(Strings.Text_Style, Enum.GetValues<TextStyle>(), t => t.Title(), () => SelectedText()?.Style ?? text.Style,
-                    style => _model.UpdateText((SelectedText() ?? text) with { Style = style })),
+                    style => _model.UpdateText((SelectedText() ?? text).Restyled(style))),
                 _form.Field(() => SelectedText()?.Text ?? "", value => _model.UpdateText((SelectedText() ?? text) with { Text = value }),
                     multiline: true),
                 Form.Button(Strings.Text_Delete, () => _model.RemoveText(text.Id)),
