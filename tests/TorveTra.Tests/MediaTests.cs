@@ -28,6 +28,17 @@ public class MediaTests : IDisposable
     }
 
     [Fact]
+    public async Task OneTrackDecodedTwiceAtOnceGivesBoth()
+    {
+        // Long enough that the second decode starts writing before the first has finished.
+        var sound = Path.Combine(_folder, "sound.wav");
+        await FFmpeg.RunAsync(["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=60", "-y", sound]);
+        var tracks = await Task.WhenAll(PcmTrack.DecodeAsync(sound, 0, 0), PcmTrack.DecodeAsync(sound, 0, 0));
+        Assert.All(tracks, t => Assert.Equal(60 * 48000, t.Length));
+        foreach (var track in tracks) track.Dispose();
+    }
+
+    [Fact]
     public void MixFollowsTheCut()
     {
         // Three seconds of microphone, loud in the middle second, which is cut; the system track stays level.

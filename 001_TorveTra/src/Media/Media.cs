@@ -247,7 +247,7 @@ public sealed class PcmTrack : IDisposable
         var cached = Path.Combine(folder, Hash(key) + ".f32");
         if (!File.Exists(cached))
         {
-            var partial = cached + ".partial";
+            var partial = $"{cached}.{Guid.NewGuid():N}.partial";
             var filters = new List<string>();
             if (offset > 0.0005) filters.Add("adelay=" + FFmpeg.N(offset * 1000) + ":all=1");
             if (offset < -0.0005) filters.Add("atrim=start=" + FFmpeg.N(-offset) + ",asetpts=PTS-STARTPTS");
