@@ -91,7 +91,7 @@ public sealed class WelcomeWindow : Window
         text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
         if (detail is not null)
             text.Children.Add(Palette.Themed(new TextBlock { Text = detail, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "Studio.SecondaryText"));
-        return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { badge, text } };
+        return new DockPanel { HorizontalSpacing = 12, Children = { badge, text } };
     }
 
     /// <summary>Says whether recording is ready, and what this desktop leaves out.</summary>
