@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using BelsaRel.SettingsSync;
+using TorveTra.Foundation;
 using Xunit;
 
 namespace TorveTra.Tests;
@@ -77,5 +78,37 @@ public class SettingsSyncTests
         File.WriteAllText(computer.Engine.FileIn(shared), """{"App":"other","Format":1}""");
         computer.Engine.SyncNow();
         Assert.Equal(SyncStatusKind.Invalid, computer.Engine.Status.Kind);
+    }
+
+    [Fact]
+    public void EachCountdownTheRecordingPageOffersIsTakenFromTheFolder()
+    {
+        var preferences = Preferences.Load(Path.Combine(Folder(), "settings.json"));
+        var countdown = AppSettingsSync.Settings(preferences).Single(s => s.Key == "recording.countdown");
+        foreach (var seconds in new[] { 0, 3, 5, 10 })
+        {
+            countdown.Write(JsonValue.Create(seconds));
+            Assert.Equal(seconds, preferences.Countdown);
+        }
+    }
+
+    [Fact]
+    public void AFileMovedOverTheFolderFileIsTakenWithinSeconds()
+    {
+        string root = Folder(), shared = Path.Combine(root, "shared");
+        Directory.CreateDirectory(shared);
+        var first = new Computer(root) { Countdown = 5 };
+        first.Engine.Answer(shared, FolderAnswer.UseFolderSettings);
+        var second = new Computer(root);
+        second.Engine.Answer(shared, FolderAnswer.UseFolderSettings);
+        using var engine = second.Engine;
+        engine.Start();
+        Thread.Sleep(3000);   // past the first timed sync; the next is minutes away
+
+        first.Countdown = 0;
+        first.Engine.SettingChanged();
+        first.Engine.SyncNow();   // written beside the file, then moved over it
+        Thread.Sleep(2000);
+        Assert.Equal(0, second.Countdown);
     }
 }
