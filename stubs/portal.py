@@ -165,10 +165,12 @@ class Portal(dbus.service.Object):
             position, size = window_geometry(xid)
             source.append(f"xid={xid}")
         # compositor writes each frame into a buffer of pipewiresink's own pool: the sink's copy of a
-        # buffer from ximagesrc's pool leaves it empty in Debian 12's PipeWire (0.3.65).
+        # buffer from ximagesrc's pool leaves it empty in Debian 12's PipeWire (0.3.65). qos=true lets
+        # compositor skip the frames it fell behind on while no reader was linked: sent in one burst,
+        # they take all of the sink's buffers, and the sink, which drives the graph, gets none back.
         s.cast = subprocess.Popen(["gst-launch-1.0", "-q", *source, "!", "video/x-raw,framerate=30/1", "!",
                                    "compositor", "background=black", "start-time-selection=first", "!",
-                                   f"video/x-raw,format=BGRx,width={size[0]},height={size[1]}", "!", "pipewiresink", "mode=provide",
+                                   f"video/x-raw,format=BGRx,width={size[0]},height={size[1]}", "!", "pipewiresink", "mode=provide", "qos=true",
                                    f"stream-properties=props,node.name={name},media.class=Video/Source"])
         try:
             s.node = node_id(name)

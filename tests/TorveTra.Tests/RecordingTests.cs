@@ -67,24 +67,31 @@ public class RecordingTests(DesktopSession session)
     }
 
     [Fact]
-    public async Task ARecordingThroughThePortalLeavesItsPauseOut()
+    public async Task ARecordingThroughThePortalFollowsTheScreenAndLeavesItsPauseOut()
     {
         await Bus.ConnectAsync();
+        session.Run("xdotool", "mousemove", "200", "200");
         var cast = await ScreenCast.OpenAsync(ScreenCast.Source.Monitor, true);
+        // As long as a countdown runs between the cast's start and the recording's.
+        await Task.Delay(3000);
         var pointer = await PointerTracker.StartAsync(false, false);
         var recorder = await Recorder.StartAsync(new RecordingOptions(ScreenCast.Source.Monitor, false, false, FrameRate: 30), cast, pointer);
         await Task.Delay(1500);
         recorder.Pause();
         await Task.Delay(1500);
         recorder.Resume();
+        session.Run("xdotool", "mousemove", "900", "500");
         await Task.Delay(1500);
         var package = await recorder.StopAsync("Recording test");
         try
         {
-            var (width, height, duration) = Probe(Path.Combine(package, "recording.mkv"));
+            var file = Path.Combine(package, "recording.mkv");
+            var (width, height, duration) = Probe(file);
             Assert.Equal((1280, 720), (width, height));
             Assert.InRange(duration, 2.4, 3.8);
             Assert.NotNull(ProjectStore.Load(package));
+            // The cursor, drawn into the cast, moved between the two frames.
+            Assert.True(Frame(file, 0.5).Zip(Frame(file, duration - 0.3)).Count(p => Math.Abs(p.First - p.Second) > 64) > 20);
         }
         finally { Directory.Delete(package, true); }
     }
@@ -105,6 +112,17 @@ public class RecordingTests(DesktopSession session)
     [DllImport("libgstreamer-1.0.so.0")] static extern IntPtr gst_registry_lookup_feature(IntPtr registry, string name);
     [DllImport("libgstreamer-1.0.so.0")] static extern void gst_registry_remove_feature(IntPtr registry, IntPtr feature);
     [DllImport("libgstreamer-1.0.so.0")] static extern bool gst_registry_add_feature(IntPtr registry, IntPtr feature);
+
+    static byte[] Frame(string file, double seconds)
+    {
+        var start = new ProcessStartInfo("ffmpeg", ["-v", "error", "-ss", seconds.ToString(CultureInfo.InvariantCulture), "-i", file,
+            "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "gray", "-"]) { RedirectStandardOutput = true };
+        using var process = Process.Start(start)!;
+        using var frame = new MemoryStream();
+        process.StandardOutput.BaseStream.CopyTo(frame);
+        process.WaitForExit();
+        return frame.ToArray();
+    }
 
     internal static (int Width, int Height, double Duration) Probe(string file)
     {
