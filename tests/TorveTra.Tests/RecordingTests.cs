@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using TorveTra.Foundation;
 using TorveTra.Platform;
 using TorveTra.Projects;
 using TorveTra.Recording;
@@ -94,6 +96,23 @@ public class RecordingTests(DesktopSession session)
             Assert.True(Frame(file, 0.5).Zip(Frame(file, duration - 0.3)).Count(p => Math.Abs(p.First - p.Second) > 64) > 20);
         }
         finally { Directory.Delete(package, true); }
+    }
+
+    [Fact]
+    public async Task ARecordingEndedAtQuitLandsInTheProjectsFolder()
+    {
+        await Bus.ConnectAsync();
+        var folder = Directory.CreateTempSubdirectory("projects").FullName;
+        Preferences.Shared.ProjectsFolder = folder;
+        var cast = await ScreenCast.OpenAsync(ScreenCast.Source.Monitor, true);
+        var recorder = await Recorder.StartAsync(new RecordingOptions(ScreenCast.Source.Monitor, false, false, FrameRate: 30),
+            cast, await PointerTracker.StartAsync(false, false));
+        await Task.Delay(1000);
+        var controller = new RecordingController();
+        typeof(RecordingController).GetField("_recorder", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, recorder);
+        controller.Abandon();
+        try { Assert.NotNull(ProjectStore.Load(Assert.Single(Directory.GetDirectories(folder, "*.torvetra")))); }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]

@@ -181,9 +181,7 @@ public sealed class RecordingController
 
 		try
 		{
-			var name = Core.Project.DefaultName(DateTime.Now);
-			// Straight into the library: the user will lose track of it otherwise.
-			var path = Projects.ProjectStore.Place(await recorder.StopAsync(name), name, "torvetra", Preferences.Shared.ProjectsPath);
+			var path = await SaveAsync(recorder);
 			SetState(Phase.Idle);
 			ShowWindows();
 			Home.HomeWindow.Reload();
@@ -210,6 +208,14 @@ public sealed class RecordingController
 		}
 	}
 
+	/// <summary>Ends the recording and places its project in the projects folder.</summary>
+	private static async Task<string> SaveAsync(Recorder recorder)
+	{
+		var name = Core.Project.DefaultName(DateTime.Now);
+		// Straight into the library: the user will lose track of it otherwise.
+		return Projects.ProjectStore.Place(await recorder.StopAsync(name), name, "torvetra", Preferences.Shared.ProjectsPath);
+	}
+
 	private async void OnEnded(string? reason)
 	{
 		if (State != Phase.Recording) return;
@@ -219,7 +225,7 @@ public sealed class RecordingController
 			Strings.Recording_Title, MessageBoxButton.OK, MessageBoxImage.Information);
 	}
 
-	/// <summary>Stops a recording in progress.</summary>
+	/// <summary>Stops a recording in progress and places its project as Stop does.</summary>
 	public void Abandon()
 	{
 		_countdown?.Cancel();
@@ -229,7 +235,7 @@ public sealed class RecordingController
 			_recorder = null;
 			// Off the UI thread: the recorder's continuations would otherwise wait for the thread
 			// this blocks.
-			try { Task.Run(() => recorder.StopAsync(Core.Project.DefaultName(DateTime.Now))).GetAwaiter().GetResult(); }
+			try { Task.Run(() => SaveAsync(recorder)).GetAwaiter().GetResult(); }
 			catch (Exception error) when (error is not OutOfMemoryException)
 			{ Log.Write(error, "stopping at quit"); }
 		}
