@@ -7,10 +7,10 @@ namespace TorveTra.Tests;
 
 public class RenderingTests
 {
-    private static SKBitmap Render(ProjectStyle style, SKImage source, double at)
+    private static SKBitmap Render(ProjectStyle style, SKImage source, double at, PointerLog? log = null)
     {
         var project = new Project { Name = "t", Duration = 4, PixelWidth = 320, PixelHeight = 180 };
-        var plan = RenderPlan.Make(project, new PointerLog(), style, frameRate: 30);
+        var plan = RenderPlan.Make(project, log ?? new PointerLog(), style, frameRate: 30);
         var bitmap = new SKBitmap(320, 180);
         using var canvas = new SKCanvas(bitmap);
         Compositor.Frame(canvas, at, source, plan, new SKSize(320, 180));
@@ -55,5 +55,27 @@ public class RenderingTests
         zoomed.Zooms = [new ZoomEdit { Start = 0.5, End = 3.5, Depth = 2, Focus = new FocusPoint(0.5, 0.5) }];
         using var withZoom = Render(zoomed, source, 2);
         Assert.True(Difference(plain, withZoom, new SKRectI(0, 0, 320, 180)) > 20);
+    }
+
+    [Fact]
+    public void AZoomOnAClickNearTheTopShowsTheClickedSpot()
+    {
+        // A red spot where the click lands, at the top right, on grey.
+        using var marked = new SKBitmap(320, 180);
+        marked.Erase(SKColors.Gray);
+        marked.Erase(SKColors.Red, new SKRectI(248, 19, 264, 35));
+        using var source = SKImage.FromBitmap(marked);
+
+        var style = new ProjectStyle { AutoZoom = true, ShowCursor = false, MotionBlur = 0, Padding = 0 };
+        using var frame = Render(style, source, 2, new PointerLog { Clicks = [new Click(1, 0.8, 0.15)] });
+        var red = new List<SKPointI>();
+        for (var y = 0; y < 180; y++)
+            for (var x = 0; x < 320; x++)
+                if (frame.GetPixel(x, y) is { Red: > 200, Green: < 60 })
+                    red.Add(new SKPointI(x, y));
+        // Zoomed 1.8 times, the spot is larger than in the source and still at the top right.
+        Assert.True(red.Count > 16 * 16 * 2, $"{red.Count} red pixels");
+        Assert.InRange(red.Average(p => p.Y), 0, 90);
+        Assert.InRange(red.Average(p => p.X), 160, 320);
     }
 }

@@ -24,9 +24,10 @@ public sealed record CanvasLayout
         ScreenRect = new RectD((canvas.Width - width) / 2, (canvas.Height - height) / 2, width, height);
     }
 
+    /// <summary>Where a focus, measured down from the top of the screen as clicks are, lies on the canvas, whose y runs up.</summary>
     public PointD Point(FocusPoint focus) => new(
         ScreenRect.MinX + focus.X * ScreenRect.Width,
-        ScreenRect.MinY + focus.Y * ScreenRect.Height);
+        ScreenRect.MaxY - focus.Y * ScreenRect.Height);
 
     public PointD OutputPoint(FocusPoint point, CameraState camera)
     {
