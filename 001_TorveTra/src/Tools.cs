@@ -157,8 +157,12 @@ internal static class Tools
         var info = new SKImageInfo(Math.Max(2, master.Width & ~1), Math.Max(2, master.Height & ~1), SKColorType.Bgra8888, SKAlphaType.Premul);
         using var source = SKImage.FromPixelCopy(info, pixels);
         var size = style.ResolvedOutput.Size();
+        // The camera and a cut's held frame, as the export reads them.
+        using var feed = Exporter.CameraFeed.Of(plan, (int)size.Width, (int)size.Height);
+        using var camera = feed?.At(plan, time, plan.Edits.SourceTime(time));
+        using var held = Exporter.Held(master, plan.TransitionAt(time), info.Width, info.Height);
         using var surface = SKSurface.Create(new SKImageInfo((int)size.Width, (int)size.Height));
-        Compositor.Frame(surface.Canvas, time, source, plan, new SKSize((float)size.Width, (float)size.Height));
+        Compositor.Frame(surface.Canvas, time, source, plan, new SKSize((float)size.Width, (float)size.Height), camera, held);
         using var png = surface.Snapshot().Encode(SKEncodedImageFormat.Png, 100);
         await File.WriteAllBytesAsync(target, png.ToArray());
         Console.WriteLine(target);

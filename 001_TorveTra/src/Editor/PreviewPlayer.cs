@@ -5,8 +5,8 @@
  * timer on the UI thread reads the clock sixty times a second, raises TimeChanged and stops at the
  * end. Pictures are made on a thread of their own: it maps the output time to the recording, reads
  * the master through one ffmpeg decoder (skipping ahead while the time runs forward, restarting it
- * on a jump), draws the frame through the Compositor at preview size and posts the result to the
- * UI thread.
+ * on a jump), draws the frame through the Compositor at preview size, with the camera clip and a
+ * cut's held frame read as the export reads them, and posts the result to the UI thread.
  */
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -39,6 +39,9 @@ public sealed class PreviewPlayer : IDisposable
     private MasterInfo? _master;
     private VideoDecoder? _decoder;
     private byte[]? _pixels;
+    private Exporter.CameraFeed? _camera;
+    // The held frame of the transition last drawn, if it was a cut's.
+    private (TransitionWindow? Window, SKImage? Image)? _held;
     private double _time;
     private readonly System.Diagnostics.Stopwatch _clock = new();
 
@@ -117,7 +120,12 @@ public sealed class PreviewPlayer : IDisposable
         _audio.Dispose();
         _wake.Set();
         _drawer.Join(1000);
-        lock (_decoding) _decoder?.Dispose();
+        lock (_decoding)
+        {
+            _decoder?.Dispose();
+            _camera?.Dispose();
+            _held?.Image?.Dispose();
+        }
         lock (_lock)
         {
             foreach (var track in _tracks) track.Dispose();
@@ -206,14 +214,17 @@ public sealed class PreviewPlayer : IDisposable
             {
                 var plan = _model.Plan;
                 double output = OutputTime;
-                using var source = Source(master, plan.Edits.SourceTime(output));
+                double time = plan.Edits.SourceTime(output);
+                using var source = Source(master, time);
+                using var camera = Camera(plan, output, time);
                 var size = _model.OutputSize;
                 double scale = Math.Min(1, Side / Math.Max(Math.Max(size.Width, size.Height), 1));
                 var info = new SKImageInfo(Math.Max(1, (int)(size.Width * scale)), Math.Max(1, (int)(size.Height * scale)),
                     SKColorType.Bgra8888, SKAlphaType.Premul);
                 using var surface = SKSurface.Create(info);
                 surface.Canvas.Clear(SKColors.Black);
-                Compositor.Frame(surface.Canvas, output, source, plan, new SKSize(info.Width, info.Height));
+                Compositor.Frame(surface.Canvas, output, source, plan, new SKSize(info.Width, info.Height), camera,
+                    source is null ? null : Held(master, plan, output, source.Width, source.Height));
                 using var image = surface.Snapshot();
                 var bitmap = Bitmaps.From(image);
                 Dispatcher.UIThread.Post(() =>
@@ -252,6 +263,33 @@ public sealed class PreviewPlayer : IDisposable
             } while (decoder.NextTime <= time + step / 2);
             var info = new SKImageInfo(decoder.Width, decoder.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
             return SKImage.FromPixelCopy(info, _pixels);
+        }
+    }
+
+    /// <summary>The camera's picture at a moment, from the project's camera clip as the export reads it.</summary>
+    private SKImage? Camera(RenderPlan plan, double output, double time)
+    {
+        lock (_decoding)
+        {
+            if (_disposed) return null;
+            _camera ??= Exporter.CameraFeed.Of(plan, Side, Side);
+            return _camera?.At(plan, output, time);
+        }
+    }
+
+    /// <summary>The held frame of the cut transition at a moment, read once for each transition.</summary>
+    private SKImage? Held(MasterInfo master, RenderPlan plan, double output, int width, int height)
+    {
+        var window = plan.TransitionAt(output);
+        lock (_decoding)
+        {
+            if (_disposed) return null;
+            if (_held is not { } held || held.Window != window)
+            {
+                _held?.Image?.Dispose();
+                _held = held = (window, Exporter.Held(master, window, width, height));
+            }
+            return held.Image;
         }
     }
 }

@@ -355,10 +355,7 @@ public sealed class Exporter
         var sourceInfo = new SKImageInfo(renderedWidth, renderedHeight,
             SKColorType.Bgra8888, SKAlphaType.Premul);
         VideoDecoder? decoder = null;
-        string? cameraPath = plan.CameraVideo;
-        CameraFeed? camera = cameraPath is not null && File.Exists(cameraPath)
-            ? new CameraFeed(cameraPath, plan, width, height)
-            : null;
+        CameraFeed? camera = CameraFeed.Of(plan, width, height);
         double step = 1.0 / master.FrameRate;
         // pixels holds the accepted frame at frameTime. spare receives the next decoded frame, at
         // horizonTime, and pending is true while that frame has been read but not yet accepted.
@@ -430,13 +427,7 @@ public sealed class Exporter
                     current = SKImage.FromPixelCopy(sourceInfo, pixels);
                 }
 
-                // The camera frame is only drawn where the camera is visibly present.
-                if (camera is not null && plan.CameraPresence(output) > 0.004)
-                {
-                    // The camera is looked up by the screen's source time, and CameraFeed adds its
-                    // own lead.
-                    camera_frame = camera.At(sourceTime);
-                }
+                camera_frame = camera?.At(plan, output, sourceTime);
                 }
 
                 TransitionWindow? transition = plan.TransitionAt(output);
@@ -481,9 +472,17 @@ public sealed class Exporter
         }
     }
 
+    /// <summary>The held frame of a cut's transition, read from the master at the moment it holds, or
+    /// null for no window or another kind.</summary>
+    internal static SKImage? Held(MasterInfo master, TransitionWindow? window, int width, int height) =>
+        window?.Kind == TransitionWindow.WindowKind.Cut
+        && VideoDecoder.Grab(master, window.FrozenAt, width, height) is { } pixels
+            ? SKImage.FromPixelCopy(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul), pixels)
+            : null;
+
     /// <summary>Decodes the camera clip beside the screen video. It reopens its decoder only when a
     /// requested time jumps backwards or far ahead.</summary>
-    private sealed class CameraFeed : IDisposable
+    internal sealed class CameraFeed : IDisposable
     {
         private readonly MasterInfo _info;
         /// <summary>
@@ -514,6 +513,15 @@ public sealed class Exporter
             _height = Math.Max(2, (int)(_info.Height * fit) & ~1);
             _pixels = new byte[_width * _height * 4];
         }
+
+        /// <summary>A feed of the plan's camera clip, or null when it has none.</summary>
+        public static CameraFeed? Of(RenderPlan plan, int outputWidth, int outputHeight) =>
+            plan.CameraVideo is { } path && File.Exists(path) ? new CameraFeed(path, plan, outputWidth, outputHeight) : null;
+
+        /// <summary>The frame at an output time, only where the camera is visibly present. It is looked
+        /// up by the screen's source time, to which the feed adds its own lead.</summary>
+        public SKImage? At(RenderPlan plan, double output, double sourceTime) =>
+            plan.CameraPresence(output) > 0.004 ? At(sourceTime) : null;
 
         /// <summary>The frame for a screen time, shifted by the clip's lead, or null outside the clip or
         /// before any frame has been read.</summary>
