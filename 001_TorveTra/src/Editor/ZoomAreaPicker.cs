@@ -22,8 +22,8 @@ public sealed class ZoomAreaPicker : Control
     private Size? _hold;
 
     /// <summary>The moment the still was taken, so it is remade only when the
-    /// zoom has been moved past.</summary>
-    private double _moment = double.NaN;
+    /// zoom has been moved past; none yet is infinitely far from any.</summary>
+    private double _moment = double.NegativeInfinity;
 
     public ZoomAreaPicker(EditorModel model, Guid zoom)
     {
