@@ -20,6 +20,12 @@ public static class Localization
         CoreText.YouTubeFewChapters = Strings.Chapter_YouTubeFew;
         CoreText.YouTubeShortChapters = Strings.Chapter_YouTubeShort;
         CoreText.RecordingName = Strings.Project_RecordingName;
+        VideoFormats.Titles = format => format switch
+        {
+            VideoFormat.Landscape => Strings.Export_Landscape169,
+            VideoFormat.Vertical => Strings.Export_Vertical916,
+            _ => Strings.Export_Square11,
+        };
         Look.LocalizedName = name => name switch
         {
             "Studio" => Strings.Look_Studio,
