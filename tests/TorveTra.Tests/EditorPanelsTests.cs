@@ -1,3 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Themes.Fluent;
+using Avalonia.VisualTree;
 using TorveTra.Core;
 using TorveTra.Editor;
 using TorveTra.Rendering;
@@ -52,6 +58,34 @@ public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixtu
         Assert.True(Changed(withCallout, withText) > 200);
         return Task.CompletedTask;
     });
+
+    [Fact]
+    public void DraggingInTheSelectedZoomsAreaPickerMovesWhatTheZoomShows() => editor.Session.Dispatch(async () =>
+    {
+        if (!Application.Current!.Styles.OfType<FluentTheme>().Any()) Application.Current.Styles.Add(new FluentTheme());
+        var file = editor.Make("Area");
+        EditorWindow.Open(file.Path);
+        var window = EditorWindow.Windows.Single(w => w.Model.Package == file.Path);
+        var model = window.Model;
+        model.Seek(1);
+        model.AddZoom();
+        window.GetVisualDescendants().OfType<Inspector>().Single().ShowPage("edit");
+        await WindowTests.Settle();
+        var picker = window.GetVisualDescendants().OfType<ZoomAreaPicker>().Single();
+        picker.BringIntoView();
+        await WindowTests.Settle();
+
+        var before = Assert.Single(model.Plan.Camera.Segments).Focus;
+        var from = picker.TranslatePoint(new Point(picker.Bounds.Width / 2, picker.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Point(40, 0));
+        window.MouseUp(from + new Point(40, 0), MouseButton.Left);
+
+        Assert.True(model.SelectedZoom!.Focus!.Value.X > before.X + 0.1);
+        Assert.True(Assert.Single(model.Plan.Camera.Segments).Focus.X > before.X + 0.1);
+        window.Close();
+        return true;
+    }, CancellationToken.None).GetAwaiter().GetResult();
 
     [Fact]
     public void CaptionsMadeFromATranscriptExportAsSubRip() => editor.Edit("Captions", model =>

@@ -81,7 +81,8 @@ public sealed class Inspector : DockPanel
         {
             "look" => string.Join("|", style.Wallpaper, style.Logo?.File),
             "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id, _window.IsExporting, string.Join(",", _window.ExportedPaths),
-                string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
+                string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b))),
+                _model.SelectedZoom?.Id, _model.HasCamera, style.CameraMoments.Count == 0, string.Join(",", style.Callouts.Select(c => c.Id + ":" + c.Kind + ":" + c.Start))),
             "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, _model.CaptionError, SelectedText()?.Id, style.Texts.Count,
                 string.Join(",", style.Chapters.Select(c => c.Id)), string.Join(",", _model.OutputChapters.Select(c => c.Time))),
             _ => string.Join("|", style.Music?.File),
@@ -160,19 +161,77 @@ public sealed class Inspector : DockPanel
         rows.Add(Form.Button(Strings.Hide_Add, () => _window.EditBlur(_model.NewBlur(), true), "\uF10A"));
         yield return Form.Section(Strings.Hide_Header, rows);
 
-        yield return Form.Section(Strings.Pauses_Title, [_pauses.MakeButton()]);
+        var speedUp = Form.Button(Strings.Cuts_SpeedUpWaiting, _model.SpeedUpWaiting, help: Strings.Cuts_SpeedUpWaitingHelp);
+        var tighten = Form.Button(Strings.Cuts_TightenPauses, _model.TightenPauses, help: Strings.Cuts_TightenPausesHelp);
+        _form.OnRefresh(() => speedUp.IsEnabled = tighten.IsEnabled = !_model.IsListening);
+        yield return Form.Section(Strings.Cuts_Header,
+        [
+            _form.Picker(Strings.Cuts_AtCuts, Enum.GetValues<CutTransition>(), t => t.Title(), () => _model.Style.Transition,
+                transition => _model.Change(s => s.Transition = transition)),
+            _form.Toggle(Strings.Cuts_ShowSpeed, () => _model.Style.ShowSpeed, show => _model.Change(s => s.ShowSpeed = show)),
+            speedUp,
+            tighten,
+            _pauses.MakeButton(),
+        ], Strings.Cuts_Footer);
 
         if (_model.IsFramed) yield return new FrameKeySection(_model);
 
-        yield return Form.Section(Strings.Zoom_Header, [Form.Button(Strings.Zoom_ResetToAutomatic, _model.ResetZooms, help: Strings.Zoom_ResetHelp)]);
+        yield return Form.Section(Strings.Zoom_Header,
+        [
+            _form.Toggle(Strings.Zoom_OnClicks, () => _model.Style.AutoZoom, on => _model.Change(s => s.AutoZoom = on),
+                enabled: () => !_model.ZoomsEdited),
+            _form.Slider(Strings.Zoom_Depth, () => _model.Style.ZoomDepth, depth => _model.Change(s => s.ZoomDepth = depth), 1.2, 3.0, "%.1fx"),
+            _form.Picker(Strings.Zoom_Effect, Enum.GetValues<ZoomEffect>(), e => e.Title(), () => _model.Style.ZoomEffect,
+                effect => _model.Change(s => s.ZoomEffect = effect)),
+            _form.Slider(Strings.Zoom_Strength, () => _model.Style.EffectStrength, strength => _model.Change(s => s.EffectStrength = strength),
+                0, 1, "%.0f%%", 100),
+            _form.Slider(Strings.Zoom_MotionBlur, () => _model.Style.MotionBlur, blur => _model.Change(s => s.MotionBlur = blur), 0, 1, "%.0f%%", 100),
+            _form.SpeedSlider(Strings.Zoom_Speed, Strings.Zoom_Slow, Strings.Zoom_Fast, () => _model.Style.ZoomSpeed,
+                speed => _model.Change(s => s.ZoomSpeed = speed)),
+            Form.Button(Strings.Zoom_ResetToAutomatic, _model.ResetZooms, help: Strings.Zoom_ResetHelp),
+        ], _model.SelectedZoom is null ? Strings.Zoom_Footer : null);
 
-        if (Moment() is { } moment)
-            yield return Form.Section(Strings.Moments_Header,
+        if (_model.SelectedZoom is { } zoom)
+            yield return Form.Section(Strings.Zoom_Selected,
             [
-                _form.Picker(null, Enum.GetValues<CameraLayout>(), l => l.Title(), () => Moment()?.Layout ?? moment.Layout,
-                    layout => _model.UpdateCameraMoment((Moment() ?? moment) with { Layout = layout })),
-                Form.Button(Strings.Common_Remove, () => _model.RemoveCameraMoment(moment.Id)),
+                _form.Picker(Strings.Zoom_Depth, [false, true], own => own ? Strings.Zoom_YourOwn : Strings.Zoom_Automatic,
+                    () => _model.SelectedZoom?.Depth is not null, own => ChangeZoom(z => z with { Depth = own ? _model.Style.ZoomDepth : null })),
+                _form.Slider("", () => _model.SelectedZoom?.Depth ?? _model.Style.ZoomDepth, depth => ChangeZoom(z => z with { Depth = depth }),
+                    1.2, 3.0, "%.1fx", enabled: () => _model.SelectedZoom?.Depth is not null),
+                _form.Segmented([false, true], fixedArea => fixedArea ? Strings.Zoom_AreaFixed : Strings.Zoom_AreaAutomatic,
+                    () => _model.SelectedZoom?.Focus is not null, fixedArea => ChangeZoom(z => z with { Focus = fixedArea ? _model.ZoomFocus(z) : null })),
+                new ZoomAreaPicker(_model, zoom.Id),
+                Form.Button(Strings.Zoom_Delete, () => _model.DeleteZoom(zoom.Id), "\uF34D"),
             ]);
+
+        var callouts = new List<Control?>();
+        if (_model.Style.Callouts.Count == 0) callouts.Add(Form.Caption(Strings.Callout_Empty));
+        foreach (var callout in _model.Style.Callouts)
+        {
+            callouts.Add(Form.Link(callout.Kind.Title() + " · " + Localization.TimeText(callout.Start),
+                () => _window.EditCallout(FoundCallout(callout.Id) ?? callout, false)));
+            if (callout.Kind != CalloutKind.Highlight)
+                callouts.Add(_form.Picker(Strings.Animation_Entrance, Enum.GetValues<Entrance>(), e => e.Title(),
+                    () => FoundCallout(callout.Id)?.Entrance ?? callout.Entrance,
+                    entrance => _model.SaveCallout((FoundCallout(callout.Id) ?? callout) with { Entrance = entrance })));
+        }
+        callouts.Add(Form.MenuButton(Icons.Label("\uF10A", Strings.Callout_Add), Enum.GetValues<CalloutKind>().Select(kind => (kind.Title(),
+            (Action?)(() => _window.EditCallout(Callout.New(kind, _model.CurrentTime, _model.Project.Duration, _model.NextCalloutNumber), true)), true)),
+            Strings.Common_AddAtPlayhead));
+        yield return Form.Section(Strings.Callout_Header, callouts);
+
+        var moments = new List<Control?>();
+        if (_model.Style.CameraMoments.Count == 0) moments.Add(Form.Caption(Strings.Moments_Empty));
+        if (Moment() is { } moment)
+        {
+            moments.Add(_form.Picker(null, Enum.GetValues<CameraLayout>(), l => l.Title(), () => Moment()?.Layout ?? moment.Layout,
+                layout => _model.UpdateCameraMoment((Moment() ?? moment) with { Layout = layout })));
+            moments.Add(Form.Button(Strings.Common_Remove, () => _model.RemoveCameraMoment(moment.Id)));
+        }
+        if (_model.HasCamera)
+            moments.Add(Form.MenuButton(Icons.Label("\uF10A", Strings.Moments_Add), Enum.GetValues<CameraLayout>().Select(layout => (layout.Title(),
+                (Action?)(() => _model.AddCameraMoment(layout)), true)), Strings.Common_AddAtPlayhead));
+        if (_model.HasCamera || Moment() is not null) yield return Form.Section(Strings.Moments_Header, moments);
 
         var folder = Form.Caption("");
         _form.OnRefresh(() => folder.Text = Preferences.Shared.ExportPath);
@@ -180,16 +239,37 @@ public sealed class Inspector : DockPanel
         [
             _form.Picker(Strings.Export_For, Enum.GetValues<ExportDestination>(), d => d.Title(),
                 () => _model.Style.Destination, _model.ChooseDestination),
+            _form.Picker(Strings.Export_Size, Enum.GetValues<OutputPreset>(), p => p.Title(), () => _model.Style.ResolvedOutput,
+                output => _model.Change(s => s.Output = output), () => _model.Style.Destination.Output() is null),
+            _form.Picker(Strings.Export_Format, Enum.GetValues<VideoCodec>(), c => c.Title(), () => _model.Style.ResolvedCodec,
+                codec => _model.Change(s => s.Codec = codec), () => _model.Style.Destination.Codec() is null),
+            _form.Picker(Strings.Export_FrameRate, _model.ExportFrameRateChoices, TorveTra.Settings.SettingsParts.Fps, () => _model.ExportFrameRate,
+                rate => _model.Change(s => s.FrameRate = rate), () => _model.Style.Destination.FrameRate() is null),
             new VersionPicker(_model, () => _window.IsExporting),
             Form.Row(Strings.Export_SavesTo, folder),
-            Form.Button(Strings.Export_ChangeFolder, _window.ChooseExportFolder),
+            Form.Row(Form.Button(Strings.Export_ChangeFolder, _window.ChooseExportFolder),
+                Form.Button(Strings.Export_ShowFolder, () => FileManager.OpenFolder(Preferences.Shared.ExportPath))),
+            Form.Button(Strings.Export_To, _window.ExportToFolder, accent: true),
             Form.Button(Strings.Export_Gif, _window.ExportGif),
+            _window.IsExporting && _window.ExportingVersions > 1 ? Form.Caption(Strings.Export_ExportingVersions) : null,
             _window.IsExporting ? Form.Row(Detached(_window.ExportBar), Detached(_window.ExportPercent)) : null,
             _window.IsExporting ? Form.Button(Strings.Dialog_Cancel, _window.CancelExport) : null,
-            .. _window.IsExporting ? [] : _window.ExportedPaths.Select(file =>
-                Form.Row(Form.Label(FileName(file)), Form.Button(Strings.Export_ShowInFolder, () => FileManager.ShowItem(file)))),
+            .. _window.IsExporting ? [] : _window.ExportedPaths.SelectMany(file => new Control[]
+            {
+                Form.Row(Form.Label(FileName(file)), Form.Row(Form.Button(Strings.Export_Open, () => FileManager.Open(file)),
+                    Form.Button(Strings.Export_ShowInFolder, () => FileManager.ShowItem(file)))),
+                Form.Row(Strings.Export_FileIs, Form.Caption(Localization.Bytes(new System.IO.FileInfo(file).Length))),
+            }),
+            Form.Link(Strings.Export_MoreHelp, TorveTra.Settings.HelpWindow.ShowSingle),
         ]);
     }
+
+    private void ChangeZoom(Func<ZoomEdit, ZoomEdit> change)
+    {
+        if (_model.SelectedZoom is { } zoom) _model.UpdateZoom(change(zoom));
+    }
+
+    private Callout? FoundCallout(Guid id) => _model.Style.Callouts.FirstOrDefault(c => c.Id == id);
 
     private IEnumerable<Control> TextPage()
     {
