@@ -1,6 +1,4 @@
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
@@ -60,7 +58,7 @@ public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixtu
     });
 
     [Fact]
-    public void DraggingInTheSelectedZoomsAreaPickerMovesWhatTheZoomShows() => editor.Session.Dispatch(async () =>
+    public void DraggingInTheSelectedZoomsAreaPickerMovesWhatTheZoomShows() => editor.Session.Dispatch(() =>
     {
         if (!Application.Current!.Styles.OfType<FluentTheme>().Any()) Application.Current.Styles.Add(new FluentTheme());
         var file = editor.Make("Area");
@@ -70,16 +68,18 @@ public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixtu
         model.Seek(1);
         model.AddZoom();
         window.GetVisualDescendants().OfType<Inspector>().Single().ShowPage("edit");
-        await WindowTests.Settle();
+        window.UpdateLayout();
         var picker = window.GetVisualDescendants().OfType<ZoomAreaPicker>().Single();
-        picker.BringIntoView();
-        await WindowTests.Settle();
 
+        // A press in the middle of the picker and a drag 40 points to the right, as the pointer makes them.
         var before = Assert.Single(model.Plan.Camera.Segments).Focus;
-        var from = picker.TranslatePoint(new Point(picker.Bounds.Width / 2, picker.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(from, MouseButton.Left);
-        window.MouseMove(from + new Point(40, 0));
-        window.MouseUp(from + new Point(40, 0), MouseButton.Left);
+        var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
+        var middle = picker.TranslatePoint(new Point(picker.Bounds.Width / 2, picker.Bounds.Height / 2), window)!.Value;
+        var held = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
+        picker.RaiseEvent(new PointerPressedEventArgs(picker, pointer, window, middle, 0, held, KeyModifiers.None));
+        picker.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent, picker, pointer, window, middle + new Point(40, 0), 1, held, KeyModifiers.None));
+        picker.RaiseEvent(new PointerReleasedEventArgs(picker, pointer, window, middle + new Point(40, 0), 2,
+            new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
 
         Assert.True(model.SelectedZoom!.Focus!.Value.X > before.X + 0.1);
         Assert.True(Assert.Single(model.Plan.Camera.Segments).Focus.X > before.X + 0.1);

@@ -32,7 +32,7 @@ public class WindowTests
     static IEnumerable<T> All<T>(Visual root) => root.GetVisualDescendants().OfType<T>();
 
     /// <summary>Lets posted work and layout run.</summary>
-    internal static async Task Settle()
+    static async Task Settle()
     {
         for (var i = 0; i < 5; i++)
         {

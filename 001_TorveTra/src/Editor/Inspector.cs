@@ -235,6 +235,8 @@ public sealed class Inspector : DockPanel
 
         var folder = Form.Caption("");
         _form.OnRefresh(() => folder.Text = Preferences.Shared.ExportPath);
+        var versions = new VersionPicker(_model, () => _window.IsExporting);
+        _form.OnRefresh(versions.Update);
         yield return Form.Section(Strings.Export_Export,
         [
             _form.Picker(Strings.Export_For, Enum.GetValues<ExportDestination>(), d => d.Title(),
@@ -245,7 +247,7 @@ public sealed class Inspector : DockPanel
                 codec => _model.Change(s => s.Codec = codec), () => _model.Style.Destination.Codec() is null),
             _form.Picker(Strings.Export_FrameRate, _model.ExportFrameRateChoices, TorveTra.Settings.SettingsParts.Fps, () => _model.ExportFrameRate,
                 rate => _model.Change(s => s.FrameRate = rate), () => _model.Style.Destination.FrameRate() is null),
-            new VersionPicker(_model, () => _window.IsExporting),
+            versions,
             Form.Row(Strings.Export_SavesTo, folder),
             Form.Row(Form.Button(Strings.Export_ChangeFolder, _window.ChooseExportFolder),
                 Form.Button(Strings.Export_ShowFolder, () => FileManager.OpenFolder(Preferences.Shared.ExportPath))),
