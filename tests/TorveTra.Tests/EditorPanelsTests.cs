@@ -1,5 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Themes.Fluent;
+using Avalonia.VisualTree;
 using TorveTra.Core;
 using TorveTra.Editor;
 using TorveTra.Foundation;
@@ -55,6 +59,36 @@ public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixtu
         Assert.True(Changed(withCallout, withText) > 200);
         return Task.CompletedTask;
     });
+
+    [Fact]
+    public void DraggingInTheSelectedZoomsAreaPickerMovesWhatTheZoomShows() => editor.Session.Dispatch(() =>
+    {
+        if (!Application.Current!.Styles.OfType<FluentTheme>().Any()) Application.Current.Styles.Add(new FluentTheme());
+        var file = editor.Make("Area");
+        EditorWindow.Open(file.Path);
+        var window = EditorWindow.Windows.Single(w => w.Model.Package == file.Path);
+        var model = window.Model;
+        model.Seek(1);
+        model.AddZoom();
+        window.GetVisualDescendants().OfType<Inspector>().Single().ShowPage("edit");
+        window.UpdateLayout();
+        var picker = window.GetVisualDescendants().OfType<ZoomAreaPicker>().Single();
+
+        // A press in the middle of the picker and a drag 40 points to the right, as the pointer makes them.
+        var before = Assert.Single(model.Plan.Camera.Segments).Focus;
+        var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
+        var middle = picker.TranslatePoint(new Point(picker.Bounds.Width / 2, picker.Bounds.Height / 2), window)!.Value;
+        var held = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
+        picker.RaiseEvent(new PointerPressedEventArgs(picker, pointer, window, middle, 0, held, KeyModifiers.None));
+        picker.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent, picker, pointer, window, middle + new Point(40, 0), 1, held, KeyModifiers.None));
+        picker.RaiseEvent(new PointerReleasedEventArgs(picker, pointer, window, middle + new Point(40, 0), 2,
+            new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+
+        Assert.True(model.SelectedZoom!.Focus!.Value.X > before.X + 0.1);
+        Assert.True(Assert.Single(model.Plan.Camera.Segments).Focus.X > before.X + 0.1);
+        window.Close();
+        return true;
+    }, CancellationToken.None).GetAwaiter().GetResult();
 
     [Fact]
     public void CaptionsMadeFromATranscriptExportAsSubRip() => editor.Edit("Captions", model =>
