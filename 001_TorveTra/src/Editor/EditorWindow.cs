@@ -483,10 +483,10 @@ public sealed partial class EditorWindow : Window
     public async void SaveLook()
     {
         string? name = await Prompt.AskAsync(this, Strings.Look_SaveTitle, Strings.Look_SaveMessage, Strings.Look_Name);
-        // A null answer means the prompt was dismissed. After saving, the look page is shown so
-        // the new look appears there.
+        // A null answer means the prompt was dismissed; an empty one saves the look as untitled.
+        // After saving, the look page is shown so the new look appears there.
         if (name is null) { return; }
-        LookLibrary.Save(_model.Style, name);
+        LookLibrary.Save(_model.Style, string.IsNullOrWhiteSpace(name) ? Strings.Look_Untitled : name);
         _inspector.ShowPage("look");
     }
 
