@@ -1,6 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using TorveTra.Core;
 using TorveTra.Editor;
+using TorveTra.Projects;
 using TorveTra.Rendering;
+using TorveTra.Resources;
 using SkiaSharp;
 using Xunit;
 
@@ -73,4 +77,22 @@ public class EditorPanelsTests(EditorFixture editor) : IClassFixture<EditorFixtu
         Assert.Equal("So this works", Assert.Single(model.Style.Captions).Text);
         return Task.CompletedTask;
     });
+
+    [Fact]
+    public Task TheLookPagesSolidColorRowRepaintsTheBackgroundAndIsSaved() => editor.Session.Dispatch(() =>
+    {
+        var file = editor.Make("Look");
+        EditorWindow.Open(file.Path);
+        var window = EditorWindow.Windows.Single(w => w.Model.Package == file.Path);
+        window.GetLogicalDescendants().OfType<Inspector>().Single().ShowPage("look");
+        using var gradient = Render(window.Model, 2);
+        window.GetLogicalDescendants().OfType<CheckBox>().Single(b => b.Content is TextBlock { Text: var text } && text == Strings.Background_SolidColor)
+            .IsChecked = true;
+        Assert.Equal(BackgroundKind.Color, window.Model.Style.BackgroundKind);
+        using var solid = Render(window.Model, 2);
+        Assert.True(Changed(gradient, solid) > 5000);
+        window.Close();
+        Assert.Equal(BackgroundKind.Color, ProjectStore.LoadStyle(file.Path).BackgroundKind);
+        return true;
+    }, CancellationToken.None);
 }

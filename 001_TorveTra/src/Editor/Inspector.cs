@@ -131,21 +131,113 @@ public sealed class Inspector : DockPanel
             pick.Click += (_, _) => _model.Apply(look);
             looks.Children.Add(pick);
         }
-        yield return Form.Section(Strings.Look_Header, [looks, Form.Button(Strings.Look_Save, _window.SaveLook)]);
+        yield return Form.Section(Strings.Look_Header,
+        [
+            looks,
+            Form.Button(Strings.Look_Save, _window.SaveLook),
+            Form.Link(Strings.Look_GiveHelp, () => TorveTra.Settings.HelpWindow.ShowSingle(Strings.Help_LooksTitle)),
+        ], Strings.Look_Footer);
 
         var style = _model.Style;
-        yield return Form.Section(Strings.Background_Wallpaper,
+        yield return Form.Section(Strings.Background_Header,
         [
-            style.Wallpaper is { } wallpaper ? Form.Label(FileName(wallpaper)) : null,
-            Form.Button(Strings.Background_ChooseWallpaper, _window.ChooseWallpaper),
+            GradientTiles(),
+            _form.Toggle(Strings.Background_SolidColor, () => _model.Style.BackgroundKind == BackgroundKind.Color,
+                on => _model.Change(s => s.BackgroundKind = on ? BackgroundKind.Color : BackgroundKind.Gradient, true)),
+            ShownWhile(Form.Row(Strings.Background_Color,
+                _form.ColorWell(() => _model.Style.Color, color => _model.Change(s => s.Color = color))),
+                () => _model.Style.BackgroundKind == BackgroundKind.Color),
+            style.Wallpaper is { } wallpaper ? _form.Toggle(Strings.Background_Wallpaper + " · " + FileName(wallpaper),
+                () => _model.Style.BackgroundKind == BackgroundKind.Wallpaper,
+                on => _model.Change(s => s.BackgroundKind = on ? BackgroundKind.Wallpaper : BackgroundKind.Gradient, true)) : null,
+            Form.Button(Strings.Background_OwnPicture, _window.ChooseWallpaper),
             style.Wallpaper is null ? null : Form.Button(Strings.Background_RemoveWallpaper, _model.RemoveWallpaper),
+            ShownWhile(_form.Slider(Strings.Background_Blur, () => _model.Style.WallpaperBlur,
+                v => _model.Change(s => s.WallpaperBlur = v), 0, 1, "%.0f%%", 100), () => _model.Style.BackgroundKind == BackgroundKind.Wallpaper),
+            _form.Slider(Strings.Background_Padding, () => _model.Style.Padding, v => _model.Change(s => s.Padding = v), 0, 0.2, "%.0f%%", 100),
+            _form.Slider(Strings.Background_Corners, () => _model.Style.CornerRadius, v => _model.Change(s => s.CornerRadius = v), 0, 1, "%.0f%%", 100),
+            _form.Slider(Strings.Background_Shadow, () => _model.Style.Shadow, v => _model.Change(s => s.Shadow = v), 0, 1, "%.0f%%", 100),
+            _form.Toggle(Strings.Background_Move, () => _model.Style.AnimateBackground, on => _model.Change(s => s.AnimateBackground = on, true)),
         ]);
         yield return Form.Section(Strings.Brand_Header,
         [
             style.Logo is { } logo ? Form.Label(FileName(logo.File)) : null,
             Form.Button(style.Logo is null ? Strings.Brand_AddLogo : Strings.Brand_ChooseLogo, _window.ChooseLogo),
             style.Logo is null ? null : Form.Button(Strings.Brand_RemoveLogo, _model.RemoveLogo),
+            style.Logo is null ? null : _form.Slider(Strings.Brand_Opacity, () => _model.Style.Logo?.Opacity ?? 1,
+                v => _model.Change(s => { if (s.Logo is { } l) l.Opacity = v; }), 0, 1, "%.0f%%", 100),
+            style.Logo is null ? null : _form.Toggle(Strings.Brand_OnCards, () => _model.Style.Logo?.OnCards ?? false,
+                on => _model.Change(s => { if (s.Logo is { } l) l.OnCards = on; }, true)),
+            _form.Picker<string?>(Strings.Brand_Font, [null, .. SkiaSharp.SKFontManager.Default.FontFamilies.Distinct().Order()],
+                f => f ?? Strings.Brand_SystemFont, () => _model.Style.FontFamily, f => _model.Change(s => s.FontFamily = f, true)),
+        ], Strings.Brand_Footer);
+
+        if (_model.HasCamera)
+            yield return Form.Section(Strings.Camera_Header,
+            [
+                _form.Toggle(Strings.Camera_Show, () => _model.Style.ShowCamera, on => _model.Change(s => s.ShowCamera = on, true)),
+                _form.Slider(Strings.Camera_Size, () => _model.Style.CameraSize, v => _model.Change(s => s.CameraSize = v), 0.1, 0.5, "%.0f%%", 100),
+                Form.Row(Strings.Camera_Position, _form.PositionGrid(() => (_model.Style.CameraHorizontal, _model.Style.CameraVertical),
+                    (h, v) => _model.Change(s => { s.CameraHorizontal = h; s.CameraVertical = v; }, true))),
+                _form.Toggle(Strings.Camera_Mirror, () => _model.Style.CameraMirror, on => _model.Change(s => s.CameraMirror = on, true)),
+                _form.Toggle(Strings.Camera_AutoMove, () => _model.Style.CameraAutoMove, on => _model.Change(s => s.CameraAutoMove = on, true),
+                    Strings.Camera_AutoMoveHelp),
+            ]);
+
+        // A recording whose pointer was not logged has nothing for the pointer rows to change.
+        yield return Form.Section(Strings.Cursor_Header, _model.Log.Samples.Count == 0 ? [Form.Caption(Strings.Cursor_NoPointer)] :
+        [
+            _form.Toggle(Strings.Cursor_Show, () => _model.Style.ShowCursor, on => _model.Change(s => s.ShowCursor = on, true)),
+            _form.Slider(Strings.Cursor_Size, () => _model.Style.CursorSize, v => _model.Change(s => s.CursorSize = v), 0.5, 3, "%.1fx"),
+            _form.Slider(Strings.Cursor_Smoothing, () => _model.Style.CursorSmoothing, v => _model.Change(s => s.CursorSmoothing = v),
+                0, 1, "%.0f%%", 100),
+            _form.Toggle(Strings.Cursor_ClickEffect, () => _model.Style.ClickEffect, on => _model.Change(s => s.ClickEffect = on, true)),
+            _form.Toggle(Strings.Cursor_Highlight, () => _model.Style.CursorHalo, on => _model.Change(s => s.CursorHalo = on, true),
+                Strings.Cursor_HighlightHelp),
+            _form.Toggle(Strings.Cursor_HideWhenStill, () => _model.Style.CursorHidesWhenStill,
+                on => _model.Change(s => s.CursorHidesWhenStill = on, true), Strings.Cursor_HideWhenStillHelp),
+            _form.Toggle(Strings.Cursor_Lean, () => _model.Style.CursorLeans, on => _model.Change(s => s.CursorLeans = on, true),
+                Strings.Cursor_LeanHelp),
         ]);
+
+        yield return Form.Section(Strings.Keyboard_Header,
+        [
+            _form.Toggle(Strings.Keyboard_Show, () => _model.Style.ShowShortcuts, on => _model.Change(s => s.ShowShortcuts = on, true)),
+            _model.Log.Shortcuts.Count == 0 ? Form.Caption(Strings.Keyboard_NoShortcuts) : null,
+        ]);
+    }
+
+    // A row shown only while the background kind it belongs to is chosen; the page is not rebuilt, so it keeps its place.
+    private T ShownWhile<T>(T row, Func<bool> shown) where T : Control
+    {
+        _form.OnRefresh(() => row.IsVisible = shown());
+        return row;
+    }
+
+    // The gradient presets as small tiles; the one in use is ringed.
+    private Control GradientTiles()
+    {
+        var tiles = new WrapPanel { ItemSpacing = 4, LineSpacing = 4 };
+        foreach (var gradient in BackgroundGradient.Presets)
+        {
+            var tile = new Border
+            {
+                Width = 30, Height = 20, CornerRadius = new(4), BorderThickness = new(2),
+                Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
+                Background = new LinearGradientBrush
+                {
+                    StartPoint = new(0, 0, Avalonia.RelativeUnit.Relative),
+                    EndPoint = new(1, 1, Avalonia.RelativeUnit.Relative),
+                    GradientStops = { new(Form.Avalonia(gradient.Start), 0), new(Form.Avalonia(gradient.End), 1) },
+                },
+            };
+            ToolTip.SetTip(tile, gradient.Name);
+            tile.PointerPressed += (_, _) => _model.Change(s => { s.BackgroundKind = BackgroundKind.Gradient; s.Gradient = gradient.Id; }, true);
+            _form.OnRefresh(() => tile.BorderBrush = _model.Style.BackgroundKind == BackgroundKind.Gradient
+                && _model.Style.Gradient == gradient.Id ? Palette.Accent : Brushes.Transparent);
+            tiles.Children.Add(tile);
+        }
+        return tiles;
     }
 
     private IEnumerable<Control> EditPage()
