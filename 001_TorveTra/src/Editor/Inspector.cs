@@ -136,7 +136,7 @@ public sealed class Inspector : DockPanel
         [
             looks,
             Form.Button(Strings.Look_Save, _window.SaveLook),
-            Form.Link(Strings.Look_GiveHelp, () => TorveTra.Settings.HelpWindow.ShowSingle(Strings.Help_LooksTitle)),
+            Form.Link(Strings.Look_GiveHelp, TorveTra.Settings.HelpWindow.ShowSingle),
         ], Strings.Look_Footer);
 
         var style = _model.Style;

@@ -2,7 +2,7 @@
  * Shows the help topics of HelpTopics in one window: a search box and the list of topic titles
  * on the left, the chosen topic's text on the right. Typing in the search box keeps the topics
  * whose title, text or search words hold every word typed. A link under the list opens the support
- * page. Only one window is open at a time; it can be opened on one topic.
+ * page. Only one window is open at a time.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -25,14 +25,11 @@ public sealed class HelpWindow : Window
     private readonly TextBlock _title = new TextBlock { FontSize = 20, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _body = new TextBlock { TextWrapping = TextWrapping.Wrap, LineHeight = 21 };
     private IReadOnlyList<HelpTopics.Topic> _shown = [];
-    /// <summary>The title of the topic help was opened on, until a search is typed.</summary>
-    private string? _topic;
 
-    /// <summary>Opens help, or brings the open window forward; given a topic's title, on that topic.</summary>
-    public static void ShowSingle(string? topic = null)
+    /// <summary>Opens help, or brings the open window forward.</summary>
+    public static void ShowSingle()
     {
         s_window ??= new HelpWindow();
-        if (topic != null) s_window.Choose(topic);
         WindowHelpers.Present(s_window);
     }
 
@@ -48,8 +45,7 @@ public sealed class HelpWindow : Window
 
         _search = new TextBox { PlaceholderText = Strings.Help_Search, Margin = new Thickness(12, 12, 12, 6) };
         _list = new ListBox { Background = Brushes.Transparent, Margin = new Thickness(6, 0, 6, 12) };
-        // The box tells of a change after it, so one it was given by Choose arrives later and keeps the topic.
-        _search.TextChanged += (_, _) => { if (_search.Text is { Length: > 0 }) _topic = null; Fill(); };
+        _search.TextChanged += (_, _) => Fill();
         _list.SelectionChanged += (_, _) => ShowTopic();
 
         var contact = Form.Link(Strings.Help_Contact, () => FileManager.Open(StudioWeb.Support(Reviews.Language())));
@@ -96,18 +92,9 @@ public sealed class HelpWindow : Window
         _list.Items.Clear();
         foreach (var topic in _shown)
             _list.Items.Add(new ListBoxItem { Content = Icons.Label(topic.Glyph, topic.Title, 15) });
-        // The first match shows at once, so a search needs no second step; the topic help was opened on shows instead.
-        var asked = _shown.Select(t => t.Title).ToList().IndexOf(_topic ?? "");
-        _list.SelectedIndex = asked >= 0 ? asked : _shown.Count > 0 ? 0 : -1;
+        // The first match shows at once, so a search needs no second step.
+        _list.SelectedIndex = _shown.Count > 0 ? 0 : -1;
         ShowTopic();
-    }
-
-    /// <summary>Shows every topic, with the one of this title chosen.</summary>
-    private void Choose(string title)
-    {
-        _topic = title;
-        _search.Text = "";
-        Fill();
     }
 
     private void ShowTopic()
