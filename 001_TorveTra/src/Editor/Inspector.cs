@@ -83,7 +83,8 @@ public sealed class Inspector : DockPanel
             "edit" => string.Join("|", style.Destination, _model.IsFramed, Moment()?.Id, _window.IsExporting, string.Join(",", _window.ExportedPaths),
                 string.Join(",", style.Blurs.Select(b => b.Id + ":" + b.Start + ":" + b.End + ":" + HiddenAreaText.Signature(_model, b)))),
             "text" => string.Join("|", style.Captions.Count, _model.CaptionProgress is null, _model.CaptionError, SelectedText()?.Id, style.Texts.Count,
-                string.Join(",", style.Chapters.Select(c => c.Id)), string.Join(",", _model.OutputChapters.Select(c => c.Time))),
+                string.Join(",", style.Chapters.Select(c => c.Id)), string.Join(",", _model.OutputChapters.Select(c => c.Time)),
+                SelectedText()?.Style, style.Intro.IsOn, style.Outro.IsOn, style.CaptionStyle),
             _ => string.Join("|", style.Music?.File),
         };
     }
@@ -198,20 +199,35 @@ public sealed class Inspector : DockPanel
         _form.OnRefresh(() => create.IsEnabled = _model.CaptionProgress is null);
         yield return Form.Section(Strings.Captions_Header,
         [
+            Form.Caption(Strings.Captions_Intro),
             create,
+            hasCaptions ? _form.Toggle(Strings.Captions_Show, () => _model.Style.ShowCaptions, on => _model.Change(s => s.ShowCaptions = on, true)) : null,
+            // The word color marks the spoken word, which only these caption styles do.
+            hasCaptions && _model.Style.CaptionStyle is CaptionStyle.Highlight or CaptionStyle.Bold ? Form.Row(Strings.Captions_WordColor,
+                _form.ColorWell(() => _model.Style.CaptionHighlight, color => _model.Change(s => s.CaptionHighlight = color))) : null,
             hasCaptions ? Form.Button(Strings.Captions_Edit, _window.EditCaptions) : null,
             hasCaptions ? Form.Button(Strings.Export_Captions, _window.ExportCaptions) : null,
             _model.CaptionError is { } error ? Form.Warning(error) : null,
         ]);
 
-        if (SelectedText() is { } text)
+        var add = Form.Button(Strings.Text_Add, _model.AddText, "\uF10A");
+        if (SelectedText() is not { } text) yield return Form.Section(Strings.Text_Header, [add]);
+        else
             yield return Form.Section(Strings.Text_Header,
             [
                 _form.Picker(Strings.Text_Style, Enum.GetValues<TextStyle>(), t => t.Title(), () => SelectedText()?.Style ?? text.Style,
                     style => _model.UpdateText((SelectedText() ?? text) with { Style = style })),
                 _form.Field(() => SelectedText()?.Text ?? "", value => _model.UpdateText((SelectedText() ?? text) with { Text = value }),
                     multiline: true),
-                Form.Button(Strings.Text_Delete, () => _model.RemoveText(text.Id)),
+                text.Style == TextStyle.LowerThird ? Form.Caption(Strings.Text_LowerThirdNote) : null,
+                _form.Picker(Strings.Text_Animation, Enum.GetValues<TextAnimation>(), a => a.Title(), () => SelectedText()?.Animation ?? text.Animation,
+                    animation => _model.UpdateText((SelectedText() ?? text) with { Animation = animation })),
+                // A panel style's color is the panel's; the letters take black or white over it.
+                text.Style.HasPanel() ? Form.Row(Strings.Text_Background, _form.ColorWell(() => (SelectedText() ?? text).Color,
+                    color => _model.UpdateText((SelectedText() ?? text) with { Color = color }), true)) : null,
+                Form.Row(Strings.Text_Shows, _form.PositionGrid(() => ((SelectedText() ?? text).Horizontal, (SelectedText() ?? text).Vertical),
+                    (h, v) => _model.UpdateText((SelectedText() ?? text) with { Horizontal = h, Vertical = v }))),
+                Form.Row(Form.Button(Strings.Text_Delete, () => _model.RemoveText(text.Id)), add),
             ]);
 
         var chapters = _model.OutputChapters;
@@ -225,16 +241,66 @@ public sealed class Inspector : DockPanel
         if (chapters.Count > 0) rows.Add(Form.Button(Strings.Chapter_CopyForYouTube, _window.CopyChapters));
         if (_model.Style.Texts.Count > 0) rows.Add(Form.Button(Strings.Chapter_FromTexts, _model.MakeChaptersFromTexts));
         yield return Form.Section(Strings.Chapter_Header, rows);
+
+        yield return Form.Section(Strings.Card_Header,
+        [
+            .. CardRows(Strings.Card_Intro, Strings.Card_IntroLine, CardRole.Intro, s => s.Intro),
+            .. CardRows(Strings.Card_Outro, Strings.Card_OutroLine, CardRole.Outro, s => s.Outro),
+        ], Strings.Card_Footer);
+    }
+
+    /// <summary>One card's rows: on or off, and while on, its title, the line under it, its length and its button.</summary>
+    private IEnumerable<Control> CardRows(string title, string line, CardRole role, Func<ProjectStyle, TitleCard> card)
+    {
+        yield return _form.Toggle(title, () => card(_model.Style).IsOn, on => _model.Change(s => card(s).IsOn = on, true));
+        if (!card(_model.Style).IsOn) yield break;
+        yield return _form.Field(() => card(_model.Style).Title, value => _model.Change(s => card(s).Title = value),
+            TitleCard.Placeholder(role, _model.File.Name));
+        yield return _form.Field(() => card(_model.Style).Subtitle, value => _model.Change(s => card(s).Subtitle = value), line);
+        yield return Form.Row(Strings.Card_Length, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children =
+        {
+            _form.Picker(null, TitleCard.Lengths, length => Form.Format("0", length), () => card(_model.Style).Length,
+                length => _model.Change(s => card(s).Length = length, true)),
+            Form.Label(Strings.Card_Seconds),
+        } });
+        yield return Form.Row(_form.Field(() => card(_model.Style).Action, value => _model.Change(s => card(s).Action = value), Strings.Card_ButtonPlaceholder),
+            _form.ColorWell(() => card(_model.Style).ActionColor, color => _model.Change(s => card(s).ActionColor = color)));
+        yield return Form.MenuButton(Strings.Card_Suggestions,
+            new[] { Strings.Card_Subscribe, Strings.Card_LearnMore, Strings.Card_Download, Strings.Card_WatchNext }
+                .Select(action => (action, (Action?)(() => _model.Change(s => card(s).Action = action, true)), true)),
+            Strings.Card_SuggestionsHelp);
     }
 
     private IEnumerable<Control> SoundPage()
     {
+        yield return Form.Section(Strings.Sound_Voice,
+        [
+            _form.Slider(Strings.Sound_Microphone, () => _model.Style.MicrophoneVolume, v => _model.Change(s => s.MicrophoneVolume = v), 0, 1, "%.0f%%", 100),
+            _form.Slider(Strings.Sound_ComputerAudio, () => _model.Style.SystemVolume, v => _model.Change(s => s.SystemVolume = v), 0, 1, "%.0f%%", 100),
+            _form.Toggle(Strings.Sound_EnhanceVoice, () => _model.Style.EnhanceVoice, on => _model.Change(s => s.EnhanceVoice = on, true),
+                Strings.Sound_EnhanceVoiceHelp),
+            _form.Toggle(Strings.Sound_ReduceNoise, () => _model.Style.ReduceNoise, on => _model.Change(s => s.ReduceNoise = on, true),
+                Strings.Sound_ReduceNoiseHelp),
+        ]);
+
         var music = _model.Style.Music;
         yield return Form.Section(Strings.Sound_Music,
         [
             music is null ? null : Form.Label(FileName(music.File)),
-            Form.Button(Strings.Sound_ChooseMusic, _window.ChooseMusic),
+            Form.Button(music is null ? Strings.Sound_ChooseMusic : Strings.Common_Replace, _window.ChooseMusic),
+            music is null ? null : _form.Toggle(Strings.Sound_Duck, () => _model.Style.Music?.Ducks ?? false,
+                on => _model.Change(s => { if (s.Music is { } m) m.Ducks = on; }, true)),
             music is null ? null : Form.Button(Strings.Sound_RemoveMusic, _model.RemoveMusic),
         ], Strings.Sound_MusicFooter);
+
+        // Typing sounds come from the keys the recording logged.
+        yield return Form.Section(Strings.Sound_ClicksHeader,
+        [
+            _form.Toggle(Strings.Sound_Clicks, () => _model.Style.ClickSounds, on => _model.Change(s => s.ClickSounds = on, true)),
+            _model.Log.Keys.Count > 0
+                ? _form.Toggle(Strings.Sound_Typing, () => _model.Style.TypingSounds, on => _model.Change(s => s.TypingSounds = on, true))
+                : Form.Caption(Strings.Sound_NoTyping),
+            _form.Slider(Strings.Sound_Volume, () => _model.Style.SoundVolume, v => _model.Change(s => s.SoundVolume = v), 0, 1, "%.0f%%", 100),
+        ]);
     }
 }
