@@ -1,11 +1,13 @@
 /*
  * The editor window's side panel: a row of pages (look, edit, text, sound) over the page shown,
  * which is remembered in the preferences. Each page is built from the form kit and shows what the
- * window's and the model's commands set: looks and the wallpaper and logo; hidden areas, the
- * pauses panel, frame keyframes, the zooms' reset, the camera moment picked on the timeline and the
- * export's destination, versions and folder, with its progress while it runs and the files it made;
- * captions and why they could not be made, the text picked on the timeline and chapters; music. A
- * page is built again when what it lists changes, and only refreshed otherwise.
+ * style holds and the window's and the model's commands set: looks, the background, the brand,
+ * the camera bubble, the pointer and shortcuts; hidden areas, cuts and pauses, frame keyframes,
+ * zooms and the zoom picked on the timeline with its area, callouts, camera moments and the
+ * export's destination, size, versions and folder, with its progress while it runs and the files
+ * it made; captions and why they could not be made, texts, chapters and the intro and outro cards;
+ * voice, music and click sounds. A page is built again when what it lists changes, and only
+ * refreshed otherwise.
  */
 using TorveTra.Core;
 using TorveTra.Foundation;
