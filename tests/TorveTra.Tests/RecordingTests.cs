@@ -102,8 +102,8 @@ public class RecordingTests(DesktopSession session)
     public async Task ARecordingEndedAtQuitLandsInTheProjectsFolder()
     {
         await Bus.ConnectAsync();
-        var folder = Directory.CreateTempSubdirectory("projects").FullName;
-        Preferences.Shared.ProjectsFolder = folder;
+        var folder = Preferences.Shared.ProjectsPath;
+        var before = Directory.Exists(folder) ? Directory.GetDirectories(folder, "*.torvetra") : [];
         var cast = await ScreenCast.OpenAsync(ScreenCast.Source.Monitor, true);
         var recorder = await Recorder.StartAsync(new RecordingOptions(ScreenCast.Source.Monitor, false, false, FrameRate: 30),
             cast, await PointerTracker.StartAsync(false, false));
@@ -111,8 +111,9 @@ public class RecordingTests(DesktopSession session)
         var controller = new RecordingController();
         typeof(RecordingController).GetField("_recorder", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, recorder);
         controller.Abandon();
-        try { Assert.NotNull(ProjectStore.Load(Assert.Single(Directory.GetDirectories(folder, "*.torvetra")))); }
-        finally { Directory.Delete(folder, true); }
+        var placed = Assert.Single(Directory.GetDirectories(folder, "*.torvetra").Except(before));
+        try { Assert.NotNull(ProjectStore.Load(placed)); }
+        finally { Directory.Delete(placed, true); }
     }
 
     [Fact]
