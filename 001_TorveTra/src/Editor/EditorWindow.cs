@@ -200,7 +200,7 @@ public sealed partial class EditorWindow : Window
         // Repeated calls during playback leave it untouched.
         if (_play.Content is not TextBlock current || current.Text != glyph)
         {
-            _play.Content = Icons.Make(glyph, 14);
+            _play.Content = Icons.Make(glyph, 14, null, true);
             ToolTip.SetTip(_play, _model.IsPlaying ? Strings.Editor_Pause : Strings.Editor_Play);
         }
         // The timeline is redrawn on every call so the playhead follows. UpdateActions is cheap
