@@ -98,6 +98,22 @@ public class RenderPlanTests
     }
 
     [Fact]
+    public void TheCameraMovesOffThePointerAndComesHomeAMinimumStayAfterItLeaves()
+    {
+        var style = new ProjectStyle();
+        var size = new SizeD(1920, 1080);
+        var home = CameraBubbleGeometry.Frame(style, size);
+        var over = new PointD(home.X + home.Width / 2, home.Y + home.Height / 2);
+
+        var plan = CameraPlacement.Plan(style, size, 40, t => t is >= 2 and < 3 ? [over] : []);
+
+        Assert.Equal(3, plan.Moves.Count);
+        Assert.NotEqual(new CameraPlacement.Place(style), plan.Moves[1].Place);
+        Assert.Equal(new CameraPlacement.Place(style), plan.Moves[2].Place);
+        Assert.InRange(plan.Moves[2].Time - plan.Moves[1].Time, CameraPlacement.MinimumStay, CameraPlacement.MinimumStay + 0.5);
+    }
+
+    [Fact]
     public void MusicDucksUnderSpeechHeardOnTheOutputClock()
     {
         var samples = new float[10_000];

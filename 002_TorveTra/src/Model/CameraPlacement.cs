@@ -127,8 +127,8 @@ public sealed record CameraPlacement(IReadOnlyList<CameraPlacement.Move> Moves)
 
         // How long a seat is held before the camera may change it again, and
         // how long home must stay clear before the camera returns to it.
-        int enter = (int)Math.Round(15.0 / Step);
-        int hold = (int)Math.Round(15.0 / Step);
+        int enter = (int)Math.Round(MinimumStay / Step);
+        int hold = (int)Math.Round(ReturnAfter / Step);
 
         int current = 0;
         int since = int.MinValue / 2;
