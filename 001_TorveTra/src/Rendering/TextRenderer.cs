@@ -85,11 +85,15 @@ public static class TextRenderer
         var bold = overlay.Style is TextStyle.Title or TextStyle.LowerThird || extra.Outlined;
         var height = (float)(Height(overlay.Style) * overlay.Size * Math.Min(size.Width, size.Height));
         using var font = new SKFont(Fonts.Typeface(extra.FontFamily, bold ? 700 : 500), height) { Subpixel = true };
+        // A lower third's lines after the name show smaller and not bold.
+        var second = overlay.Style == TextStyle.LowerThird ? height * 0.7f : height;
+        using var small = new SKFont(Fonts.Typeface(extra.FontFamily, 500), second) { Subpixel = true };
         var lines = overlay.Text.Split('\n');
-        var lineHeight = height * 1.25f;
-        var widths = lines.Select(l => font.MeasureText(l)).ToArray();
+        SKFont FontOf(int i) => i > 0 && overlay.Style == TextStyle.LowerThird ? small : font;
+        float SizeOf(int i) => i > 0 ? second : height;
+        var widths = lines.Select((l, i) => FontOf(i).MeasureText(l)).ToArray();
         var pad = panel ? height * 0.55f : height * 0.2f;
-        var block = SKRect.Create(0, 0, widths.Max() + 2 * pad, lineHeight * lines.Length + 2 * pad * 0.7f);
+        var block = SKRect.Create(0, 0, widths.Max() + 2 * pad, lines.Select((_, i) => SizeOf(i) * 1.25f).Sum() + 2 * pad * 0.7f);
         // Room for the outline and the panel's soft edge.
         var margin = MathF.Ceiling(height * 0.15f) + 2;
         block.Offset(margin, margin);
@@ -116,16 +120,19 @@ public static class TextRenderer
         };
 
         var start = 0;
+        var top = block.Top + pad * 0.7f;
         for (var i = 0; i < lines.Length; i++)
         {
             var line = lines[i];
+            var lineFont = FontOf(i);
             var x = overlay.Horizontal switch
             {
                 Horizontal.Leading => block.Left + pad,
                 Horizontal.Center => block.MidX - widths[i] / 2,
                 _ => block.Right - pad - widths[i],
             };
-            var baseline = block.Top + pad * 0.7f + lineHeight * i + height;
+            var baseline = top + SizeOf(i);
+            top += SizeOf(i) * 1.25f;
             // The line in runs: before the highlight, the highlight, after it; each cut at the caret.
             var cuts = new List<int> { 0, line.Length };
             if (extra.Highlight is { } h)
@@ -137,10 +144,10 @@ public static class TextRenderer
                 int from = cuts[r], to = cuts[r + 1];
                 if (caret is { } c && start + from >= c) break;
                 var run = line[from..to];
-                var at = x + font.MeasureText(line[..from]);
+                var at = x + lineFont.MeasureText(line[..from]);
                 var marked = extra.Highlight is { } hl && start + from >= hl.Begin && start + to <= hl.End;
-                if (extra.Outlined) canvas.DrawText(run, at, baseline, font, outline);
-                canvas.DrawText(run, at, baseline, font, marked ? mark : fill);
+                if (extra.Outlined) canvas.DrawText(run, at, baseline, lineFont, outline);
+                canvas.DrawText(run, at, baseline, lineFont, marked ? mark : fill);
             }
             start += line.Length + 1;
         }
