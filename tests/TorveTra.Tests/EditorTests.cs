@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using System.Reflection;
 using TorveTra.Core;
 using TorveTra.Editor;
 using TorveTra.Media;
@@ -116,6 +117,22 @@ public class EditorTests(EditorFixture editor) : IClassFixture<EditorFixture>
         await Task.Delay(2500);
         Assert.True(model.IsPlaying);
         Assert.Equal(1 + clock.Elapsed.TotalSeconds, model.OutputTime, 0.25);
+    });
+
+    [Fact]
+    public void MusicChosenInTheEditorIsMixedIntoThePreview() => editor.Edit("Music", async model =>
+    {
+        var render = typeof(PreviewPlayer).GetMethod("Render", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        float Loudest() => ((float[])render.Invoke(model.Player, [4800])!).Max(Math.Abs);
+        var tone = Path.Combine(editor.Folder, "tone.m4a");
+        await FFmpeg.RunAsync(["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=4", "-y", tone]);
+        await Task.Delay(1000);
+        Assert.Equal(0, Loudest());
+
+        model.SetMusic(tone);
+        for (int i = 0; i < 100 && Loudest() == 0; i++) await Task.Delay(100);
+
+        Assert.NotEqual(0, Loudest());
     });
 
     [Fact]

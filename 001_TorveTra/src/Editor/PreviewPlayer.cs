@@ -35,6 +35,7 @@ public sealed class PreviewPlayer : IDisposable
     private readonly Lock _decoding = new();
     private List<PcmTrack> _tracks = [];
     private PcmTrack? _music;
+    private string? _musicFile;
     private AudioMixer? _mixer;
     private MasterInfo? _master;
     private VideoDecoder? _decoder;
@@ -103,6 +104,8 @@ public sealed class PreviewPlayer : IDisposable
     /// </summary>
     public void PlanChanged(double? output)
     {
+        // Music chosen, replaced or removed is read anew, so what is heard is what is exported.
+        if (_model.Plan.MusicFile != _musicFile) LoadMusic(_musicFile = _model.Plan.MusicFile);
         lock (_lock) _mixer = MakeMixer();
         if (output is { } time) Seek(time);
         else
@@ -178,16 +181,14 @@ public sealed class PreviewPlayer : IDisposable
             List<PcmTrack> tracks = [];
             foreach (var track in master.AudioTracks)
                 tracks.Add(await PcmTrack.DecodeAsync(master.Path, track.Number, track.Offset));
-            PcmTrack? music = _model.Plan.MusicFile is { } file ? await PcmTrack.DecodeAsync(file, 0, 0) : null;
             if (_disposed)
             {
                 foreach (var track in tracks) track.Dispose();
-                music?.Dispose();
                 return;
             }
             Dispatcher.UIThread.Post(() =>
             {
-                lock (_lock) { _tracks = tracks; _music = music; }
+                lock (_lock) _tracks = tracks;
                 PlanChanged(null);
             });
         }
@@ -196,6 +197,30 @@ public sealed class PreviewPlayer : IDisposable
         {
             Log.Write(e, "preview");
         }
+    }
+
+    /// <summary>Decodes the plan's music, or drops it when there is none, on the UI thread.</summary>
+    private async void LoadMusic(string? file)
+    {
+        PcmTrack? music = null;
+        try
+        {
+            if (file is not null) music = await PcmTrack.DecodeAsync(file, 0, 0);
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or InvalidOperationException
+                                      or System.ComponentModel.Win32Exception)
+        {
+            Log.Write(e, "preview");
+        }
+        lock (_lock)
+        {
+            // A later choice, or the end of the player, makes this decode stale.
+            if (_disposed || file != _musicFile) { music?.Dispose(); return; }
+            _music?.Dispose();
+            _music = music;
+            _mixer = MakeMixer();
+        }
+        if (IsPlaying) Start(OutputTime);
     }
 
     private AudioMixer? MakeMixer() => _tracks.Count > 0 || _music is not null
