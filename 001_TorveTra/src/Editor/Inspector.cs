@@ -462,7 +462,7 @@ public sealed class Inspector : DockPanel
         var music = _model.Style.Music;
         yield return Form.Section(Strings.Sound_Music,
         [
-            music is null ? null : Form.Label(FileName(music.File)),
+            music is null ? null : Form.Label(music.Title),
             Form.Button(music is null ? Strings.Sound_ChooseMusic : Strings.Common_Replace, _window.ChooseMusic),
             music is null ? null : _form.Toggle(Strings.Sound_Duck, () => _model.Style.Music?.Ducks ?? false,
                 on => _model.Change(s => { if (s.Music is { } m) m.Ducks = on; }, true)),
