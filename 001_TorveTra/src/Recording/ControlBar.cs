@@ -75,13 +75,14 @@ public sealed class ControlBar : Window
 
 		Opened += (_, _) =>
 		{
-			// Centred across the top by default; it can be dragged aside after.
+			// Centred across the top by default; it can be dragged aside after. ClientSize already fits
+			// the content here, while Bounds still holds the default size until the next layout.
 			var screen = Screens.Primary;
 			if (screen is not null)
 			{
 				var area = screen.WorkingArea;
 				Position = new PixelPoint(
-					area.X + (int)((area.Width - (int)(Bounds.Width * screen.Scaling)) / 2),
+					area.X + (int)((area.Width - (int)(ClientSize.Width * screen.Scaling)) / 2),
 					area.Y + (int)(12 * screen.Scaling));
 			}
 		};
