@@ -1441,10 +1441,10 @@ public sealed class EditorModel : IDisposable, IPausesHost
     public void AddCameraMoment(CameraLayout layout)
     {
         var moment = CameraMoment.New(layout, CurrentTime, Project.Duration);
-        // The new moment is added and the whole list normalized. It is focused, and the playhead
-        // goes 0.6 s in, no later than its end.
-        Change(s => s.CameraMoments = CameraMoment.Normalized([.. s.CameraMoments, moment], Project.Duration), true);
+        // The new moment is focused first, so the pages the change rebuilds show it; then it is added
+        // and the whole list normalized, and the playhead goes 0.6 s in, no later than its end.
         FocusedMomentId = moment.Id;
+        Change(s => s.CameraMoments = CameraMoment.Normalized([.. s.CameraMoments, moment], Project.Duration), true);
         Pause();
         Seek(Math.Min(moment.Start + 0.6, moment.End));
     }
