@@ -33,7 +33,8 @@ public sealed class PreviewPlayer : IDisposable
     private readonly Lock _lock = new();
     // The decoder's own, so the sound is not held up while a picture is read.
     private readonly Lock _decoding = new();
-    private List<PcmTrack> _tracks = [];
+    // Null until the recording's tracks are read.
+    private List<PcmTrack>? _tracks;
     private PcmTrack? _music;
     private string? _musicFile;
     private AudioMixer? _mixer;
@@ -131,7 +132,7 @@ public sealed class PreviewPlayer : IDisposable
         }
         lock (_lock)
         {
-            foreach (var track in _tracks) track.Dispose();
+            foreach (var track in _tracks ?? []) track.Dispose();
             _music?.Dispose();
         }
     }
@@ -223,9 +224,8 @@ public sealed class PreviewPlayer : IDisposable
         if (IsPlaying) Start(OutputTime);
     }
 
-    private AudioMixer? MakeMixer() => _tracks.Count > 0 || _music is not null
-        ? new AudioMixer(_model.Plan, _tracks, _music)
-        : null;
+    // Once the tracks are read, the mix is the export's, gesture sounds included, even with no track.
+    private AudioMixer? MakeMixer() => _tracks is null ? null : new AudioMixer(_model.Plan, _tracks, _music);
 
     /// <summary>The drawing thread: one picture each time it is woken, of the time then.</summary>
     private void Draw()
