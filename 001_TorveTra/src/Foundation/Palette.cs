@@ -7,9 +7,10 @@ using BelsaRel.SettingsKit;
 namespace TorveTra.Foundation;
 
 /// <summary>
-/// The app's colours, read from the Studio.* resources of App.axaml for the theme in force, so
-/// a brush read after a change of appearance has the new colour. Without the application's
-/// resources (a test, a tool) each falls back to its light or dark value written here.
+/// The app's colours, read from the Studio.* resources of App.axaml for the theme in force. Each
+/// key hands out one brush, whose colour is set again when the theme or the resources change, so
+/// what was built with it follows a change of appearance. Without the application's resources (a
+/// test, a tool) each falls back to its light or dark value written here.
 /// </summary>
 public static class Palette
 {
@@ -40,11 +41,30 @@ public static class Palette
         return control;
     }
 
+    private static readonly Dictionary<string, SolidColorBrush> Brushes = [];
+
     private static IBrush Brush(string key, Color fallback)
     {
         var app = Application.Current;
-        if (app is not null && app.TryGetResource(key, app.ActualThemeVariant, out var value) && value is IBrush brush)
-            return brush;
-        return new SolidColorBrush(fallback);
+        if (app is null)
+            return new SolidColorBrush(fallback);
+        if (Brushes.Count == 0)
+        {
+            app.ActualThemeVariantChanged += (_, _) => Refresh(app);
+            app.ResourcesChanged += (_, _) => Refresh(app);
+        }
+        if (!Brushes.TryGetValue(key, out var brush))
+            Brushes[key] = brush = new SolidColorBrush(Resource(app, key) ?? fallback);
+        return brush;
+    }
+
+    private static Color? Resource(Application app, string key) =>
+        app.TryGetResource(key, app.ActualThemeVariant, out var value) && value is ISolidColorBrush brush ? brush.Color : null;
+
+    private static void Refresh(Application app)
+    {
+        foreach (var (key, brush) in Brushes)
+            if (Resource(app, key) is { } color)
+                brush.Color = color;
     }
 }
