@@ -66,6 +66,7 @@ public sealed class Inspector : DockPanel
         _page = Array.IndexOf(Pages, page) >= 0 ? page : "look";
         Preferences.Shared.InspectorPage = _page;
         _pages.Refresh();
+        _body.Offset = default;
         Rebuild();
     }
 
@@ -92,8 +93,10 @@ public sealed class Inspector : DockPanel
         };
     }
 
+    /// <summary>Builds the page shown anew, at the place it was scrolled to.</summary>
     private void Rebuild()
     {
+        var offset = _body.Offset;
         _signature = Signature();
         _form.Clear();
         IEnumerable<Control> sections = _page switch
@@ -107,6 +110,8 @@ public sealed class Inspector : DockPanel
         foreach (var section in sections) page.Children.Add(section);
         _body.Content = page;
         _form.Refresh();
+        _body.UpdateLayout();
+        _body.Offset = offset;
     }
 
     private TextOverlay? SelectedText() => _model.Style.Texts.FirstOrDefault(t => t.Id == _model.SelectedTextId);
