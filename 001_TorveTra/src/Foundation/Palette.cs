@@ -42,14 +42,18 @@ public static class Palette
     }
 
     private static readonly Dictionary<string, SolidColorBrush> Brushes = [];
+    private static Application? s_application;
 
     private static IBrush Brush(string key, Color fallback)
     {
         var app = Application.Current;
         if (app is null)
             return new SolidColorBrush(fallback);
-        if (Brushes.Count == 0)
+        // the brushes belong to one application and its thread; another (a test's) starts anew
+        if (app != s_application)
         {
+            s_application = app;
+            Brushes.Clear();
             app.ActualThemeVariantChanged += (_, _) => Refresh(app);
             app.ResourcesChanged += (_, _) => Refresh(app);
         }
@@ -63,6 +67,8 @@ public static class Palette
 
     private static void Refresh(Application app)
     {
+        if (app != s_application)
+            return;
         foreach (var (key, brush) in Brushes)
             if (Resource(app, key) is { } color)
                 brush.Color = color;
