@@ -76,9 +76,9 @@ public sealed partial class BlurEditor : Window
 
         // A shape opened now starts a path at the playhead, so that scrubbing does not start
         // dragging it about.
-        if (at is double m && _region.Follow is { } f && Math.Abs(f.Anchor.Time - m) > 0.05
-            && f.KeyframeAt(m) == null)
-            f.SetKeyframe(_region.AreaAt(m), m);
+        if (at is not null && _region.Follow is { } f && Math.Abs(f.Anchor.Time - _time) > 0.05
+            && f.KeyframeAt(_time) == null)
+            f.SetKeyframe(_region.AreaAt(_time), _time);
 
         Title = isNew ? Strings.Hide_Title : Strings.Hide_EditTitle;
         Width = 820; Height = 760; MinWidth = 640; MinHeight = 560;
