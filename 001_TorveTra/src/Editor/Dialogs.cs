@@ -58,7 +58,7 @@ public sealed class ZoomAreaPicker : Control
 			var moment = zoom.Start + Math.Min(transition, (zoom.End - zoom.Start) / 2);
 			// A new frame is decoded only when the moment moves by more than 0.05, which avoids a
 			// decode for every tiny edit.
-			if (Math.Abs(moment - _moment) > 0.05)
+			if (double.IsNaN(_moment) || Math.Abs(moment - _moment) > 0.05)
 			{
 				_moment = moment;
 				// The task is not awaited, because LoadAsync catches and logs its own errors.
@@ -80,11 +80,13 @@ public sealed class ZoomAreaPicker : Control
 			var height = Math.Max(2, (int)((double)width * master.Height / master.Width) & ~1);
 			// decoding stays off the UI thread
 			var pixels = await Task.Run(() => VideoDecoder.Grab(master, moment, width, height));
-			if (pixels is null) return;
+			if (pixels is null || moment != _moment) return;
 			// The buffer is read as width×height premultiplied RGBA. The temporary SKImage is
 			// disposed once it has been converted to a Bitmap.
 			using var image = SKImage.FromPixelCopy(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul), pixels);
+			var old = _image;
 			_image = Bitmaps.From(image);
+			old?.Dispose();
 			InvalidateVisual();
 		}
 		catch (Exception ex) when (ex is not OutOfMemoryException)
