@@ -416,6 +416,8 @@ public sealed class EditorWindow : Window
 
   public void ExportToFolder()
   {
+    if (IsExporting)
+      return;
     var folder = Preferences.Shared.ExportPath;
     var name = _model.ExportBaseName;
     Export((temporary, n) => ProjectStore.Place(temporary, n, "mp4", folder), name);
