@@ -63,9 +63,10 @@ public sealed class ZoomAreaPicker : Control
             int height = Math.Max(2, (int)(width * (double)master.Height / master.Width) & ~1);
             byte[]? pixels = await System.Threading.Tasks.Task.Run(()
                 => VideoDecoder.Grab(master, moment, width, height));
-            if (pixels == null) return;
+            if (pixels == null || moment != _moment) return;
             using var frame = SkiaSharp.SKImage.FromPixelCopy(
                 new(width, height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul), pixels);
+            _image?.Dispose();
             _image = Bitmaps.From(frame);
             InvalidateVisual();
         }
