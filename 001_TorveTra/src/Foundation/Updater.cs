@@ -121,6 +121,7 @@ public sealed partial class Updater
     private readonly Lazy<InstalledPackage?> _installed;
     private bool _checkedSinceLaunch;
     private UpdateDialog? _notice;
+    private bool _noticeOpening;
     private UpdateProgressWindow? _progress;
 
     /// <summary>
@@ -266,8 +267,13 @@ public sealed partial class Updater
             open.BringToFront();
             return;
         }
+        if (_noticeOpening)
+            return;
 
-        bool installs = await Task.Run(() => CanInstall(update));
+        bool installs;
+        _noticeOpening = true;
+        try { installs = await Task.Run(() => CanInstall(update)); }
+        finally { _noticeOpening = false; }
         _notice = installs
             ? update.Critical
                 ? new UpdateDialog(
