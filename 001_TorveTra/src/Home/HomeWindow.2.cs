@@ -46,7 +46,7 @@ namespace TorveTra.Home
         private readonly StackPanel _buttons = new() { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
         private readonly TextBlock _status = new() { Foreground = Palette.SecondaryText, TextWrapping = TextWrapping.Wrap, MaxWidth = 420, FontSize = 12.5 };
         private System.IO.FileSystemWatcher _watcher;
-        private string _loaded = "";
+        private string _loaded;
 
         private HomeWindow()
         {
@@ -171,12 +171,14 @@ namespace TorveTra.Home
             UpdateButtons();
             Load();
 
-            Preferences.Shared.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Preferences.ProjectsFolder)) Load(); };
+            System.ComponentModel.PropertyChangedEventHandler prefsChanged = (_, e) => { if (e.PropertyName == nameof(Preferences.ProjectsFolder)) Load(); };
+            Preferences.Shared.PropertyChanged += prefsChanged;
             Activated += (_, _) => Load();
             Closed += (_, _) =>
             {
                 s_window = null;
                 RecordingController.Shared.Changed -= UpdateButtons;
+                Preferences.Shared.PropertyChanged -= prefsChanged;
                 _watcher?.Dispose();
             };
             KeyDown += (_, e) =>
@@ -211,7 +213,9 @@ namespace TorveTra.Home
                 item.IsEnabled = !Settings.Reviews.Sent;
             }
             refresh();
-            Settings.Reviews.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(refresh);
+            Action changed = () => Avalonia.Threading.Dispatcher.UIThread.Post(refresh);
+            Settings.Reviews.Changed += changed;
+            item.DetachedFromLogicalTree += (_, _) => Settings.Reviews.Changed -= changed;
             return item;
         }
 
