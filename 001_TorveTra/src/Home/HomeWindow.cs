@@ -241,12 +241,13 @@ public sealed class HomeWindow : Window
         Load();
         // A folder change reloads the cards directly. Toggle changes are posted to the UI thread
         // before the inputs refresh.
-        Preferences.Shared.PropertyChanged += (_, e) =>
+        void OnPreference(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "ProjectsFolder") Load();
             else if (e.PropertyName is "Camera" or "SystemAudio" or "Microphone")
                 Avalonia.Threading.Dispatcher.UIThread.Post(_inputs.Refresh);
-        };
+        }
+        Preferences.Shared.PropertyChanged += OnPreference;
         // Every activation reloads, which picks up changes the watcher does not report, such as a
         // rewritten thumbnail. When nothing changed, the stamp check ends the load early.
         Activated += (_, _) => Load();
@@ -254,6 +255,7 @@ public sealed class HomeWindow : Window
         {
             s_window = null;
             RecordingController.Shared.Changed -= UpdateButtons;
+            Preferences.Shared.PropertyChanged -= OnPreference;
             _watcher?.Dispose();
         };
         KeyDown += (_, e) =>
@@ -360,8 +362,8 @@ public sealed class HomeWindow : Window
         _folder.Text = string.Format(Strings.Home_ProjectsIn, AppInfo.DisplayPath(folder));
 
         var items = ProjectStore.Items(folder);
-        // The cards are rebuilt only when a project, its length or its thumbnail changed.
-        string stamp = string.Join("|", items.Select(i => i.Path + i.Project.Duration + File.GetLastWriteTimeUtc(i.ThumbnailPath).Ticks));
+        // The cards are rebuilt only when the folder, a project, its length or its thumbnail changed.
+        string stamp = folder + "|" + string.Join("|", items.Select(i => i.Path + i.Project.Duration + File.GetLastWriteTimeUtc(i.ThumbnailPath).Ticks));
         // Each entry joins its path, duration and thumbnail write time, and the entries are joined
         // with "|". A missing thumbnail yields a fixed write time, so its entry stays stable. A
         // matching stamp returns before the cards, the visibility or the watcher are touched.
