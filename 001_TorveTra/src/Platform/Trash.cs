@@ -74,8 +74,8 @@ namespace TorveTra.Platform
                 foreach (string argument in args)
                     start.ArgumentList.Add(argument);
                 using Process helper = Process.Start(start);
-                helper?.WaitForExit(15000);
-                if (helper?.ExitCode == 0 && !Directory.Exists(path) && !File.Exists(path))
+                bool exited = helper != null && helper.WaitForExit(15000);
+                if (exited && helper.ExitCode == 0 && !Directory.Exists(path) && !File.Exists(path))
                     return;
             }
             throw new IOException($"{Path.GetFileName(path)} could not be moved to the trash.");
