@@ -166,6 +166,10 @@ public static partial class SampleProject
         }
         stream.Close();
         await encoder.WaitForExitAsync();
+        if (encoder.ExitCode != 0)
+        {
+            throw new InvalidOperationException($"ffmpeg exited with code {encoder.ExitCode} writing {path}");
+        }
     }
 
     /// <summary>
@@ -207,6 +211,10 @@ public static partial class SampleProject
         }
         stream.Close();
         await encoder.WaitForExitAsync();
+        if (encoder.ExitCode != 0)
+        {
+            throw new InvalidOperationException($"ffmpeg exited with code {encoder.ExitCode} writing {path}");
+        }
     }
 
     static SKFont Font(float size, bool bold)
