@@ -105,14 +105,18 @@ public sealed class Recorder : IAsyncDisposable
     {
         var tried = options;
 
-        if (options.Microphone && GStreamer.Has("pulsesrc"))
+        if (options.Microphone && !(GStreamer.Has("pulsesrc") && GStreamer.Has("flacenc")))
+            tried = tried with { Microphone = false };
+        else if (options.Microphone)
         {
             var device = options.MicrophoneDevice is { Length: > 0 } d ? $"device={GStreamer.Quote(d)} " : "";
             if (!await OpensAsync($"pulsesrc {device}client-name=\"TorveTra\" ! fakesink sync=false"))
                 tried = tried with { Microphone = false };
         }
 
-        if (options.SystemAudio && GStreamer.Has("pulsesrc"))
+        if (options.SystemAudio && !(GStreamer.Has("pulsesrc") && GStreamer.Has("flacenc")))
+            tried = tried with { SystemAudio = false };
+        else if (options.SystemAudio)
         {
             // The monitor of the default sink: whatever is playing, without picking
             // between speakers and headphones.
@@ -163,15 +167,24 @@ public sealed class Recorder : IAsyncDisposable
         var package = ProjectStore.MakeStagingPackage();
         var audio = new List<AudioSource>();
         var hasCamera = false;
-        var description = Describe(options, cast, package, audio, ref hasCamera);
-        Log.Write($"Recording pipeline: {description}");
+        Pipeline pipeline;
+        try
+        {
+            var description = Describe(options, cast, package, audio, ref hasCamera);
+            Log.Write($"Recording pipeline: {description}");
 
-        // What ReadRecovery needs and the project itself does not record, kept somewhere
-        // that exists from the first frame rather than only after a clean stop.
-        ProjectStore.SaveRecoveryFacts(package, new RecoveryFacts(audio,
-            options.Source == ScreenCast.Source.Window, options.FrameRate));
+            // What ReadRecovery needs and the project itself does not record, kept somewhere
+            // that exists from the first frame rather than only after a clean stop.
+            ProjectStore.SaveRecoveryFacts(package, new RecoveryFacts(audio,
+                options.Source == ScreenCast.Source.Window, options.FrameRate));
 
-        var pipeline = Pipeline.Parse(description, remapAudio: true);
+            pipeline = Pipeline.Parse(description, remapAudio: true);
+        }
+        catch
+        {
+            try { Directory.Delete(package, recursive: true); } catch (IOException) { }
+            throw;
+        }
         var gate = new PauseGate();
         gate.Attach(pipeline, ["gate0", "gate1", "gate2", "gate3"]);
         try
