@@ -76,10 +76,13 @@ public sealed class Recorder : IAsyncDisposable
     public static async Task<Recorder> StartAsync(RecordingOptions options, ScreenCast cast,
         PointerTracker pointer)
     {
-        // Each failed probe clears its flag on this copy with a with expression, so options stays
-        // intact and can be compared with it for Missing.
+        // Each failed probe, or a missing audio element, clears its flag on this copy with a with
+        // expression, so options stays intact and can be compared with it for Missing.
         var tried = options;
-        if (options.Microphone && GStreamer.Has("pulsesrc"))
+        // Describe adds audio only when both pulsesrc and flacenc are installed.
+        if (!GStreamer.Has("pulsesrc") || !GStreamer.Has("flacenc"))
+            tried = tried with { Microphone = false, SystemAudio = false };
+        if (tried.Microphone)
         {
             var device = options.MicrophoneDevice is { Length: > 0 } d ? $" device={GStreamer.Quote(d)}" : "";
             // client-name is what PipeWire calls the stream.
@@ -88,7 +91,7 @@ public sealed class Recorder : IAsyncDisposable
                 tried = tried with { Microphone = false };
         }
         // System audio is probed from the default sink's monitor source.
-        if (options.SystemAudio && GStreamer.Has("pulsesrc") &&
+        if (tried.SystemAudio &&
             !await OpensAsync("pulsesrc device=@DEFAULT_MONITOR@ client-name=\"TorveTra\" " +
                 "! fakesink sync=false"))
             tried = tried with { SystemAudio = false };
@@ -102,7 +105,8 @@ public sealed class Recorder : IAsyncDisposable
         }
 
         var recorder = await StartPipelineAsync(tried, cast, pointer);
-        // Each flag is true only when the source was asked for and its probe cleared it.
+        // Each flag is true only when the source was asked for and its probe, or a missing element,
+        // cleared it.
         recorder.Missing = (options.Microphone && !tried.Microphone,
             options.SystemAudio && !tried.SystemAudio, options.Camera && !tried.Camera);
         return recorder;
