@@ -189,8 +189,9 @@ public static partial class AnimationArt
         // The layer applies the opacity once to frame and picture together, so the white frame
         // does not show through a half-transparent photo; inside the layer the frame alpha comes
         // from Sprite.Frame alone.
-        canvas.SaveLayer(new SKPaint
-        { Color = SKColors.White.WithAlpha(Alpha(opacity)) });
+        using var layer = new SKPaint
+        { Color = SKColors.White.WithAlpha(Alpha(opacity)) };
+        canvas.SaveLayer(layer);
         using (var frame = new SKPaint { IsAntialias = true,
             Color = SKColors.White.WithAlpha(Alpha(sprite.Frame)) })
             canvas.DrawRoundRect(box, radius, radius, frame);
@@ -251,8 +252,9 @@ public static partial class AnimationArt
 
         // The bands and the cleared scan lines go into one layer bounded by the box, which is then
         // composited with a fixed share of the opacity.
-        canvas.SaveLayer(box, new SKPaint
-        { Color = SKColors.White.WithAlpha(Alpha(0.8235294117647058 * opacity)) });
+        using var layer = new SKPaint
+        { Color = SKColors.White.WithAlpha(Alpha(0.8235294117647058 * opacity)) };
+        canvas.SaveLayer(box, layer);
         // The box is cut into 18 equal bands; band n shows the n-th eighteenth of the source
         // picture.
         var rowH = box.Height / 18;
