@@ -51,7 +51,8 @@ public static class CameraBubble
         float edge = Math.Max(2, Math.Min(target.Height, target.Width) * 0.012f) * (float)chrome;
 
         // A layer, so that the whole of it fades and not merely this bitmap.
-        canvas.SaveLayer(new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * Math.Clamp(presence, 0, 1))) });
+        using var layer = new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * Math.Clamp(presence, 0, 1))) };
+        canvas.SaveLayer(layer);
 
         if (chrome > 0.01)
         {
