@@ -245,10 +245,13 @@ public static class Compositor
             {
                 double sigma = width * 0.5 / Math.Max(shot.Scale * screen.Width / spixel.Width, 1e-6);
                 if (sigma > 0.4)
+                {
+                    using SKImageFilter blur = SKImageFilter.CreateBlur((float)sigma, (float)sigma, SKShaderTileMode.Clamp);
                     differentiated = source.ApplyImageFilter(
-                        SKImageFilter.CreateBlur((float)sigma, (float)sigma, SKShaderTileMode.Clamp),
+                        blur,
                         SKRectI.Create(source.Width, source.Height), SKRectI.Create(source.Width, source.Height),
                         out _, out _);
+                }
             }
         }
 
@@ -523,7 +526,10 @@ public static class Compositor
         canvas.Save();
         bool fading = opacity < 0.999;
         if (fading)
-            canvas.SaveLayer(new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * opacity)) });
+        {
+            using var layer = new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * opacity)) };
+            canvas.SaveLayer(layer);
+        }
         if (style.ShowCaptions && style.Captions.Count > 0)
             CaptionRenderer.Composite(canvas, style.Captions, time, style, size);
         if (plan.Shortcuts.Count > 0)
