@@ -663,7 +663,10 @@ public static class Compositor
         // showing through each other.
         var bedded = opacity < 0.999;
         if (bedded)
-            canvas.SaveLayer(new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * opacity)) });
+        {
+            using var layerPaint = new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * opacity)) };
+            canvas.SaveLayer(layerPaint);
+        }
 
         if (style.ShowCaptions && style.Captions.Count > 0)
             CaptionRenderer.Composite(canvas, style.Captions, time, style, size);
