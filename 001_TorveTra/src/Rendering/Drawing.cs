@@ -98,12 +98,12 @@ public static class Drawing
             using var surface = SKSurface.Create(new SKImageInfo(
                 (int)Math.Ceiling(rect.Width + 2 * margin), (int)Math.Ceiling(rect.Height + 2 * margin), SKColorType.Bgra8888, SKAlphaType.Premul));
             surface.Canvas.Clear(SKColors.Transparent);
-            Shadow(surface.Canvas, SKRect.Create(margin, margin, rect.Width, rect.Height), radius, amount, blur, drop);
+            Shadow(surface.Canvas, SKRect.Create(margin, margin, rect.Width, rect.Height), radius, amount, blur, 0);
             // A rect at every size the editor goes through, each with its own blur. A few MB of surface.
             if (s_shadows.Count > 24) s_shadows.Clear();
             return (surface.Snapshot(), margin);
         });
-        canvas.DrawImage(shadow.Image, rect.Left - shadow.Margin, rect.Top - shadow.Margin, Smooth);
+        canvas.DrawImage(shadow.Image, rect.Left - shadow.Margin, rect.Top - shadow.Margin + blur * drop, Smooth);
     }
 
     /// <summary>Applies the orientation an encoded image carries.</summary>
@@ -121,7 +121,7 @@ public static class Drawing
             case SKEncodedOrigin.BottomLeft: canvas.Scale(1, -1, 0, height / 2f); break;
             case SKEncodedOrigin.LeftTop: canvas.Translate(width, 0); canvas.RotateDegrees(90); canvas.Scale(1, -1, 0, image.Height / 2f); canvas.Translate(0, 0); break;
             case SKEncodedOrigin.RightTop: canvas.Translate(width, 0); canvas.RotateDegrees(90); break;
-            case SKEncodedOrigin.RightBottom: canvas.Translate(width, 0); canvas.RotateDegrees(90); canvas.Scale(-1, -1, image.Width / 2f, image.Height / 2f); break;
+            case SKEncodedOrigin.RightBottom: canvas.Translate(width, 0); canvas.RotateDegrees(90); canvas.Scale(-1, 1, image.Width / 2f, 0); break;
             case SKEncodedOrigin.LeftBottom: canvas.Translate(0, height); canvas.RotateDegrees(-90); break;
         }
         canvas.DrawImage(image, 0, 0);
