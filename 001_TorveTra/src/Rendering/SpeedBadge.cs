@@ -34,7 +34,7 @@ public static class SpeedBadge
     private static SKImage Drawn(string label, int height) => s_cache.GetOrAdd((label, Math.Max(height, 12)), key =>
     {
         float h = key.height;
-        var font = new SKFont(Fonts.Typeface(null, 700), h * 0.52f) { Subpixel = true };
+        using var font = new SKFont(Fonts.Typeface(null, 700), h * 0.52f) { Subpixel = true };
         float text = font.MeasureText(key.label);
         float arrow = h * 0.28f, gap = h * 0.18f, pad = h * 0.36f;
         int width = (int)MathF.Ceiling(pad * 2 + arrow * 1.7f + gap + text);
