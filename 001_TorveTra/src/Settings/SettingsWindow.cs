@@ -52,6 +52,7 @@ namespace TorveTra.Settings
         private readonly ContentControl _page = new() { Margin = new Thickness(24, 20) };
         private readonly Form _form = new();
         private CancellationTokenSource? _download;
+        private static readonly string? s_startLanguage = Preferences.Shared.Language;
 
         private SettingsWindow()
         {
@@ -120,8 +121,8 @@ namespace TorveTra.Settings
             var codes = new List<string?> { null };
             codes.AddRange(AppLanguage.Languages.Select(l => l.Code));
             var restart = Form.Button(Strings.Settings_RestartNow, App.Restart);
-            restart.IsVisible = false;
-            var initial = p.Language;
+            var initial = s_startLanguage;
+            restart.IsVisible = p.Language != initial;
 
             return Page(
                 Form.Section(Strings.Settings_Appearance, [
@@ -453,18 +454,22 @@ namespace TorveTra.Settings
             {
                 content.Add(Form.Button(string.Format(Strings.Settings_Download, chosen.Name), async () =>
                 {
+                    if (_download is not null) return;
                     progress.IsVisible = true;
-                    _download?.Dispose();
-                    _download = new CancellationTokenSource();
+                    var download = _download = new CancellationTokenSource();
                     try
                     {
-                        await Transcriber.DownloadAsync(chosen, v => Dispatcher.UIThread.Post(() => progress.Value = v), _download.Token);
+                        await Transcriber.DownloadAsync(chosen, v => Dispatcher.UIThread.Post(() => progress.Value = v), download.Token);
                     }
                     catch (Exception ex)
                     {
                         Log.Write(ex, "settings: downloading the " + chosen.Name + " model");
                         try { File.Delete(Transcriber.ModelPath(chosen) + ".part"); } catch (IOException) { }
+                        await MessageDialog.ShowAsync(this, ex.Message,
+                            "TorveTra", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
+                    download.Dispose();
+                    _download = null;
                     ShowPage();
                 }));
             }
