@@ -574,7 +574,7 @@ public static class CaptureMotion
                     left = Math.Max(0, (int)random.Uniform(-jitter, jitter));
                     // Jittered bands are one pixel taller than the step, so they overlap the next
                     // band slightly.
-                    bottom = Math.Min(picH, top + picH / bands + 1);
+                    bottom = Math.Min(picH, top + bandHeight + 1);
                 }
                 // At least one pixel column stays visible.
                 left = Math.Min(left, picW - 1);
