@@ -100,7 +100,7 @@ public static class ExportAnimation
         if (u < 0.85)
         {
             // 728° is two full turns plus 8°, so the flight ends visually tilted by 8°.
-            return AnimationMath.Lerp(0, 728.0, AnimationMath.EaseOut(u));
+            return AnimationMath.Lerp(0, 728.0, AnimationMath.EaseOut(u / 0.85));
         }
         double v = (u - 0.85) / 0.15;
         // The settle starts at 8·cos 0 = 8°, which matches that tilt, then swings through a
