@@ -80,7 +80,7 @@ public static class StepFlightLayout
         var card = Card(screen, source, controls);
         return new MotionInput(
             screen, source, PictureIn(card, source), card,
-            Maximized: false, pictureWidth, pictureHeight);
+            CardOnRight: false, pictureWidth, pictureHeight);
     }
 
     /// <summary>
@@ -127,6 +127,6 @@ public static class StepFlightLayout
         // The picture size is the source rect's size truncated to whole numbers.
         return new MotionInput(
             screen, source, PictureIn(card, source), card,
-            Maximized: false, (int)source.Width, (int)source.Height);
+            CardOnRight: false, (int)source.Width, (int)source.Height);
     }
 }
