@@ -396,7 +396,7 @@ public static class CaptureAnimationFrames
     public static double PolaroidAngle(double u)
     {
         // 728° is two full turns plus 8°, the same pose as the swing's first value, 8·cos(0) = 8.
-        if (u < 0.85) return AnimationEasing.Lerp(0, 728, AnimationEasing.Out(u));
+        if (u < 0.85) return AnimationEasing.Lerp(0, 728, AnimationEasing.Out(u / 0.85));
         var w = (u - 0.85) / 0.15;
         // w runs 0..1 over the last 15%; the cosine makes 1.25 full swings while the amplitude
         // falls linearly from 8° to 0.
