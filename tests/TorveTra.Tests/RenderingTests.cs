@@ -78,4 +78,18 @@ public class RenderingTests
         Assert.InRange(red.Average(p => p.Y), 0, 90);
         Assert.InRange(red.Average(p => p.X), 160, 320);
     }
+
+    [Fact]
+    public void AWordOfAWordByWordTextStaysOnceItHasArrived()
+    {
+        var overlay = new TextOverlay { Text = "one two three four five six", Animation = TextAnimation.Words, Start = 0, End = 10 };
+        double shown = 0;
+        for (double time = 0; time < 3; time += 0.02)
+        {
+            var words = TextAnimator.Appearance(overlay, time)!.Words;
+            double first = words.Count > 0 ? words[0].Opacity : 1;
+            Assert.True(first >= shown, $"the first word fades back at {time:0.00} s");
+            shown = first;
+        }
+    }
 }

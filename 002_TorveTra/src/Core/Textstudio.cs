@@ -234,7 +234,7 @@ public static class TextAnimator
 					look.Words = Enumerable.Range(0, count).Select(index =>
 					{
 						var u = (t - start - index * step) / duration;
-						return u >= 1 ? default : new TextAppearance.Word(Math.Min(1, Math.Max(u, 0) * 2.5), 0.6 + 0.4 * BackOut(u));
+						return u >= 1 ? new TextAppearance.Word(1, 1) : new TextAppearance.Word(Math.Min(1, Math.Max(u, 0) * 2.5), 0.6 + 0.4 * BackOut(u));
 					}).ToList();
 				}
 				break;
