@@ -25,7 +25,7 @@ public sealed record CameraTrack(
         while (low < high)
         {
             int mid = (low + high) / 2;
-            if (Segments[mid].ZoomInStart < time) low = mid + 1; else high = mid;
+            if (Segments[mid].ZoomInStart <= time) low = mid + 1; else high = mid;
         }
         if (low == 0) return null;
         var segment = Segments[low - 1];
