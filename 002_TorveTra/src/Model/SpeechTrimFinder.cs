@@ -209,7 +209,7 @@ public static class SpeechTrimFinder
                 // spoken for the pause pass.
                 if (end - start >= 0.075 && end - start <= LongestFiller && InVideo(normal, start, end))
                 {
-                    var text = TrimMarks(string.Join(words[index].SpaceBefore ? " " : "", words.Skip(index).Take(m.Last - index + 1).Select(w => w.Text)));
+                    var text = TrimMarks(string.Concat(words.Skip(index).Take(m.Last - index + 1).Select(w => w.Text)));
                     found.Add(new SpeechTrim(SpeechTrimKind.Filler, start, end, end - start, text));
                     for (var i = index; i <= m.Last; i++)
                         fillerWords.Add(i);
