@@ -1338,6 +1338,7 @@ public sealed class EditorModel : IDisposable, IPausesHost
                 Changed?.Invoke();
                 await Transcriber.DownloadAsync(model, p => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
+                    if (CaptionProgress is null || cancel.IsCancellationRequested) return;
                     CaptionProgress = p;
                     Changed?.Invoke();
                 }), cancel);
