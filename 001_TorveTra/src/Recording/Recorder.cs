@@ -151,13 +151,23 @@ public sealed class Recorder : IAsyncDisposable
         bool camera = false;
         // Describe fills audio and camera as side effects; audio gets one entry per branch in the
         // order the branches reach the muxer.
-        var description = Describe(options, cast, package, audio, ref camera);
-        Log.Write($"Recording pipeline: {description}");
-        // The track list the muxer really holds, written BEFORE the muxer exists, so the ledger
-        // a crash leaves behind names the same sources the recovered recording does.
-        ProjectStore.SaveRecoveryFacts(package,
-            new RecoveryFacts(audio, options.Source == ScreenCast.Source.Window, options.FrameRate));
-        var pipeline = Pipeline.Parse(description, true);
+        Pipeline pipeline;
+        try
+        {
+            var description = Describe(options, cast, package, audio, ref camera);
+            Log.Write($"Recording pipeline: {description}");
+            // The track list the muxer really holds, written BEFORE the muxer exists, so the ledger
+            // a crash leaves behind names the same sources the recovered recording does.
+            ProjectStore.SaveRecoveryFacts(package,
+                new RecoveryFacts(audio, options.Source == ScreenCast.Source.Window, options.FrameRate));
+            pipeline = Pipeline.Parse(description, true);
+        }
+        catch
+        {
+            // A missing encoder or a description that does not parse leaves no staging package.
+            try { Directory.Delete(package, true); } catch (IOException) { }
+            throw;
+        }
         var gate = new PauseGate();
         // These names match the identity elements that Describe places after the screen,
         // microphone, system audio and camera branches.
