@@ -355,10 +355,12 @@ public static class Compositor
                 // up to 1.2 and sigmas up to 0.4 are left unblurred.
                 var sigma = step * 0.5 / Math.Max(shot.Scale * screen.Width / sourceSize.Width, 1e-6);
                 if (sigma > 0.4)
-                    return source.ApplyImageFilter(
-                        SKImageFilter.CreateBlur((float)sigma, (float)sigma, SKShaderTileMode.Clamp),
+                {
+                    using var blur = SKImageFilter.CreateBlur((float)sigma, (float)sigma, SKShaderTileMode.Clamp);
+                    return source.ApplyImageFilter(blur,
                         SKRectI.Create(source.Width, source.Height), SKRectI.Create(source.Width, source.Height),
                         out SKRectI _, out SKPointI _);
+                }
             }
             return null;
         }
