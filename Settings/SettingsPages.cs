@@ -424,7 +424,7 @@ public static class SettingsPages {
         return SettingsUi.Page([
             SettingsUi.Group(Strings.Settings_Video, [
             SettingsUi.Row(Strings.Settings_FrameRate, null, SettingsParts.Choice(FrameRates.Standard, SettingsParts.Fps,
-                preferences.DisplayFrameRates.TryGetValue("default", out var dfr) ? dfr : 60,
+                preferences.DisplayFrameRates.TryGetValue("default", out var dfr) ? dfr : FrameRates.Default,
                 f => { preferences.DisplayFrameRates["default"] = f; preferences.Changed(nameof(Preferences.DisplayFrameRates)); }, width: 120)),
             SettingsUi.Row(Strings.Settings_Countdown, null, SettingsParts.Choice(new[] { 0, 3, 5, 10 },
                 s => s == 0 ? Strings.Settings_Off : string.Format(Strings.Settings_Seconds, s),

@@ -266,7 +266,7 @@ namespace TorveTra.Settings
                 Form.Section(Strings.Settings_Recording, [
                     _form.Picker(Strings.Settings_FrameRate, FrameRates.Standard,
                         f => string.Format(Strings.Export_Fps, f),
-                        () => p.DisplayFrameRates.TryGetValue("default", out var f) ? f : 60,
+                        () => p.DisplayFrameRates.TryGetValue("default", out var f) ? f : FrameRates.Default,
                         f =>
                         {
                             p.DisplayFrameRates["default"] = f;
