@@ -157,8 +157,9 @@ public static class ProjectStore
     {
         var raw = Path.Combine(package, "recording.mkv");
         var repaired = Path.Combine(package, "recording.repaired.mkv");
-        var rawCreated = File.GetCreationTime(raw);
-        var rawWritten = File.GetLastWriteTime(raw);
+        // Read before the repaired copy takes the file's place, with the time of the repair.
+        var created = File.GetCreationTime(raw);
+        var modified = created.Year > 2000 ? created : File.GetLastWriteTime(raw);
         await FFmpeg.RunAsync(["-v", "error", "-y", "-i", raw, "-map", "0", "-c", "copy", repaired]);
         File.Move(repaired, raw, overwrite: true);
 
@@ -171,8 +172,6 @@ public static class ProjectStore
         catch (Exception ex) when (ex is IOException or JsonException) { }
 
         var master = await MasterInfo.ReadAsync(raw);
-        var created = rawCreated;
-        var modified = created.Year > 2000 ? created : rawWritten;
 
         // Tracks beyond the sources the file carries name nothing.
         var audio = (facts?.Audio.Take(master.AudioTracks.Count).ToList()
