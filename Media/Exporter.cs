@@ -267,10 +267,11 @@ public sealed class Exporter
                         // layout that ffmpeg's bgra input expects.
                         pixels.GetPixelSpan().CopyTo(job.Output);
                     }
-                    // The source and camera images are this frame's own copies; a frozen frame is
-                    // shared by the frames of its transition and freed by the producer.
+                    // The source, camera and frozen images are this frame's own copies; the held
+                    // frame they copy stays with the producer.
                     job.Source?.Dispose();
                     job.Camera?.Dispose();
+                    job.Frozen?.Dispose();
                     lock (doneLock) buffered[job.Index] = job.Output;
                     signal.Release();
                 }
@@ -335,7 +336,7 @@ public sealed class Exporter
     }
 
     /// <summary>
-    /// Source is the decoded screen frame. Frozen is the held frame of an active cut transition,
+    /// Source is the decoded screen frame. Frozen is a copy of the held frame of an active cut transition,
     /// and Output is the pooled buffer that the renderer fills.
     /// </summary>
     private sealed record Job(int Index, SKImage? Source, SKImage? Frozen, SKImage? Camera, byte[] Output);
@@ -432,7 +433,10 @@ public sealed class Exporter
 
                 TransitionWindow? transition = plan.TransitionAt(output);
                 if (transition?.Kind == TransitionWindow.WindowKind.Cut && held.TryGetValue(transition.FrozenAt, out SKImage? stored))
-                    frozen = stored;
+                {
+                    using SKPixmap still = stored.PeekPixels();
+                    frozen = SKImage.FromPixelCopy(still);
+                }
                 // A held image is freed once output passes one second beyond the end of every hold
                 // that shares its time. ToList lets the dictionary change inside the loop.
                 foreach (double frozenTime in held.Keys.ToList())
